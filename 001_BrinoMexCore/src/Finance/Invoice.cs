@@ -1,0 +1,27 @@
+/*
+ * Status values for contract installments and invoice payment; only invoices have a Draft state.
+ */
+namespace BrinoMex.Core.Finance;
+/// <summary>
+/// حالة قسط العقد.
+/// </summary>
+public enum InstallmentStatus
+{
+    Upcoming,
+    Due,
+    PartiallyPaid,
+    Paid,
+    Cancelled
+}
+
+/// <summary>
+/// حالة سداد الفاتورة.
+/// </summary>
+public enum InvoicePaymentStatus
+{
+    Draft,
+    Unpaid,
+    PartiallyPaid,
+    Paid,
+    Cancelled
+}

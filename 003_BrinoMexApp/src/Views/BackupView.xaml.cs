@@ -1,0 +1,15 @@
+/*
+ * Backup screen control that only loads its markup in code.
+ */
+using System.Windows.Controls;
+using BrinoMex.Core.Application.Backups;
+
+namespace BrinoMex.App.Views;
+
+public partial class BackupView : UserControl
+{
+    public BackupView()
+    {
+        InitializeComponent();
+    }
+}

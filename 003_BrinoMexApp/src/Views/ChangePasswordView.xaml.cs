@@ -1,0 +1,17 @@
+/*
+ * Password change control whose behaviour lives in markup; its code only loads that markup.
+ */
+using System.Windows.Controls;
+using BrinoMex.App.ViewModels;
+using BrinoMex.Core.Application.Users;
+using BrinoMex.Core.Localization;
+
+namespace BrinoMex.App.Views;
+
+public partial class ChangePasswordView : UserControl
+{
+    public ChangePasswordView()
+    {
+        InitializeComponent();
+    }
+}

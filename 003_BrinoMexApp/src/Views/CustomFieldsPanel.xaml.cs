@@ -1,0 +1,13 @@
+/*
+ * Custom fields panel whose expression-bodied constructor only loads the markup below.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using BrinoMex.Core.Infrastructure.Data.Entities;
+
+namespace BrinoMex.App.Views;
+
+public partial class CustomFieldsPanel : UserControl
+{
+    public CustomFieldsPanel() => InitializeComponent();
+}

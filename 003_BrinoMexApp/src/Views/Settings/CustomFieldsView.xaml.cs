@@ -1,0 +1,15 @@
+/*
+ * Custom fields settings control; its expression-bodied constructor only loads the markup and adds
+ * nothing else.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using Microsoft.Extensions.DependencyInjection;
+using BrinoMex.Core.Infrastructure.Data.Entities;
+
+namespace BrinoMex.App.Views.Settings;
+
+public partial class CustomFieldsView : UserControl
+{
+    public CustomFieldsView() => InitializeComponent();
+}

@@ -1,0 +1,15 @@
+/*
+ * Dashboard settings control whose constructor only loads its markup.
+ */
+using System.Windows.Controls;
+using BrinoMex.Core.Settings.Dashboard;
+
+namespace BrinoMex.App.Views.Settings;
+
+public partial class DashboardSettingsView : UserControl
+{
+    public DashboardSettingsView()
+    {
+        InitializeComponent();
+    }
+}

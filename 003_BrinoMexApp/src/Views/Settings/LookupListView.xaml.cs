@@ -1,0 +1,16 @@
+/*
+ * Lookup list settings control whose constructor only loads its markup, adding no code-behind.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using BrinoMex.Core.Infrastructure.Data.Entities;
+
+namespace BrinoMex.App.Views.Settings;
+
+public partial class LookupListView : UserControl
+{
+    public LookupListView()
+    {
+        InitializeComponent();
+    }
+}

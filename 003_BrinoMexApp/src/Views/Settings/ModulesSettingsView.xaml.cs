@@ -1,0 +1,15 @@
+/*
+ * Module settings control whose constructor only loads its markup.
+ */
+using System.Windows.Controls;
+using BrinoMex.Core.Settings.Modules;
+
+namespace BrinoMex.App.Views.Settings;
+
+public partial class ModulesSettingsView : UserControl
+{
+    public ModulesSettingsView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+/*
+ * Sidebar settings control whose constructor only loads its markup.
+ */
+using System.Windows.Controls;
+using BrinoMex.Core.Settings.Sidebar;
+
+namespace BrinoMex.App.Views.Settings;
+
+public partial class SidebarSettingsView : UserControl
+{
+    public SidebarSettingsView()
+    {
+        InitializeComponent();
+    }
+}

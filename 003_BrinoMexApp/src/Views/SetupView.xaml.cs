@@ -1,0 +1,17 @@
+/*
+ * First-run setup control that only loads its markup and adds no code-behind.
+ */
+using System.Windows;
+using System.Windows.Controls;
+using BrinoMex.App.Services;
+using BrinoMex.Core.Services.Setup;
+
+namespace BrinoMex.App.Views;
+
+public partial class SetupView : UserControl
+{
+    public SetupView()
+    {
+        InitializeComponent();
+    }
+}
