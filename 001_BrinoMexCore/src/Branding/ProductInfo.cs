@@ -7,7 +7,7 @@ namespace BrinoMex.Core.Branding;
 /// <summary>هوية المنتج الثابتة.</summary>
 public static class ProductInfo
 {
-    public const string ProductName = "AG LEX";
+    public const string Name = "AG LEX";
     public const string Copyright = "CONTOSO ALL RIGHTS RESERVED";
 
     /// <summary>اسم مجلد البيانات.</summary>

@@ -211,7 +211,7 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         await clients.AddAsync(client);
 
         await audit.LogAsync("Create", Area, text.Format("Audit_ClientCreated", client.Number, client.NameAr),
-            recordId: client.Id.ToString());
+            entityId: client.Id.ToString());
         // The caller gets back the stored instance with the policy's masking applied.
         return OperationResult<Client>.Ok(Present(client));
     }
@@ -259,7 +259,7 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         var changes = await describer.DescribeAsync(existing, client);
         await clients.UpdateAsync(client);
         await audit.LogAsync("Update", Area, text.Format("Audit_ClientUpdated", client.Number, changes),
-            recordId: client.Id.ToString());
+            entityId: client.Id.ToString());
         return OperationResult.Ok();
     }
 
@@ -289,7 +289,7 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         ArchiveRules.Archive(client, session.Current?.User.Id, reason);
         await clients.UpdateAsync(client);
         await audit.LogAsync("Archive", Area, text.Format("Audit_ClientArchived", client.Number, reason ?? ""),
-            recordId: client.Id.ToString());
+            entityId: client.Id.ToString());
         return OperationResult.Ok();
     }
 
@@ -309,7 +309,7 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         ArchiveRules.Restore(client);
         await clients.UpdateAsync(client);
         await audit.LogAsync("RestoreArchived", Area, text.Format("Audit_ClientRestored", client.Number),
-            recordId: client.Id.ToString());
+            entityId: client.Id.ToString());
         return OperationResult.Ok();
     }
 
@@ -398,7 +398,7 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
             await poas.AddAsync(poa);
             // The audit text carries the masked form of the number, never the clear value.
             await audit.LogAsync("Create", Area, text.Format("Audit_PoaAdded", client.Number, SensitiveMask.Mask(poa.Number) ?? ""),
-                recordId: poa.Id.ToString());
+                entityId: poa.Id.ToString());
         }
         else
         {
@@ -419,7 +419,7 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
                     : changes + " · " + text.Get("Audit_AttachmentReplaced");
             await poas.UpdateAsync(poa);
             await audit.LogAsync("Update", Area, text.Format("Audit_PoaUpdated", client.Number, changes),
-                recordId: poa.Id.ToString());
+                entityId: poa.Id.ToString());
         }
 
         // The saved instance comes back masked, just as the customer does in CreateAsync.
@@ -445,7 +445,7 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         // empty.
         var client = await clients.GetByIdAsync(poa.ClientId);
         await audit.LogAsync("Archive", Area, text.Format("Audit_PoaArchived", client?.Number ?? "", reason ?? ""),
-            recordId: poa.Id.ToString());
+            entityId: poa.Id.ToString());
         return OperationResult.Ok();
     }
 

@@ -6,6 +6,7 @@
 using BrinoMex.Core.Cases;
 using BrinoMex.Core.Common;
 using BrinoMex.Core.Files;
+using System.Text.Json.Serialization;
 
 namespace BrinoMex.Core.Finance;
 
@@ -42,6 +43,7 @@ public class Expense : BusinessRecord
     /// </summary>
     public StoredFile? ReceiptFile { get; set; }
     public Guid? InvoiceId { get; set; }
+    [JsonIgnore] public bool IsBilled => InvoiceId is not null;
 }
 
 public sealed class ExpenseQuery

@@ -115,7 +115,7 @@ public sealed class FinanceLedger
             InvoiceState.Draft => InvoicePaymentStatus.Draft,
             InvoiceState.Cancelled => InvoicePaymentStatus.Cancelled,
             _ => remaining <= 0 ? InvoicePaymentStatus.Paid
-                : p > 0 ? InvoicePaymentStatus.Partial : InvoicePaymentStatus.Unpaid
+                : p > 0 ? InvoicePaymentStatus.PartiallyPaid : InvoicePaymentStatus.Unpaid
         };
         // Only the due date's date part is compared, so an invoice due on today's date is not yet
         // overdue.

@@ -7,8 +7,8 @@ namespace BrinoMex.Core.Finance;
 /// </summary>
 public enum InstallmentStatus
 {
-    Upcoming,
-    Due,
+    Pending,
+    Overdue,
     PartiallyPaid,
     Paid,
     Cancelled

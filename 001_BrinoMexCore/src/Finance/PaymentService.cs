@@ -156,7 +156,7 @@ public sealed class PaymentService(
         await audit.LogAsync("Create", Area,
             text.Format("Audit_ReceiptCreated", r.Number, Money.Format(r.Amount),
                 await AllocationTextAsync(r)),
-            recordId: r.Id.ToString());
+            entityId: r.Id.ToString());
         return OperationResult<Receipt>.Ok(r);
     }
 
@@ -205,7 +205,7 @@ public sealed class PaymentService(
         }
         await receipts.UpdateAsync(r);
         await audit.LogAsync("Update", Area,
-            text.Format("Audit_ReceiptUpdated", r.Number, changes), recordId: r.Id.ToString());
+            text.Format("Audit_ReceiptUpdated", r.Number, changes), entityId: r.Id.ToString());
         return OperationResult.Ok();
     }
 
@@ -235,7 +235,7 @@ public sealed class PaymentService(
         await receipts.UpdateAsync(r);
         await audit.LogAsync("Disable", Area,
             text.Format("Audit_ReceiptCancelled", r.Number, Money.Format(r.Amount), r.CancelReason),
-            recordId: r.Id.ToString());
+            entityId: r.Id.ToString());
         return OperationResult.Ok();
     }
 

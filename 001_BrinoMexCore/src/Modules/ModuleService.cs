@@ -135,7 +135,7 @@ namespace BrinoMex.Core.Modules
             // The audit text uses the catalog's NameAr as the section label.
             var label = ModuleCatalog.Find(moduleKey)!.NameAr;
             await audit.LogAsync(enabled ? "Enable" : "Disable", Area,
-                text.Format(enabled ? "Audit_ModuleEnabled" : "Audit_ModuleDisabled", label), entityKey: moduleKey);
+                text.Format(enabled ? "Audit_ModuleEnabled" : "Audit_ModuleDisabled", label), entityId: moduleKey);
             Changed?.Invoke(this, EventArgs.Empty);
             return OperationResult.Ok();
         }
@@ -152,7 +152,7 @@ namespace BrinoMex.Core.Modules
             await SaveAsync();
             var label = ModuleCatalog.Find(moduleKey)!.NameAr;
             await audit.LogAsync("Update", Area,
-                text.Format(visible ? "Audit_SidebarShown" : "Audit_SidebarHidden", label), entityKey: moduleKey);
+                text.Format(visible ? "Audit_SidebarShown" : "Audit_SidebarHidden", label), entityId: moduleKey);
             Changed?.Invoke(this, EventArgs.Empty);
             return OperationResult.Ok();
         }
@@ -175,7 +175,7 @@ namespace BrinoMex.Core.Modules
             // shared with _navigation.Items, so the store sees the new order.
             for (int i = 0; i < ordered.Count; i++) ordered[i].Order = i + 1;
             await SaveAsync();
-            await audit.LogAsync("Reorder", Area, text.Get("Audit_SidebarReordered"), entityKey: moduleKey);
+            await audit.LogAsync("Reorder", Area, text.Get("Audit_SidebarReordered"), entityId: moduleKey);
             Changed?.Invoke(this, EventArgs.Empty);
             return OperationResult.Ok();
         }

@@ -103,7 +103,7 @@ public sealed class ReportService(
     /// its name. ToDictionary throws if the service returns the same Id twice.
     /// </summary>
     private async Task<Dictionary<Guid, LookupItem>> LookupMapAsync(string key)
-        => (await _lookups.GetItemsAsync(key, includeDeactivated: true)).ToDictionary(i => i.Id);
+        => (await _lookups.GetItemsAsync(key, includeInactive: true)).ToDictionary(i => i.Id);
 
     /// <summary>The name of a lookup code, never the bare id.</summary>
     private string Name(IReadOnlyDictionary<Guid, LookupItem> map, Guid? id)

@@ -92,7 +92,7 @@ public sealed class GlobalSearchService : IGlobalSearchService
         // Subtitle joins the client number with mobile, or email when mobile is null, dropping
         // empty parts; a client with neither shows only the number.
         if (kinds.Contains(SearchHitKind.Client))
-            hits.AddRange((await clients.SearchAsync(s)).Take(perKind).Select(c => new SearchHit(
+            hits.AddRange((await clients.SearchAsync(s, null, false)).Take(perKind).Select(c => new SearchHit(
                 SearchHitKind.Client, c.Id, c.NameAr,
                 string.Join(" · ", new[] { c.Number, c.Mobile ?? c.Email ?? "" }.Where(x => x.Length > 0)))));
 

@@ -161,7 +161,7 @@ public sealed class AuthenticationService : IAuthenticationService
         if (failedSinceLast > 0)
             await _notifications.AddAsync(user.Id, _text.Get("Notif_FailedLoginsTitle"),
                 _text.Format("Notif_FailedLoginsBody", failedSinceLast),
-                NotificationSeverity.Warning, link: null);
+                NotificationSeverity.Warning);
 
         return OperationResult<CurrentUserInfo>.Ok(info);
     }

@@ -52,12 +52,3 @@ public interface IUserService
     Task EnsureDefaultRolesAsync();
 }
 
-public interface ISensitiveDataPolicy
-{
-    bool CanView { get; }
-    /// <summary>
-    /// Present accepts a null value and always returns a string, so callers show its result in
-    /// place of the raw value.
-    /// </summary>
-    string Present(string? value);
-}

@@ -151,7 +151,7 @@ public sealed class CasesWithoutSessionCard : IDashboardCardProvider
         var filter = await _access.GetFilterAsync();
         // Final statuses are taken from active CaseStatuses items only. A case in a final status
         // is treated as closed and left out.
-        var finals = (await _lookups.GetItemsAsync("CaseStatuses", activeOnly: true))
+        var finals = (await _lookups.GetItemsAsync("CaseStatuses", includeInactive: false))
             .Where(s => s.IsFinal).Select(s => s.Id).ToHashSet();
         var open = (await _cases.GetAllAsync()).Where(c => filter(c) && !c.IsArchived && !finals.Contains(c.StatusId ?? Guid.Empty)).ToList();
 

@@ -20,21 +20,6 @@ using BrinoMex.Core.Staff;
 
 namespace BrinoMex.Core.Sessions;
 
-/// <summary>
-/// Lists entries by date for the Sessions screen: the day's roll (callers
-/// pass a one-day range), or a period for reports and history. A session
-/// takes place within its own case, so visibility is inherited, not
-/// assigned: a caller sees a session exactly when they can see its case.
-/// </summary>
-public sealed record SessionQuery(
-    DateTime? From = null,
-    DateTime? To = null,
-    Guid? CaseId = null,
-    Guid? LawyerId = null,
-    Guid? CourtId = null,
-    bool IncludeCancelled = false,
-    SessionStatus? Status = null);
-
 public sealed class SessionService : ISessionService
 {
     private readonly IRepository<CourtSession> _sessions;
@@ -357,8 +342,10 @@ public sealed class SessionService : ISessionService
     {
         // Uses the search for one day, so view permission, case visibility and exclusion of
         // cancelled and archived sessions all apply.
-        var entries = await SearchAsync(new SessionQuery(
-            From: day, To: day, LawyerId: lawyerId, CourtId: courtId));
+        var entries = await SearchAsync(new SessionQuery
+        {
+            From = day, To = day, LawyerId = lawyerId, CourtId = courtId, IncludeCancelled = false
+        });
         // Every session is loaded, including ones outside the caller's filters, because the
         // previous outcome may come from any earlier date. Each roll line scans this whole list.
         var allSessions = await _sessions.GetAllAsync();

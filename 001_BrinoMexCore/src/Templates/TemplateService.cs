@@ -88,7 +88,7 @@ public sealed class TemplateService(
         // Any Id supplied by the caller is replaced, so the record always gets a fresh identity.
         t.Id = Guid.NewGuid();
         // نسخة من الملف داخل مجلد التطبيق — فلا يضيع القالب إن حُذف الملف الأصلي.
-        t.File = await store.SaveAsync(sourcePath, destinationDirectory: Area);
+        t.File = await store.SaveAsync(sourcePath, "", Area);
         t.CreatedAt = DateTime.Now;
         t.CreatedBy = session.Current?.User.Id;
         t.IsArchived = false;
@@ -120,7 +120,7 @@ public sealed class TemplateService(
 
         // A new file is copied as a new stored entry. The previously stored file is not removed by
         // this method.
-        t.File = newFilePath is null ? existing.File : await store.SaveAsync(newFilePath, destinationDirectory: Area);
+        t.File = newFilePath is null ? existing.File : await store.SaveAsync(newFilePath, "", Area);
         t.CreatedAt = existing.CreatedAt; t.CreatedBy = existing.CreatedBy;
         t.UpdatedAt = DateTime.Now; t.UpdatedBy = session.Current?.User.Id;
         // The describer compares old and new before the save. The file-replacement note is joined
@@ -387,7 +387,7 @@ public sealed class TemplateService(
         // found.
         if (t.TypeId is { } typeId)
         {
-            var item = await lookups.GetItemAsync(BrinoMex.Core.Configuration.ListCatalog.DocumentTypes, typeId);
+            var item = await lookups.GetItemAsync(LookupKeys.DocumentTypes, typeId);
             if (item is null) errors.Add(text.Get("Err_NotFound"));
             // قيمة معطّلة لا تُسند لقالب جديد — وتُغتفر إن كانت محفوظة على السجل نفسه.
             else if (!item.IsActive && existing?.TypeId != typeId)
