@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime;
 using BrinoMex.App.Services;
-using BrinoMex.App.ViewModels.Reports;
 using BrinoMex.App.ViewModels.Settings;
 using BrinoMex.App.Views.Dialogs;
 using BrinoMex.Core.Modules;

@@ -2,7 +2,6 @@
  * Backup screen control that only loads its markup in code.
  */
 using System.Windows.Controls;
-using BrinoMex.Core.Application.Backups;
 
 namespace BrinoMex.App.Views;
 

@@ -3,8 +3,6 @@
  */
 using System.Windows.Controls;
 using BrinoMex.App.ViewModels;
-using BrinoMex.Core.Application.Users;
-using BrinoMex.Core.Localization;
 
 namespace BrinoMex.App.Views;
 

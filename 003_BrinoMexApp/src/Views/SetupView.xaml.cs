@@ -4,7 +4,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using BrinoMex.App.Services;
-using BrinoMex.Core.Services.Setup;
 
 namespace BrinoMex.App.Views;
 

@@ -8,7 +8,6 @@ using System.Globalization;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BrinoMex.App.Navigation;
 using BrinoMex.App.Views.Dialogs;
 using BrinoMex.Core.Calendar;
 

@@ -11,7 +11,6 @@ using BrinoMex.Core.Cases;
 using BrinoMex.Core.Clients;
 using BrinoMex.Core.Configuration;
 using BrinoMex.Core.Staff;
-using BrinoMex.Core.Users;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
 

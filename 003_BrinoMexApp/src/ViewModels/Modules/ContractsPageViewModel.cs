@@ -2,7 +2,6 @@
  * Hosts the contracts section and switches it between list, detail and form view models. Each is
  * built through dependency injection with this host passed in, so it can navigate back.
  */
-using BrinoMex.App.Windows;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoMex.App.ViewModels.Modules;

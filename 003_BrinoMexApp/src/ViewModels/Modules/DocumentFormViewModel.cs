@@ -8,7 +8,6 @@
  */
 using System.Collections.ObjectModel;
 using System.IO;
-using BrinoMex.App.Navigation;
 using BrinoMex.App.Services;
 using BrinoMex.App.ViewModels.Settings;
 using BrinoMex.Core.Cases;

@@ -22,7 +22,6 @@ using BrinoMex.Core.Finance;
 using BrinoMex.Core.Modules;
 using BrinoMex.Core.Office;
 using BrinoMex.Core.Security;
-using BrinoMex.Core.Support;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -2,14 +2,10 @@
  * Wraps a power of attorney with caller-computed type, status and expiry flags, and reads
  * everything else straight from Poa.
  */
-using BrinoMex.App.Navigation;
 using BrinoMex.App.Services;
 using BrinoMex.Core.Clients;
 using BrinoMex.Core.Common;
-using BrinoMex.Core.Reporting;
 using BrinoMex.Core.Security;
-using BrinoMex.Core.Validation;
-using BrinoMex.Infrastructure.Reporting;
 using CommunityToolkit.Mvvm.Input;
 
 namespace BrinoMex.App.ViewModels.Modules;

@@ -8,7 +8,6 @@
  */
 using System.Collections.ObjectModel;
 
-using BrinoMex.App.DependencyInjection;
 using BrinoMex.App.Services;
 using BrinoMex.App.Views.Dialogs;
 using BrinoMex.Core.Cases;

@@ -10,7 +10,6 @@ using BrinoMex.Core.Staff;
 using BrinoMex.App.Services;
 using System;
 using System.Threading.Tasks;
-using BrinoMex.App.Navigation;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrinoMex.Core.Security;

@@ -8,7 +8,6 @@
  */
 using System.Collections.ObjectModel;
 using BrinoMex.App.Services;
-using BrinoMex.App.ViewModels.Modules.Cases;
 using BrinoMex.App.ViewModels.Settings;
 using BrinoMex.App.Views.Dialogs;
 using BrinoMex.Core.Cases;

@@ -6,8 +6,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BrinoMex.Core.Common;
-using BrinoMex.Core.Fields;
-using BrinoMex.Core.Persistence;
 using BrinoMex.Core.Security;
 
 namespace BrinoMex.App.ViewModels.Settings;

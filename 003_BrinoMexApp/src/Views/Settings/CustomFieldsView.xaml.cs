@@ -5,7 +5,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Extensions.DependencyInjection;
-using BrinoMex.Core.Infrastructure.Data.Entities;
 
 namespace BrinoMex.App.Views.Settings;
 

@@ -2,7 +2,6 @@
  * Dashboard settings control whose constructor only loads its markup.
  */
 using System.Windows.Controls;
-using BrinoMex.Core.Settings.Dashboard;
 
 namespace BrinoMex.App.Views.Settings;
 

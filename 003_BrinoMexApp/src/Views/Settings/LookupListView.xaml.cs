@@ -3,7 +3,6 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using BrinoMex.Core.Infrastructure.Data.Entities;
 
 namespace BrinoMex.App.Views.Settings;
 

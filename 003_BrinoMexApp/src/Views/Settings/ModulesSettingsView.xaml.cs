@@ -2,7 +2,6 @@
  * Module settings control whose constructor only loads its markup.
  */
 using System.Windows.Controls;
-using BrinoMex.Core.Settings.Modules;
 
 namespace BrinoMex.App.Views.Settings;
 

@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using BrinoMex.App.Services;
-using BrinoMex.App.Services.Settings;
-using BrinoMex.Core.Settings.Profile;
 
 namespace BrinoMex.App.Views.Settings;
 

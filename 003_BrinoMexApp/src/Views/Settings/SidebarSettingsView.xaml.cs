@@ -2,7 +2,6 @@
  * Sidebar settings control whose constructor only loads its markup.
  */
 using System.Windows.Controls;
-using BrinoMex.Core.Settings.Sidebar;
 
 namespace BrinoMex.App.Views.Settings;
 
