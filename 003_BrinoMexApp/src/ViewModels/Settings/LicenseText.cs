@@ -27,7 +27,7 @@ public static class LicenseText
     public static string Summary(ITextProvider text, LicenseState s) => s.Status switch
     {
         LicenseStatus.Trial => text.Format("License_Trial", s.DaysLeft),
-        LicenseStatus.NoLicense => text.Get("License_TrialEnded"),
+        LicenseStatus.TrialEnded => text.Get("License_TrialEnded"),
         LicenseStatus.Valid => text.Format("License_Valid", s.License!.Holder, Day(s.License.EndsOn)),
         LicenseStatus.Expiring => text.Format("License_Expiring", Day(s.License!.EndsOn), s.DaysLeft),
         LicenseStatus.Lifetime => text.Format("License_Lifetime", s.License!.Holder),
@@ -43,9 +43,9 @@ public static class LicenseText
     /// </summary>
     public static string? KeyProblem(ITextProvider text, LicenseState s) => s.KeyProblem switch
     {
-        Infrastructure.Licensing.KeyProblem.NotSigned => text.Get("License_KeyInvalid"),
+        Infrastructure.Licensing.KeyProblem.Invalid => text.Get("License_KeyInvalid"),
         Infrastructure.Licensing.KeyProblem.WrongMachine => text.Get("License_KeyWrongMachine"),
-        Infrastructure.Licensing.KeyProblem.NotYetValid => text.Get("License_KeyNotStarted"),
+        Infrastructure.Licensing.KeyProblem.NotStarted => text.Get("License_KeyNotStarted"),
         _ => null,
     };
 

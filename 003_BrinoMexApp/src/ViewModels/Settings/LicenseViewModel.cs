@@ -144,7 +144,7 @@ public sealed partial class LicenseViewModel : ViewModelBase, IPageViewModel
             // listed falls to the invalid-licence text.
             ErrorMessage = result.Error switch
             {
-                ActivateError.EmptyKey => T("License_ErrEmpty"),
+                ActivateError.Empty => T("License_ErrEmpty"),
                 ActivateError.OtherProduct => T("License_ErrOtherProduct"),
                 ActivateError.WrongMachine => Text.Format("License_ErrWrongMachine",
                     result.KeyMachineCode ?? "", MachineCode),
