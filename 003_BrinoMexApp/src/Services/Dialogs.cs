@@ -14,7 +14,7 @@ public enum DialogKind { Info, Success, Warning, Error, Confirm, Danger }
 
 public interface IDialogService
 {
-    bool Confirm(string title, string message, string? confirmText = null, bool danger = false);
+    bool Confirm(string title, string message, string? confirmText = null, bool destructive = false);
     void Info(string title, string message);
     void Success(string title, string message);
     void Error(string title, string message);

@@ -31,7 +31,7 @@ public sealed partial class CustomFieldValueViewModel : ObservableObject
     /// which input to show.
     /// </summary>
     public bool IsText => Definition.FieldType == CustomFieldType.Text;
-    public bool IsMultiline => Definition.FieldType == CustomFieldType.Multiline;
+    public bool IsMultiline => Definition.FieldType == CustomFieldType.MultilineText;
     public bool IsNumber => Definition.FieldType == CustomFieldType.Number;
     public bool IsDate => Definition.FieldType == CustomFieldType.Date;
     public bool IsBoolean => Definition.FieldType == CustomFieldType.Boolean;

@@ -27,9 +27,9 @@ public sealed class NotificationItemViewModel
         // glyph.
         Icon = n.Severity switch
         {
-            NotificationSeverity.Critical => "\uE73E", // error
+            NotificationSeverity.Success => "\uE73E", // check mark
             NotificationSeverity.Warning => "\uE7BA", // warning
-            NotificationSeverity.Deadline => "\uEA39", // clock
+            NotificationSeverity.Error => "\uEA39", // error
             _ => "\uE946", // info
         };
     }

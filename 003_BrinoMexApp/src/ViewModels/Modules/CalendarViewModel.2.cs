@@ -88,17 +88,17 @@ public sealed partial class CalendarViewModel : ViewModelBase, IPageViewModel
         => _calendar.AvailableKinds.Contains(CalendarEventKind.Session);
 
     public bool ShowPoaAvailable
-        => _calendar.AvailableKinds.Contains(CalendarEventKind.Poa);
+        => _calendar.AvailableKinds.Contains(CalendarEventKind.PoaExpiry);
 
     public bool ShowTasksAvailable
-        => _calendar.AvailableKinds.Contains(CalendarEventKind.Task);
+        => _calendar.AvailableKinds.Contains(CalendarEventKind.TaskDue);
 
     /// <summary>
-    /// Contracts are offered when ContractStart is available, and the single toggle then filters
-    /// both start and end kinds.
+    /// Contracts are offered when InstallmentDue is available, and the single toggle then filters
+    /// both instalment and end kinds.
     /// </summary>
     public bool ShowContractsAvailable
-        => _calendar.AvailableKinds.Contains(CalendarEventKind.ContractStart);
+        => _calendar.AvailableKinds.Contains(CalendarEventKind.InstallmentDue);
 
     // ---------------------------------------------------- Vue
 
@@ -224,12 +224,12 @@ public sealed partial class CalendarViewModel : ViewModelBase, IPageViewModel
 
         var kinds = new HashSet<CalendarEventKind>();
         if (ShowSessions) kinds.Add(CalendarEventKind.Session);
-        if (ShowPoa) kinds.Add(CalendarEventKind.Poa);
-        if (ShowTasks) kinds.Add(CalendarEventKind.Task);
-        // One toggle covers both contract start and end events.
+        if (ShowPoa) kinds.Add(CalendarEventKind.PoaExpiry);
+        if (ShowTasks) kinds.Add(CalendarEventKind.TaskDue);
+        // One toggle covers both instalment and contract end events.
         if (ShowContracts)
         {
-            kinds.Add(CalendarEventKind.ContractStart);
+            kinds.Add(CalendarEventKind.InstallmentDue);
             kinds.Add(CalendarEventKind.ContractEnd);
         }
 
@@ -310,11 +310,11 @@ public sealed partial class CalendarViewModel : ViewModelBase, IPageViewModel
         {
             CalendarEventKind.Session
                 => _navigator.OpenAsync<SessionsPageViewModel>("sessions", p => p.OpenSessionAsync(item.Event.RecordId)),
-            CalendarEventKind.Task
+            CalendarEventKind.TaskDue
                 => _navigator.OpenAsync<TasksPageViewModel>("tasks", p => p.OpenTaskAsync(item.Event.RecordId)),
-            CalendarEventKind.ContractStart or CalendarEventKind.ContractEnd
+            CalendarEventKind.InstallmentDue or CalendarEventKind.ContractEnd
                 => _navigator.OpenAsync<ContractsPageViewModel>("contracts", p => p.ShowDetailAsync(item.Event.RecordId)),
-            CalendarEventKind.Poa when item.Event.ClientId is { } clientId
+            CalendarEventKind.PoaExpiry when item.Event.ClientId is { } clientId
                 => _navigator.OpenAsync<ClientsPageViewModel>("clients", p => p.ShowDetailAsync(clientId)),
             _ => Task.CompletedTask
         };

@@ -32,21 +32,21 @@ public sealed class CalendarEventViewModel
         // Blank parts are dropped before joining, so no separator is doubled: kind "Hearing",
         // blank status and subtitle "Room 2" give "Hearing · Room 2".
         Detail = string.Join(" · ", new[] { kindText, statusText, e.Subtitle }.Where(s => !string.IsNullOrWhiteSpace(s)));
-        // Kind is checked first, and deadlines and reminders also depend on IsOverdue. Only the
+        // Kind is checked first, and tasks and instalments also depend on IsOverdue. Only the
         // remaining kinds fall through to SessionStatus, where any unlisted status gets the
         // default colour.
-        Color = e.Kind == CalendarEventKind.SolarTerm
+        Color = e.Kind == CalendarEventKind.PoaExpiry
             ? "#A8852F"
-            : e.Kind == CalendarEventKind.Deadline
+            : e.Kind == CalendarEventKind.TaskDue
                 ? (e.IsOverdue ? "#B42318" : "#6D28D9")
-                : e.Kind == CalendarEventKind.IndexingDeadline
+                : e.Kind == CalendarEventKind.ContractEnd
                     ? "#0E7490"
-                    : e.Kind == CalendarEventKind.Reminder
+                    : e.Kind == CalendarEventKind.InstallmentDue
                         ? (e.IsOverdue ? "#B42318" : "#B45309")
                         : e.SessionStatus switch
                         {
-                            BrinoMex.Core.Sessions.SessionStatus.Planned => "#177245",
-                            BrinoMex.Core.Sessions.SessionStatus.Overdue => "#B42318",
+                            BrinoMex.Core.Sessions.SessionStatus.Upcoming => "#177245",
+                            BrinoMex.Core.Sessions.SessionStatus.Unrecorded => "#B42318",
                             BrinoMex.Core.Sessions.SessionStatus.Cancelled => "#8A94A6",
                             _ => "#16325C",
                         };

@@ -208,7 +208,7 @@ public sealed partial class CaseListViewModel : ViewModelBase, ISubPage
     }
 
     [RelayCommand]
-    private Task AddAsync() => _host.ShowFormAsync();
+    private Task AddAsync() => _host.ShowFormAsync(null);
 
     [RelayCommand]
     private Task OpenAsync(CaseRow row) => _host.ShowDetailAsync(row.Case.Id);

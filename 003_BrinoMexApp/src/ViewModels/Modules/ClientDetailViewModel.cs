@@ -62,7 +62,7 @@ public sealed partial class ClientDetailViewModel(UiContext ui, ClientsPageViewM
         if (!CasesAvailable) return;
         // One read for the statuses, not one per case: a client with thirty cases is
         // not thirty visits to the lookup table.
-        var statuses = (await lookups.GetItemsAsync("CaseStatuses", activeOnly: true))
+        var statuses = (await lookups.GetItemsAsync("CaseStatuses"))
             .ToDictionary(s => s.Id);
         // Archived cases are listed too; each keeps its IsArchived flag in the CaseLink.
         var found = await cases.SearchAsync(new CaseQuery { ClientId = id, IncludeArchived = true });
@@ -109,7 +109,7 @@ public sealed partial class ClientDetailViewModel(UiContext ui, ClientsPageViewM
         Record = c;
         // The same Title feeds the archive prompt and the print header.
         Title = c.DisplayName(ar) + " · " + c.Number;
-        var corporate = c.Type == ClientType.Corporate;
+        var corporate = c.Type == ClientType.Company;
         // Corporate clients show the commercial registration in the identity row and their
         // representative rows; for others the representative values are null, and every row whose
         // HasValue is false is left out.
@@ -138,8 +138,8 @@ public sealed partial class ClientDetailViewModel(UiContext ui, ClientsPageViewM
         // Each load is awaited before the next starts, so the sections fill one after another.
         await LoadPoasAsync();
         await LoadCasesAsync();
-        await Work.LoadAsync(clientId: c.Id, archived: c.IsArchived);
-        await Finance.LoadAsync(clientId: c.Id, archived: c.IsArchived);
+        await Work.LoadAsync(null, c.Id, null, c.IsArchived);
+        await Finance.LoadAsync(c.Id, null, null, c.IsArchived);
         // The Can* properties are computed, not generated observables, so they are raised by hand
         // once Record has changed.
         OnPropertyChanged(nameof(CasesAvailable));
@@ -155,7 +155,7 @@ public sealed partial class ClientDetailViewModel(UiContext ui, ClientsPageViewM
         var ar = localization.IsArabic;
         // Only active types are read, so a power whose type is now inactive shows an empty type
         // name.
-        var types = await lookups.GetItemsAsync("PoaTypes", activeOnly: true);
+        var types = await lookups.GetItemsAsync("PoaTypes");
         Poas.Clear();
         // Whether archived powers appear depends on ShowArchivedPoas; toggling it reloads this
         // list.

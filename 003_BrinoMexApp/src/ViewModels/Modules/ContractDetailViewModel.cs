@@ -212,13 +212,13 @@ public sealed partial class ContractDetailViewModel : ViewModelBase, ISubPage
     private Task BackAsync() => host.ShowListAsync();
 
     [RelayCommand]
-    private Task EditAsync() => host.ShowFormAsync(contractId: id);
+    private Task EditAsync() => host.ShowFormAsync(id);
 
     /// <summary>
     /// The same form is reused, seeded from this contract through renewFrom instead of editing it.
     /// </summary>
     [RelayCommand]
-    private Task RenewAsync() => host.ShowFormAsync(renewFrom: id);
+    private Task RenewAsync() => host.ShowFormAsync(null, renewFromId: id);
 
     /// <summary>Issues one installment's invoice after the user confirms it.</summary>
     [RelayCommand]

@@ -8,6 +8,7 @@
  */
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
+using System.IO;
 using BrinoMex.App.ViewModels.Settings;
 using BrinoMex.App.Services;
 using BrinoMex.Core.Cases;
@@ -110,46 +111,45 @@ public sealed partial class ContractFormViewModel : ViewModelBase, ISubPage
     {
         // A missing contract on edit sets the error and returns before any field, list or flag is
         // touched, so Recalculate never runs.
-        var edit = _args.Id == Guid.Empty ? new ContractEntry() : await _contracts.GetForEditAsync(_args.Id);
-        if (edit == null)
+        var edit = _args.Id == Guid.Empty ? null : await _contracts.GetAsync(_args.Id);
+        if (!IsNew && edit == null)
         {
-            ErrorMessage = T(LangKeys.Err_NotFound);
+            ErrorMessage = T("Err_NotFound");
             return;
         }
         _loading = true;
         try
         {
-            _original = edit.Contract;
-            var c = edit.Contract;
+            _original = edit?.Contract ?? await SeedAsync();
+            var c = _original;
             ContractTitle = c.Title ?? "";
 
             Types.Clear();
             // Inactive contract types are fetched only for new contracts.
-            foreach (var t in await _lookups.GetItemsAsync(LookupKinds.ContractType, includeInactive: IsNew))
-                Types.Add(new LookupOption(t, Label(t)));
+            foreach (var t in await _lookups.GetItemsAsync(LookupKeys.ContractTypes, includeInactive: IsNew))
+                Types.Add(new LookupOption(t.Id, Label(t)));
             // Picks the stored type. When nothing matches, a new contract falls back to the first
             // type and an existing one gets no type.
             Type = Types.FirstOrDefault(t => c.TypeId is { } && t.Id == c.TypeId)
                  ?? (IsNew ? Types.FirstOrDefault() : null);
 
-            var clients = await _clients.SearchAsync(new ClientQuery { IncludeInactive = true });
+            var clients = await _clients.SearchAsync(null, null, true);
             ClientOptions.Clear();
             // Clears the old selection so a client missing from the new list isn't kept.
             Client = null;
-            // Keeps clients with a blank BlockReason, plus the contract's own client even if
-            // blocked, so editing never loses the current client.
+            // Keeps clients that are not archived, plus the contract's own client even if
+            // archived, so editing never loses the current client.
             foreach (var row in clients.Where(x => x.Id == c.ClientId
-                                                   || string.IsNullOrWhiteSpace(x.BlockReason)))
+                                                   || !x.IsArchived))
             {
-                var option = new CaseChoice(row.Id, row.DisplayName);
+                var option = new CaseChoice(row.Id, row.DisplayName(_localization.IsArabic));
                 ClientOptions.Add(option);
                 if (row.Id == c.ClientId)
                     Client = option;
             }
-            // A new contract has ClientId Guid.Empty, so it is never fixed. A stored client is
-            // fixed only if ShowFinished is set or the contract carries a client display name.
-            ClientFixed = c.ClientId != Guid.Empty
-                && (_args.ShowFinished || !string.IsNullOrWhiteSpace(c.ClientDisplayName));
+            // The client is fixed once given: by the stored contract (the service keeps it), by the
+            // caller, or by the contract a renewal continues (which must share it).
+            ClientFixed = c.ClientId != Guid.Empty;
             // Runs here because OnClientChanged skips its reload while _loading is true.
             await LoadCasesAsync();
 
@@ -161,15 +161,44 @@ public sealed partial class ContractFormViewModel : ViewModelBase, ISubPage
             _renewedFrom = c.RenewedFromId;
             foreach (var i in c.Installments.OrderBy(i => i.DueDate))
                 AddRow(new InstallmentEdit { Id = i.Id, DueDate = i.DueDate, Amount = Money.Format(i.Amount) });
-            NewFile = c.FilePath != null ? Path.GetFileName(c.FilePath) : null;
-            CurrentFile = c.FilePath != null ? Path.GetFileName(c.FilePath) : null;
-            CustomFieldsForm.Build(await _customFields.GetDefinitionsAsync(CustomFieldEntities.Contract),
-                                   c.CustomFields);
+            NewFile = null;
+            CurrentFile = c.File?.OriginalName;
+            CustomFieldsForm.Load(await _customFields.GetDefinitionsAsync("contracts"), c.CustomFields,
+                                  _localization.IsArabic, T("Common_DisabledShort"));
         }
         finally { _loading = false; }
         // Runs once after _loading is cleared, because every Recalculate during loading returned
         // early.
         Recalculate();
+    }
+
+    /// <summary>
+    /// The unsaved contract a new form starts from. A renewal continues the contract it renews:
+    /// same client, case, type, terms, fees and schedule, starting the day after it ends, with every
+    /// date moved by the same span. Otherwise the caller's client and case are taken.
+    /// </summary>
+    private async Task<Contract> SeedAsync()
+    {
+        if (_args.RenewFromId is not { } from || await _contracts.GetAsync(from) is not { } source)
+            return new Contract { Id = Guid.Empty, ClientId = _args.ClientId ?? Guid.Empty, CaseId = _args.CaseId };
+        var old = source.Contract;
+        var start = old.EndDate?.AddDays(1) ?? DateTime.Today;
+        var shift = start - old.StartDate;
+        return new Contract
+        {
+            Id = Guid.Empty,
+            Title = old.Title,
+            TypeId = old.TypeId,
+            ClientId = old.ClientId,
+            CaseId = old.CaseId,
+            StartDate = start,
+            EndDate = old.EndDate + shift,
+            TotalFees = old.TotalFees,
+            FeeNotes = old.FeeNotes,
+            Installments = old.Installments.Select(i => new ContractInstallment { DueDate = i.DueDate + shift, Amount = i.Amount }).ToList(),
+            CustomFields = new(old.CustomFields),
+            RenewedFromId = old.Id,
+        };
     }
 
     private async Task LoadCasesAsync()

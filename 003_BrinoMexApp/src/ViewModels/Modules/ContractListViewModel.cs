@@ -198,7 +198,7 @@ public sealed partial class ContractListViewModel : ViewModelBase, ISubPage
     }
 
     [RelayCommand]
-    private Task AddAsync() => _host.ShowFormAsync();
+    private Task AddAsync() => _host.ShowFormAsync(null);
 
     [RelayCommand]
     private Task OpenAsync(ContractRow row) => _host.ShowDetailAsync(row.Contract.Id);

@@ -42,7 +42,7 @@ public static class DetailFields
     }
 
     /// <summary>Replaces an observable field list with new rows.</summary>
-    public static void Fill(System.Collections.ObjectModel.ObservableCollection<DetailField> target, IEnumerable<DetailField> fields)
+    public static void Fill(this System.Collections.ObjectModel.ObservableCollection<DetailField> target, IEnumerable<DetailField> fields)
     {
         // Clearing and refilling keeps the same collection instance, so views bound to it stay
         // attached.

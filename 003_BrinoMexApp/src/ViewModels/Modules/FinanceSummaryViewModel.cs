@@ -109,10 +109,10 @@ public sealed partial class FinanceSummaryViewModel : ViewModelBase
         {
             var invoices = await _invoices.SearchAsync(new InvoiceQuery { ClientId = _clientId, CaseId = _caseId });
             foreach (var entry in invoices) Invoices.Add(InvoiceRow.Build(entry, names, T));
-            // All invoices are listed, but only validated ones count toward the totals. For
-            // example, validated totals of 100 and 50 with 30 paid give Invoiced 150, Paid 30, and
+            // All invoices are listed, but only issued ones count toward the totals. For
+            // example, issued totals of 100 and 50 with 30 paid give Invoiced 150, Paid 30, and
             // Remaining as the sum of each entry's Remaining.
-            var valid = invoices.Where(e => e.Invoice.State == InvoiceState.Validated).ToList();
+            var valid = invoices.Where(e => e.Invoice.State == InvoiceState.Issued).ToList();
             balances.Add(new DetailField(T("Finance_Invoiced"), Money.Format(valid.Sum(e => e.Totals.Total))));
             balances.Add(new DetailField(T("Invoices_Paid"), Money.Format(valid.Sum(e => e.Paid))));
             balances.Add(new DetailField(T("Invoices_Remaining"), Money.Format(valid.Sum(e => e.Remaining))));

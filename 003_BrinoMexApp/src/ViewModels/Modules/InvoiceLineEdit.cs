@@ -24,6 +24,9 @@ public sealed partial class InvoiceLineEdit : ObservableObject
 
     [ObservableProperty] private string _amountText = "";
 
+    /// <summary>Whether this line mirrors a billable expense.</summary>
+    public bool IsExpense => ExpenseId is not null;
+
     /// <summary>Whether the price may be edited: expense-mirror lines are locked.</summary>
     public bool PriceEditable => !IsExpense;
 

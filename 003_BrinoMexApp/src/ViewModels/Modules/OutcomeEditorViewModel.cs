@@ -34,6 +34,16 @@ public sealed partial class OutcomeEditorViewModel : ViewModelBase
         _nextTime = "09:00";
     }
 
+    /// <summary>Fills the sheet for a session; a next date is offered only while no next hearing exists.</summary>
+    public void Load(CourtSession session, string caseNumber)
+    {
+        _sessionId = session.Id;
+        Title = $"{T("Field_Outcome")} — {caseNumber} · {session.Date:dd/MM/yyyy HH:mm}";
+        Outcome = session.Outcome ?? "";
+        NextDate = null;
+        NextAlreadyCreated = session.NextSessionId is not null;
+    }
+
     public event EventHandler? Saved;
     public event EventHandler? Cancelled;
 

@@ -102,7 +102,7 @@ public sealed partial class PaymentListViewModel : ViewModelBase, ISubPage
         TotalText = Money.Format(receipts.Where(r => !r.IsCancelled).Sum(r => r.Amount));
     }
 
-    [RelayCommand] private Task AddAsync() => _host.ShowFormAsync();
+    [RelayCommand] private Task AddAsync() => _host.ShowFormAsync(null);
     /// <summary>
     /// Only the receipt's Id is passed, so the host opens the detail view for that receipt.
     /// </summary>

@@ -7,8 +7,8 @@ using BrinoMex.Core.Reports;
 namespace BrinoMex.App.ViewModels.Modules;
 
 public sealed record ReportOption(ReportKind Kind, string Name, string Description,
-                                  bool Period, bool Client, bool ClientRequired,
-                                  bool Lawyer, bool Court, bool CaseFilters, bool Category, bool AsOf)
+                                  bool Period = false, bool Client = false, bool ClientRequired = false,
+                                  bool Lawyer = false, bool Court = false, bool CaseFilters = false, bool Category = false, bool AsOf = false)
 {
     /// <summary>
     /// Returning Name lets lists and combo boxes show the report name.

@@ -133,7 +133,7 @@ public sealed partial class ReportsViewModel : ViewModelBase, IPageViewModel
         var monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
         (From, To) = value.Kind switch
         {
-            ReportKind.Roll => (DateTime.Today, DateTime.Today),
+            ReportKind.SessionRoll => (DateTime.Today, DateTime.Today),
             ReportKind.AgedInvoices => ((DateTime?)null, DateTime.Today),
             ReportKind.CollectionsExpenses or ReportKind.LawyerProductivity => (monthStart, DateTime.Today),
             _ => ((DateTime?)null, (DateTime?)null)
@@ -159,7 +159,7 @@ public sealed partial class ReportsViewModel : ViewModelBase, IPageViewModel
                 {
                     ReportKind.Cases => new ReportOption(kind, T("Report_Cases"), T("Report_CasesDesc"),
                         Period: true, Client: true, CaseFilters: true, Court: true, Lawyer: true),
-                    ReportKind.Roll => new ReportOption(kind, T("Sessions_Roll"), T("Report_RollDesc"),
+                    ReportKind.SessionRoll => new ReportOption(kind, T("Sessions_Roll"), T("Report_RollDesc"),
                         Period: true, Court: true, Lawyer: true),
                     ReportKind.ClientStatement => new ReportOption(kind, T("Report_ClientStatement"),
                         T("Report_StatementDesc"), Period: true, Client: true, ClientRequired: true),

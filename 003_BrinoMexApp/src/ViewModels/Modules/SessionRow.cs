@@ -39,12 +39,12 @@ public sealed class SessionRow
     public string CancelReason => Session.CancelReason;
 
     /// <summary>
-    /// Unlike cancelling, recording also accepts Required sessions.
+    /// Unlike cancelling, recording also accepts Unrecorded sessions.
     /// </summary>
-    public bool CanRecord => Status is SessionStatus.Required or SessionStatus.Scheduled or SessionStatus.Postponed;
+    public bool CanRecord => Status is SessionStatus.Upcoming or SessionStatus.Unrecorded;
 
-    /// <summary>Only a scheduled or postponed session can still be cancelled — a held hearing cannot un-happen.</summary>
-    public bool CanCancel => Status is SessionStatus.Scheduled or SessionStatus.Postponed;
+    /// <summary>Only an upcoming session can still be cancelled — a held hearing cannot un-happen.</summary>
+    public bool CanCancel => Status is SessionStatus.Upcoming;
 
     /// <summary>
     /// Every status but Cancelled stays editable, including held sessions.

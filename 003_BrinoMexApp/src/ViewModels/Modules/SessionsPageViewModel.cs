@@ -249,7 +249,7 @@ public sealed partial class SessionsPageViewModel : ViewModelBase, IPageViewMode
     }
 
     /// <summary>Opens a blank editor, optionally preset to a date and/or a matter.</summary>
-    public Task OpenNewAsync(DateTime? date, System.Guid? caseId) => RunAsync(async () =>
+    public Task OpenNewAsync(DateTime? date, System.Guid? caseId = null) => RunAsync(async () =>
     {
         OutcomeEditor = null;
         SessionEditorViewModel editor = NewEditor();
@@ -325,7 +325,7 @@ public sealed partial class SessionsPageViewModel : ViewModelBase, IPageViewMode
     {
         // Prompt returns null when the dialog is dismissed; otherwise values[0] holds the text of
         // its single reason field.
-        string[]? values = BrinoMex.App.Views.Dialogs.Dialogs.Prompt(
+        string[]? values = Dialogs.Prompt(
             T("Sessions_CancelTitle"),
             Text.Format("Sessions_CancelConfirm", row.Case.Number, row.DateText + " " + row.TimeText),
             new[]

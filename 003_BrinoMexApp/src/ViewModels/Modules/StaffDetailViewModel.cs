@@ -101,7 +101,7 @@ public sealed partial class StaffDetailViewModel : ViewModelBase, ISubPage
         {
             // DateTime.Today has a zero time part, so sessions earlier today are still listed as
             // upcoming.
-            foreach (var u in await _sessions.SearchAsync(new SessionQuery { LawyerId = _id, From = DateTime.Today, Status = SessionStatus.Scheduled }))
+            foreach (var u in await _sessions.SearchAsync(new SessionQuery { LawyerId = _id, From = DateTime.Today, Status = SessionStatus.Upcoming }))
                 UpcomingSessions.Add($"{u.Session.Date:dd/MM/yyyy HH:mm} — {u.Case.Number} — {u.Case.Subject}");
         }
         OnPropertyChanged(nameof(CasesAvailable));

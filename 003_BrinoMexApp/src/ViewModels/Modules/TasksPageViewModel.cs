@@ -202,7 +202,7 @@ public sealed partial class TasksPageViewModel : ViewModelBase, IPageViewModel
         var editor = NewEditor();
         // The current staff id is the default assignee, and it is null when the user has no staff
         // link.
-        await editor.LoadNewAsync(due: due, defaultAssigneeId: await _access.CurrentStaffIdAsync());
+        await editor.LoadNewAsync(due: due, assigneeId: await _access.CurrentStaffIdAsync());
         Editor = editor;
     });
 

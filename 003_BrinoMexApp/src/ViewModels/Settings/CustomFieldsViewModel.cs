@@ -322,5 +322,5 @@ public sealed partial class CustomFieldsViewModel(
     /// <summary>
     /// Checkbox fields cannot be marked required; every other type can.
     /// </summary>
-    public bool CanBeRequired => EditType?.Type != CustomFieldType.Checkbox;
+    public bool CanBeRequired => EditType?.Type != CustomFieldType.Boolean;
 }

@@ -5,6 +5,7 @@
  * in a dialog. Show is the only place a LicenseState becomes bound properties, so loading and
  * activation always display it the same way.
  */
+using System.IO;
 using BrinoMex.Infrastructure.Licensing;
 using BrinoMex.Core.Audit;
 using CommunityToolkit.Mvvm.ComponentModel;

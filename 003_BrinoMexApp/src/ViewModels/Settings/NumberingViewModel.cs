@@ -7,6 +7,7 @@
  */
 using System.Collections.ObjectModel;
 using BrinoMex.Core.Common;
+using BrinoMex.Core.Numbering;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

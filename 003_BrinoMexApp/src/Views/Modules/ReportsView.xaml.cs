@@ -50,10 +50,10 @@ public partial class ReportsView : UserControl
         for (var i = 0; i < res.Table.Columns.Count; i++)
         {
             var col = res.Table.Columns[i];
-            // Money and Percent columns get left-to-right flow and right alignment; Phone and Date
+            // Money and Number columns get left-to-right flow and right alignment; Date and DateTime
             // columns get left-to-right flow only.
-            var isMoney = col.Kind == ExportKind.Money || col.Kind == ExportKind.Percent;
-            var isFixed = col.Kind is ExportKind.Phone or ExportKind.Date;
+            var isMoney = col.Kind == ExportKind.Money || col.Kind == ExportKind.Number;
+            var isFixed = col.Kind is ExportKind.DateTime or ExportKind.Date;
             // Each column gets its own style based on CellText, so one column's setters never
             // reach another column.
             var style = new Style(typeof(TextBlock), cellStyle);
