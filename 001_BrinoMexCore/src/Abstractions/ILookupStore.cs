@@ -11,6 +11,6 @@ namespace BrinoMex.Core.Abstractions;
 /// </summary>
 public interface ILookupStore
 {
-    Task<List<LookupItem>> LoadAsync(string listKey, CancellationToken ct = default);
+    Task<List<LookupItem>?> LoadAsync(string listKey, CancellationToken ct = default);
     Task SaveAsync(string listKey, IReadOnlyList<LookupItem> items, CancellationToken ct = default);
 }

@@ -12,5 +12,5 @@ namespace BrinoMex.Core.Backup;
 public interface ISecretProtector
 {
     string Protect(string plain);
-    string Unprotect(string protectedValue);
+    string? Unprotect(string? protectedValue);
 }

@@ -13,7 +13,7 @@ public interface IAttachmentStore
     public const string TemplatesRoot = "Templates";
 
     Task<StoredFile> SaveAsync(string sourcePath, string category, string root = AttachmentsRoot);
-    string GetFullPath(StoredFile file);
+    string? GetFullPath(StoredFile file);
     Task<bool> VerifyAsync(StoredFile file);
     Task<string> CreateViewCopyAsync(StoredFile file);
     Task ExportAsync(StoredFile file, string destinationPath);

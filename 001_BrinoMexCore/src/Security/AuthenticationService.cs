@@ -10,6 +10,7 @@
 using BrinoMex.Core.Abstractions;
 using BrinoMex.Core.Audit;
 using BrinoMex.Core.Common;
+using BrinoMex.Core.Licensing;
 using BrinoMex.Core.Notifications;
 
 namespace BrinoMex.Core.Security;
@@ -103,7 +104,8 @@ public sealed class AuthenticationService : IAuthenticationService
         if (user is null)
         {
             var masked = SensitiveMask.MaskPrefix(name); // audit must never store a full username (§10.1)
-            await _audit.LogAsync("LoginFailed", Area, _text.Format("Audit_LoginUnknownUser", masked), null, masked);
+            using (SystemWriteScope.Enter())
+                await _audit.LogAsync("LoginFailed", Area, _text.Format("Audit_LoginUnknownUser", masked), null, masked);
             return OperationResult<CurrentUserInfo>.Fail(_text.Get("Err_InvalidCredentials")); // never reveal which part failed
         }
 
@@ -126,9 +128,12 @@ public sealed class AuthenticationService : IAuthenticationService
                 user.LockoutUntil = DateTime.Now.Add(LockoutDuration);
                 user.FailedLoginAttempts = 0;
             }
-            await _users.UpdateAsync(user);
-            await _audit.LogAsync("LoginFailed", Area, _text.Format("Audit_LoginFailed", user.Username),
-                user.Id.ToString(), user.Username);
+            using (SystemWriteScope.Enter())
+            {
+                await _users.UpdateAsync(user);
+                await _audit.LogAsync("LoginFailed", Area, _text.Format("Audit_LoginFailed", user.Username),
+                    user.Id.ToString(), user.Username);
+            }
             return OperationResult<CurrentUserInfo>.Fail(_text.Get("Err_InvalidCredentials"));
         }
 
@@ -150,18 +155,24 @@ public sealed class AuthenticationService : IAuthenticationService
         user.FailedAttemptsSinceLastLogin = 0;
         user.LockoutUntil = null;
         user.LastLoginAt = DateTime.Now;
-        await _users.UpdateAsync(user);
+        // Sign-in's own records pass the read-only guard: a user must be able to sign in to reach
+        // the licence page. The session is set outside the scope, so its listeners don't inherit it.
+        using (SystemWriteScope.Enter())
+            await _users.UpdateAsync(user);
 
         var info = new CurrentUserInfo { User = user, Role = role };
         _session.Set(info);
-        await _audit.LogAsync("Login", Area, _text.Format("Audit_Login", user.Username), user.Id.ToString());
+        using (SystemWriteScope.Enter())
+        {
+            await _audit.LogAsync("Login", Area, _text.Format("Audit_Login", user.Username), user.Id.ToString());
 
-        // Brute-force visibility: the next time this account signs in cleanly, its inbox
-        // says how many failed attempts happened since the last successful login (TA-14).
-        if (failedSinceLast > 0)
-            await _notifications.AddAsync(user.Id, _text.Get("Notif_FailedLoginsTitle"),
-                _text.Format("Notif_FailedLoginsBody", failedSinceLast),
-                NotificationSeverity.Warning);
+            // Brute-force visibility: the next time this account signs in cleanly, its inbox
+            // says how many failed attempts happened since the last successful login (TA-14).
+            if (failedSinceLast > 0)
+                await _notifications.AddAsync(user.Id, _text.Get("Notif_FailedLoginsTitle"),
+                    _text.Format("Notif_FailedLoginsBody", failedSinceLast),
+                    NotificationSeverity.Warning);
+        }
 
         return OperationResult<CurrentUserInfo>.Ok(info);
     }
@@ -172,8 +183,9 @@ public sealed class AuthenticationService : IAuthenticationService
         // way.
         var current = _session.Current;
         if (current is not null)
-            await _audit.LogAsync("Logout", Area, _text.Format("Audit_Logout", current.User.Username),
-                current.User.Id.ToString());
+            using (SystemWriteScope.Enter())
+                await _audit.LogAsync("Logout", Area, _text.Format("Audit_Logout", current.User.Username),
+                    current.User.Id.ToString());
         _session.Set(null);
     }
 

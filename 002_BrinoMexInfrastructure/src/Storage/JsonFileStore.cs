@@ -13,6 +13,8 @@ namespace BrinoMex.Infrastructure.Storage;
 /// <summary>Reads and writes whole JSON documents on disk for the stores.</summary>
 public sealed class JsonFileStore(ILicenseGate gate)
 {
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
+
     /// <summary>The serializer options of every stored file and of the backup manifest.</summary>
     public static readonly JsonSerializerOptions Options = new()
     {
@@ -34,7 +36,7 @@ public sealed class JsonFileStore(ILicenseGate gate)
         {
             if (!File.Exists(path))
                 return default;
-            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             return await JsonSerializer.DeserializeAsync<T>(stream, Options, ct);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
@@ -49,6 +51,7 @@ public sealed class JsonFileStore(ILicenseGate gate)
     {
         EnsureWritable(gate);
         var temp = path + ".tmp";
+        await _writeLock.WaitAsync(ct);
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -59,10 +62,20 @@ public sealed class JsonFileStore(ILicenseGate gate)
             }
             File.Move(temp, path, overwrite: true);
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or JsonException)
         {
-            try { File.Delete(temp); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            TryDelete(temp);
             throw new StorageException($"Cannot write {path}: {ex.Message}", ex);
         }
+        finally
+        {
+            _writeLock.Release();
+        }
+    }
+
+    /// <summary>Deletes a leftover temp file, if it can.</summary>
+    internal static void TryDelete(string path)
+    {
+        try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }
