@@ -30,12 +30,11 @@ public sealed class LicenseService : ILicenseGate
     private DataEvidence _evidence = new(null, null);
     private LicenseState _current;
 
-    /// <param name="licenseFile">The activated licence file; by default beside the data root.</param>
+    /// <param name="licenseFile">The activated licence file; by default beside the default data
+    /// root, in the user's local application data.</param>
     public LicenseService(string? licenseFile = null)
     {
-        _file = licenseFile ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            ProductInfo.DataFolderName + ".license");
+        _file = licenseFile ?? new AppPaths().Root + ".license";
         _current = Evaluate();
     }
 

@@ -1,7 +1,9 @@
 /*
  * The program's container over a temporary data root, as App.xaml.cs builds it for Core:
  * AddBrinoMexCore, the module list and a text provider that returns keys. Tests resolve services
- * from it, initialize configuration and sign in the first-run administrator.
+ * from it, initialize configuration and sign in the first-run administrator. Unless a test hands
+ * in its own gate, the stores sit behind a real LicenseService on a licence file beside the root,
+ * refreshed with fresh-data evidence, so every test starts in the trial.
  */
 using BrinoMex.Core.Abstractions;
 using BrinoMex.Core.Configuration;
@@ -9,6 +11,7 @@ using BrinoMex.Core.Licensing;
 using BrinoMex.Core.Modules;
 using BrinoMex.Core.Security;
 using BrinoMex.Infrastructure;
+using BrinoMex.Infrastructure.Licensing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BrinoMex.Tests.Support;
@@ -25,8 +28,10 @@ public sealed class TestHost : IDisposable
     {
         Paths = new AppPaths(Path.Combine(_folder, "root"));
         Paths.EnsureCreated();
+        License = new LicenseService(Path.Combine(_folder, "license.txt"));
+        License.Refresh(new DataEvidence(null, null));
         var services = new ServiceCollection();
-        services.AddBrinoMexCore(Paths, gate ?? new WritableGate());
+        services.AddBrinoMexCore(Paths, gate ?? License);
         // As App.xaml.cs registers them.
         foreach (var id in new[]
         {
@@ -41,6 +46,9 @@ public sealed class TestHost : IDisposable
     }
 
     public AppPaths Paths { get; }
+
+    /// <summary>The licence the stores sit behind when the test gave no gate of its own.</summary>
+    public LicenseService License { get; }
 
     public ServiceProvider Provider { get; }
 
@@ -71,11 +79,5 @@ public sealed class TestHost : IDisposable
         public string Get(string key) => key;
         public string Format(string key, params object[] args) => string.Join(" ", [key, .. args]);
         public bool IsArabic => false;
-    }
-
-    // Until the licence lands: replaced by a real LicenseService in trial state.
-    private sealed class WritableGate : ILicenseGate
-    {
-        public bool CanWrite => true;
     }
 }
