@@ -20,19 +20,19 @@ public interface IBackupService
     public const int MinPasswordLength = 8;
 
     /// <summary>Exports a portable ZIP snapshot (optionally encrypted).</summary>
-    Task<OperationResult<string>> CreateBackupAsync(string destination, string password);
+    Task<OperationResult<string>> CreateBackupAsync(string destination, string? password);
 
     /// <summary>True when the file is an encrypted backup requiring a password.</summary>
     bool IsEncrypted(string file);
 
     /// <summary>Reads the manifest of a backup for preview (password when encrypted).</summary>
-    Task<OperationResult<BackupManifest>> InspectAsync(string file, string password);
+    Task<OperationResult<BackupManifest>> InspectAsync(string file, string? password);
 
     /// <summary>
     /// Restores a backup: validates the file, snapshots the current data first,
     /// then replaces data and configuration. Requires re-login afterwards.
     /// </summary>
-    Task<OperationResult<string>> RestoreAsync(string file, string backupPassword, string administratorPassword);
+    Task<OperationResult<string>> RestoreAsync(string file, string? backupPassword, string? administratorPassword);
 
     /// <summary>Exports a lightweight export of configuration + users only.</summary>
     Task<string> BackupConfigurationAsync();
@@ -44,9 +44,9 @@ public interface IBackupService
     /// required so the secret can be protected with DPAPI.</summary>
     Task<OperationResult> SaveSettingsAsync(BackupSettings settings, string? autoPassword);
 
-    /// <summary>Runs the correct automatic backup when due (daily or weekly) and the
-    /// destination is available. Returns the file path or null when nothing ran.</summary>
-    Task<OperationResult<string>> RunAutoBackupIfDueAsync();
+    /// <summary>Runs the daily automatic backup when due and the destination is available.
+    /// Returns the result, or null when nothing ran.</summary>
+    Task<OperationResult<string>?> RunAutoBackupIfDueAsync();
 
     string DefaultBackupFolder { get; }
 }

@@ -431,6 +431,12 @@ public sealed class ZipBackupService : IBackupService
 
     public async Task<OperationResult> SaveSettingsAsync(BackupSettings updated, string? autoPassword)
     {
+        // The page sends only its own fields: the record of the automatic runs and a password
+        // set earlier are carried over from what is stored.
+        var current = await GetSettingsAsync();
+        updated.LastAutoBackupAt = current.LastAutoBackupAt;
+        updated.LastAutoAttemptAt = current.LastAutoAttemptAt;
+        updated.LastAutoError = current.LastAutoError;
         // A new password is stored only in protected form; the plain text is not written to
         // settings.
         if (!string.IsNullOrEmpty(autoPassword))
@@ -442,6 +448,10 @@ public sealed class ZipBackupService : IBackupService
         else if (!updated.RequireEncryption)
         {
             updated.ProtectedAutoPassword = null;
+        }
+        else
+        {
+            updated.ProtectedAutoPassword ??= current.ProtectedAutoPassword;
         }
         await _settings.SaveAsync(SettingsKey, updated);
         return OperationResult.Ok();
