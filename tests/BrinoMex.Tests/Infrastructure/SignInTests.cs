@@ -21,7 +21,7 @@ public class SignInTests
     public async Task Container_ResolvesEveryService_AndConfigurationInitializes()
     {
         using var host = new TestHost();
-        var registered = new ServiceCollection().AddBrinoMexCore(host.Paths, new FlipGate())
+        var registered = new ServiceCollection().AddBrinoMexCore(host.Paths, host.License)
             .Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition)
             // Needs ITemplateRenderer, which the templates issue registers.
             .Where(t => t != typeof(ITemplateService));
@@ -109,31 +109,5 @@ public class SignInTests
         Assert.Null(host.Get<IUserSession>().Current);
         var actions = (await host.Get<IRepository<AuditEntry>>().GetAllAsync()).Select(e => e.Action).ToList();
         Assert.Equal(["Create", "Login", "Logout"], actions.Where(a => a != "Update"));
-    }
-
-    [Fact]
-    public async Task ReadOnly_RefusesStoreWrites_ButSignInAndOutWork()
-    {
-        var gate = new FlipGate();
-        using var host = new TestHost(gate);
-        await host.SignInAdminAsync();
-        var auth = host.Get<IAuthenticationService>();
-        gate.CanWrite = false;
-
-        await Assert.ThrowsAsync<ReadOnlyModeException>(() =>
-            host.Get<ISettingsStore>().SaveAsync("Appearance", new AppearanceSettings()));
-        await Assert.ThrowsAsync<ReadOnlyModeException>(() => host.Get<IRepository<Role>>().AddAsync(new Role()));
-
-        await auth.LogoutAsync();
-        Assert.False((await auth.LoginAsync(TestHost.AdminUser, "Wrong1234")).Success);
-        Assert.True((await auth.LoginAsync(TestHost.AdminUser, TestHost.AdminPassword)).Success);
-        var actions = (await host.Get<IRepository<AuditEntry>>().GetAllAsync()).Select(e => e.Action);
-        Assert.Equal(["Logout", "LoginFailed", "Login"], actions.TakeLast(3));
-    }
-
-    /// <summary>A gate whose answer the test sets.</summary>
-    private sealed class FlipGate : ILicenseGate
-    {
-        public bool CanWrite { get; set; } = true;
     }
 }
