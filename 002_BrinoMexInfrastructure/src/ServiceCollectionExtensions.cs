@@ -15,6 +15,7 @@ using BrinoMex.Core.Configuration;
 using BrinoMex.Core.Courts;
 using BrinoMex.Core.CustomFields;
 using BrinoMex.Core.Dashboard;
+using BrinoMex.Core.Export;
 using BrinoMex.Core.Documents;
 using BrinoMex.Core.Files;
 using BrinoMex.Core.Finance;
@@ -32,6 +33,7 @@ using BrinoMex.Core.Tasks;
 using BrinoMex.Core.Templates;
 using BrinoMex.Infrastructure.Backup;
 using BrinoMex.Infrastructure.Logging;
+using BrinoMex.Infrastructure.Reporting;
 using BrinoMex.Infrastructure.Security;
 using BrinoMex.Infrastructure.Storage;
 using Microsoft.Extensions.DependencyInjection;
@@ -56,6 +58,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<IPasswordHasher, Pbkdf2PasswordHasher>();
         services.AddSingleton<ISecretProtector>(new AesSecretProtector(AesSecretProtector.DefaultKeyFile(paths.Root)));
         services.AddSingleton<IBackupService, ZipBackupService>();
+        services.AddSingleton<ITemplateRenderer, WordTemplateRenderer>();
+        services.AddSingleton<ITabularExporter, TabularExporter>();
 
         // Security, audit and notifications.
         services.AddSingleton<IUserSession, UserSession>();
