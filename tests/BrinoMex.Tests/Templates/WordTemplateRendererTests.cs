@@ -32,5 +32,14 @@ public class WordTemplateRendererTests
         var notWord = Path.Combine(dir, "fake.docx");
         File.WriteAllText(notWord, "plain text");
         Assert.Equal("Err_TemplateDocxOnly", renderer.Validate(notWord));
+        File.WriteAllBytes(notWord, []);
+        Assert.Equal("Err_TemplateDocxOnly", renderer.Validate(notWord));
+        using (var book = new ClosedXML.Excel.XLWorkbook())
+        {
+            book.AddWorksheet("S");
+            book.SaveAs(Path.Combine(dir, "sheet.xlsx"));
+        }
+        File.Copy(Path.Combine(dir, "sheet.xlsx"), notWord, overwrite: true);
+        Assert.Equal("Err_TemplateDocxOnly", renderer.Validate(notWord));
     }
 }
