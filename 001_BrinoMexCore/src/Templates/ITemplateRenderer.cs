@@ -30,7 +30,7 @@ public interface ITemplateService
 
 public interface ITemplateRenderer
 {
-    string Validate(string path);
+    string? Validate(string path);
 
     IReadOnlyList<string> FindPlaceholders(string path);
 

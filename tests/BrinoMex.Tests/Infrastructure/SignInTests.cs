@@ -8,7 +8,6 @@ using BrinoMex.Core.Audit;
 using BrinoMex.Core.Configuration;
 using BrinoMex.Core.Licensing;
 using BrinoMex.Core.Security;
-using BrinoMex.Core.Templates;
 using BrinoMex.Infrastructure;
 using BrinoMex.Tests.Support;
 using Microsoft.Extensions.DependencyInjection;
@@ -22,9 +21,7 @@ public class SignInTests
     {
         using var host = new TestHost();
         var registered = new ServiceCollection().AddBrinoMexCore(host.Paths, host.License)
-            .Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition)
-            // Needs ITemplateRenderer, which the templates issue registers.
-            .Where(t => t != typeof(ITemplateService));
+            .Select(d => d.ServiceType).Where(t => !t.IsGenericTypeDefinition);
         foreach (var type in registered)
             Assert.NotNull(host.Provider.GetRequiredService(type));
         foreach (var entity in typeof(BrinoMex.Core.Common.IEntity).Assembly.GetTypes().Where(t => t.GetCustomAttribute<BrinoMex.Core.Common.CollectionAttribute>() is not null))
