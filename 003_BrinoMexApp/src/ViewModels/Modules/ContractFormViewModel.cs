@@ -1,10 +1,10 @@
 /*
  * Runs the form that adds, edits or renews a contract: LoadAsync fills the pickers and fields from
- * the stored contract, SaveAsync checks the input and hands a new Contract to the contract
- * service, and the host page then shows the result. The _loading flag is set while loading so
- * change handlers don't reload cases or recalculate against half-filled fields. Each instalment
- * row calls Recalculate whenever it changes, which keeps ScheduleText showing the amount scheduled
- * and what is left of the fee.
+ * the stored contract (a renewal from the one it renews), SaveAsync checks the input and hands a
+ * new Contract to the contract service, and the host page then shows the result. The _loading
+ * flag is set while loading so change handlers don't reload cases or recalculate against
+ * half-filled fields. Each instalment row calls Recalculate whenever it changes, which keeps
+ * ScheduleText showing the amount scheduled and what is left of the fee.
  */
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
