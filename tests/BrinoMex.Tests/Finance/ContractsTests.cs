@@ -103,9 +103,12 @@ public class ContractsTests
         Assert.Equal((300m, invoice.Id, invoice.Number), (row.Installment.Amount, row.Installment.InvoiceId, row.InvoiceNumber));
         Assert.Equal(InstallmentStatus.Pending, row.Status);
 
-        // Once paid in full the row reads paid.
-        Ok(await h.ReceiptAsync(c.ClientId, 300, (invoice.Id, 300)));
-        Assert.Equal(InstallmentStatus.Paid, (await contracts.GetAsync(c.Id))!.Installments.Single().Status);
+        // Cancelling the invoice frees the row for a new one; once paid in full the row reads paid.
+        Ok(await h.Get<IInvoiceService>().CancelAsync(invoice.Id, "خطأ في المبلغ"));
+        var again = Ok(await contracts.IssueInstallmentInvoiceAsync(c.Id, first.Id));
+        Ok(await h.ReceiptAsync(c.ClientId, 300, (again.Id, 300)));
+        row = (await contracts.GetAsync(c.Id))!.Installments.Single();
+        Assert.Equal((InstallmentStatus.Paid, again.Number), (row.Status, row.InvoiceNumber));
     }
 
     [Fact]
@@ -147,5 +150,13 @@ public class ContractsTests
         Ok(await contracts.RestoreAsync(c.Id));
         Assert.False((await contracts.GetAsync(c.Id))!.Contract.IsArchived);
         Assert.Single(await contracts.SearchAsync(new ContractQuery()));
+
+        // A contract past its end date is expired and may be archived as it stands.
+        var ended = Ok(await contracts.CreateAsync(new Contract
+        {
+            Title = "استشارة", ClientId = c.ClientId, StartDate = DateTime.Today.AddMonths(-2), EndDate = DateTime.Today.AddDays(-1),
+        }, null));
+        Assert.Equal(ContractStatus.Expired, (await contracts.GetAsync(ended.Id))!.Status);
+        Ok(await contracts.ArchiveAsync(ended.Id, null));
     }
 }
