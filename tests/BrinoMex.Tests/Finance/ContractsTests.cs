@@ -3,6 +3,7 @@
  * with its instalments and file, and renewed (J62); an instalment invoiced once (J63); a contract
  * cancelled (J64); archived and restored (J65); and the rules they rest on.
  */
+using BrinoMex.Core.Files;
 using BrinoMex.Core.Finance;
 using BrinoMex.Tests.Support;
 using static BrinoMex.Tests.Finance.FinanceSeed;
@@ -32,9 +33,9 @@ public class ContractsTests
             Title = " أتعاب ", ClientId = client.Id, CaseId = cs.Id, TotalFees = 1000,
             EndDate = DateTime.Today.AddYears(1),
             Installments = [new() { Amount = 400, DueDate = DateTime.Today.AddMonths(1) }],
-        }, TempFile("contract.pdf")));
+        }, h.TempFile("contract.pdf")));
         Assert.Equal($"CT-{DateTime.Today.Year}-0001", created.Number);
-        Assert.NotNull(h.Get<BrinoMex.Core.Files.IAttachmentStore>().GetFullPath(created.File!));
+        Assert.NotNull(h.Get<IAttachmentStore>().GetFullPath(created.File!));
 
         // The form sends the whole record back, with a second row added.
         var edit = (await contracts.GetAsync(created.Id))!.Contract;

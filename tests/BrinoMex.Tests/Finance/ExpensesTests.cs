@@ -25,13 +25,13 @@ public class ExpensesTests
             CaseId = cs.Id, Amount = 25.5m, Billable = true, Description = " رسوم قيد ",
             CategoryId = await h.LookupAsync("ExpenseCategories", "court_fees"),
             MethodId = await h.LookupAsync("PaymentMethods", "cash"),
-        }, TempFile("receipt.jpg")));
+        }, h.TempFile("receipt.jpg")));
         Assert.Equal((client.Id, "رسوم قيد"), (expense.ClientId, expense.Description));
         Assert.NotNull(h.Get<IAttachmentStore>().GetFullPath(expense.ReceiptFile!));
 
         var edit = (await expenses.GetAsync(expense.Id))!.Expense;
         edit.Amount = 30;
-        Ok(await expenses.UpdateAsync(edit, TempFile("receipt2.jpg")));
+        Ok(await expenses.UpdateAsync(edit, h.TempFile("receipt2.jpg")));
         var stored = (await expenses.GetAsync(expense.Id))!.Expense;
         Assert.Equal(30m, stored.Amount);
         Assert.NotEqual(expense.ReceiptFile!.RelativePath, stored.ReceiptFile!.RelativePath);

@@ -81,11 +81,10 @@ internal static class FinanceSeed
             CategoryId = await h.LookupAsync("ExpenseCategories", "court_fees"), Description = "رسوم",
         }, null));
 
-    /// <summary>A small file in a fresh temporary folder.</summary>
-    public static string TempFile(string name)
+    /// <summary>A small file beside the host's data root, deleted with it.</summary>
+    public static string TempFile(this TestHost h, string name)
     {
-        var dir = Directory.CreateTempSubdirectory("brinomex-fin-").FullName;
-        var path = Path.Combine(dir, name);
+        var path = Path.Combine(Path.GetDirectoryName(h.Paths.Root)!, name);
         File.WriteAllText(path, "scan");
         return path;
     }

@@ -3,6 +3,7 @@
  * tax and billable expenses (J66); issued, numbered and locked (J67); cancelled, not while it has
  * payments (J68); a draft archived and restored (J69); and the totals and rules they rest on.
  */
+using BrinoMex.Core.Clients;
 using BrinoMex.Core.Finance;
 using BrinoMex.Tests.Support;
 using static BrinoMex.Tests.Finance.FinanceSeed;
@@ -96,6 +97,11 @@ public class InvoicesTests
 
         Ok(await invoices.IssueAsync(draft.Id));
         Fails(await invoices.IssueAsync(zero.Id), "Err_InvoiceTotalPositive");
+        // A draft may outlive its client's file, but is not issued to an archived client.
+        var gone = await h.ClientAsync("مغلق");
+        var left = Ok(await invoices.SaveDraftAsync(new Invoice { ClientId = gone.Id, Lines = [new() { Description = "أتعاب", UnitPrice = 5 }] }));
+        Ok(await h.Get<IClientService>().ArchiveAsync(gone.Id, null));
+        Fails(await invoices.IssueAsync(left.Id), "Err_ClientArchived");
 
         // Raising the rate later changes nothing on the issued invoice.
         Ok(await h.Get<ITaxService>().SaveRateAsync(new TaxRate { Id = rate.Id, NameAr = rate.NameAr, Percent = 20, IsDefault = true }));
