@@ -5,6 +5,7 @@
  */
 using BrinoMex.Core.Clients;
 using BrinoMex.Core.Files;
+using BrinoMex.Core.Finance;
 using static BrinoMex.Tests.Records.RecordsSeed;
 
 namespace BrinoMex.Tests.Records;
@@ -52,15 +53,16 @@ public class ClientsTests
     }
 
     [Fact]
-    public async Task Archive_BlockedByOpenCase_ThenArchivedAndRestored()
+    public async Task Archive_BlockedByOpenCaseAndActiveContract_ThenArchivedAndRestored()
     {
         using var h = await StartAsync();
         var clients = h.Get<IClientService>();
         var client = await h.ClientAsync();
         await h.CaseAsync(client.Id);
+        Ok(await h.Get<IContractService>().CreateAsync(new Contract { Title = "أتعاب", ClientId = client.Id }, null));
 
-        Assert.Contains(await clients.GetArchiveBlockersAsync(client.Id), b => b.Contains("Block_ClientOpenCases"));
-        Fails(await clients.ArchiveAsync(client.Id, "انتهى"), "Err_ArchiveBlocked", "Block_ClientOpenCases");
+        Assert.Equal(2, (await clients.GetArchiveBlockersAsync(client.Id)).Count);
+        Fails(await clients.ArchiveAsync(client.Id, "انتهى"), "Err_ArchiveBlocked", "Block_ClientOpenCases", "Block_ClientActiveContracts");
 
         var free = await h.ClientAsync("حر");
         Assert.True((await clients.ArchiveAsync(free.Id, "انتهى")).Success);

@@ -1,8 +1,10 @@
 /*
  * Staff jobs through the services as AddBrinoMexCore joins them: a member added and edited (J35),
  * archived while nothing is open and restored (J36), the list search (J75), and the rules they
- * rest on: civil ID format and duplicates, hire date, the user link, and the open-work blockers.
+ * rest on: civil ID format, duplicates and masking, hire date, the user link, and the open-work
+ * blockers.
  */
+using BrinoMex.Core.Abstractions;
 using BrinoMex.Core.Cases;
 using BrinoMex.Core.Security;
 using BrinoMex.Core.Staff;
@@ -49,6 +51,23 @@ public class StaffTests
             }),
             "Err_NameArRequired", "Err_CivilIdFormat", "Err_EmailFormat", "Err_HireDateFuture", "Err_UserAlreadyLinked");
         Fails(await staff.CreateAsync(new StaffMember { NameAr = "ب", CivilId = "290010112345" }), "Err_CivilIdDuplicate");
+    }
+
+    [Fact]
+    public async Task WithoutSensitiveView_CivilIdIsMasked_AndAnEditKeepsTheStoredOne()
+    {
+        using var h = await StartAsync();
+        var member = Ok(await h.Get<IStaffService>().CreateAsync(new StaffMember { NameAr = "سالم", CivilId = "290010112345" }));
+        await h.UserAsync("hrclerk", "staff.view", "staff.edit");
+        await h.SignInAsAsync("hrclerk");
+        var staff = h.Get<IStaffService>();
+
+        var seen = (await staff.GetAsync(member.Id))!;
+        Assert.Equal("********2345", seen.CivilId);
+        Assert.Empty(await staff.SearchAsync("2900101", false));
+        seen.Mobile = "99887766";
+        Assert.True((await staff.UpdateAsync(seen)).Success);
+        Assert.Equal("290010112345", (await h.Get<IRepository<StaffMember>>().GetByIdAsync(member.Id))!.CivilId);
     }
 
     [Fact]

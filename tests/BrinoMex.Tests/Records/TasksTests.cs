@@ -1,7 +1,8 @@
 /*
  * Task jobs through the services as AddBrinoMexCore joins them: a task created and edited (J52),
  * completed with the final status (J53), archived and restored (J54), the list search (J75), and
- * the rules they rest on: title, status, inactive staff, archived case, the missing final status.
+ * the rules they rest on: title, status, inactive staff, archived case, the missing final status,
+ * and which tasks a user without cases.view_all sees.
  */
 using BrinoMex.Core.Cases;
 using BrinoMex.Core.Configuration;
@@ -79,6 +80,30 @@ public class TasksTests
 
         Assert.True((await tasks.RestoreAsync(t.Id)).Success);
         Assert.False((await tasks.GetAsync(t.Id))!.Task.IsArchived);
+    }
+
+    [Fact]
+    public async Task WithoutViewAll_ALawyerSeesTasksOnTheirCasesAssignedToThemOrTheirOwn()
+    {
+        using var h = await StartAsync();
+        var tasks = h.Get<ITaskService>();
+        var user = await h.UserAsync("lawyer3", "tasks.view", "tasks.create", "tasks.edit");
+        var me = await h.StaffAsync("أنا", user.Id);
+        var client = await h.ClientAsync();
+        var myCase = await h.CaseAsync(client.Id, me.Id);
+        var otherCase = await h.CaseAsync(client.Id);
+        var onMyCase = Ok(await tasks.CreateAsync(new OfficeTask { Title = "1", CaseId = myCase.Id }));
+        var assigned = Ok(await tasks.CreateAsync(new OfficeTask { Title = "2", CaseId = otherCase.Id, AssigneeId = me.Id }));
+        var hidden = Ok(await tasks.CreateAsync(new OfficeTask { Title = "3", CaseId = otherCase.Id }));
+        Ok(await tasks.CreateAsync(new OfficeTask { Title = "4" }));
+
+        await h.SignInAsAsync("lawyer3");
+        var own = Ok(await tasks.CreateAsync(new OfficeTask { Title = "5" }));
+        var seen = await tasks.SearchAsync(new TaskQuery());
+        Assert.Equal(new[] { onMyCase.Id, assigned.Id, own.Id }.Order(), seen.Select(e => e.Task.Id).Order());
+        Assert.Null(seen.Single(e => e.Task.Id == assigned.Id).Case);
+        Assert.Null(await tasks.GetAsync(hidden.Id));
+        Fails(await tasks.CompleteAsync(hidden.Id), "Err_NotFound");
     }
 
     [Fact]
