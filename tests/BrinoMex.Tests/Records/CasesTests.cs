@@ -5,6 +5,7 @@
  * list search (J75), and the rules they rest on, including who sees which case without
  * cases.view_all.
  */
+using BrinoMex.Core.Audit;
 using BrinoMex.Core.Cases;
 using BrinoMex.Core.Configuration;
 using BrinoMex.Core.Finance;
@@ -29,15 +30,19 @@ public class CasesTests
         Assert.Single(c.StatusHistory);
 
         var edit = (await cases.GetAsync(c.Id))!;
-        edit.TeamIds = [helper.Id, helper.Id, lawyer.Id];
+        edit.ResponsibleLawyerId = helper.Id;
+        edit.TeamIds = [lawyer.Id, lawyer.Id, helper.Id];
         edit.Opponents = [new CaseParty { Name = " شركة الخصم ", RoleId = await h.LookupAsync("PartyRoles", "defendant") }, new CaseParty { Name = " " }];
         edit.Number = "X";
         Assert.True((await cases.UpdateAsync(edit)).Success);
 
         var stored = (await cases.GetAsync(c.Id))!;
-        Assert.Equal([helper.Id], stored.TeamIds);
+        Assert.Equal([lawyer.Id], stored.TeamIds);
         Assert.Equal("شركة الخصم", stored.Opponents.Single().Name);
         Assert.Equal(c.Number, stored.Number);
+        var update = (await h.Get<IAuditService>().ForEntityAsync(c.Id.ToString())).Single(e => e.Action == "Update");
+        foreach (var part in new[] { "Field_ResponsibleLawyer المسؤول المساعد", "Audit_CaseTeamChanged", "Audit_CaseOpponentsChanged" })
+            Assert.Contains(part, update.Details);
     }
 
     [Fact]

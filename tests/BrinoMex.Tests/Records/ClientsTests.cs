@@ -78,7 +78,7 @@ public class ClientsTests
         using var h = await StartAsync();
         var clients = h.Get<IClientService>();
         var client = await h.ClientAsync();
-        var file = TempFile("poa.pdf", "poa scan");
+        var file = h.TempFile("poa.pdf", "poa scan");
 
         var poa = Ok(await clients.SavePowerOfAttorneyAsync(new PowerOfAttorney
         {
@@ -105,7 +105,7 @@ public class ClientsTests
         Fails(await clients.SavePowerOfAttorneyAsync(new PowerOfAttorney
             {
                 ClientId = client.Id, Number = " ", IssueDate = DateTime.Today.AddDays(2), ExpiryDate = DateTime.Today.AddDays(1),
-            }, Path.Combine(Path.GetTempPath(), "no-such-poa.pdf")),
+            }, Path.Combine(h.Paths.Root, "no-such.pdf")),
             "Err_PoaNumberRequired", "Err_ParentRequired", "Err_ExpiryBeforeIssue", "Err_IssueDateFuture", "Err_FileNotFound");
     }
 

@@ -23,7 +23,7 @@ public class DocumentsTests
         var d = Ok(await h.Get<IDocumentService>().CreateAsync(new LegalDocument
         {
             Title = " صحيفة الدعوى ", CaseId = c.Id, TypeId = await h.LookupAsync("DocumentTypes", "statement_of_claim"),
-        }, TempFile("claim.txt", "نص الصحيفة")));
+        }, h.TempFile("claim.txt", "نص الصحيفة")));
 
         var version = Assert.Single(d.Versions);
         Assert.Equal((1, "claim.txt"), (version.Number, version.File.OriginalName));
@@ -42,7 +42,7 @@ public class DocumentsTests
 
         Fails(await documents.CreateAsync(new LegalDocument { Title = " ", CaseId = c.Id }, ""),
             "Err_TitleRequired", "Err_FileRequired", "Err_CaseArchived");
-        Fails(await documents.CreateAsync(new LegalDocument { Title = "ملف" }, Path.Combine(Path.GetTempPath(), "no-such-doc.pdf")),
+        Fails(await documents.CreateAsync(new LegalDocument { Title = "ملف" }, Path.Combine(h.Paths.Root, "no-such.pdf")),
             "Err_FileNotFound");
     }
 
@@ -51,9 +51,9 @@ public class DocumentsTests
     {
         using var h = await StartAsync();
         var documents = h.Get<IDocumentService>();
-        var d = Ok(await documents.CreateAsync(new LegalDocument { Title = "مذكرة" }, TempFile("v1.txt", "one")));
+        var d = Ok(await documents.CreateAsync(new LegalDocument { Title = "مذكرة" }, h.TempFile("v1.txt", "one")));
 
-        var v2 = Ok(await documents.AddVersionAsync(d.Id, TempFile("v2.txt", "two"), " بعد التعديل "));
+        var v2 = Ok(await documents.AddVersionAsync(d.Id, h.TempFile("v2.txt", "two"), " بعد التعديل "));
         Assert.Equal((2, "بعد التعديل"), (v2.Number, v2.Note));
         var stored = (await documents.GetAsync(d.Id))!.Document;
         Assert.Equal([1, 2], stored.Versions.Select(v => v.Number));
@@ -66,9 +66,9 @@ public class DocumentsTests
     {
         using var h = await StartAsync();
         var documents = h.Get<IDocumentService>();
-        var d = Ok(await documents.CreateAsync(new LegalDocument { Title = "عقد" }, TempFile("v1.txt", "first")));
-        Ok(await documents.AddVersionAsync(d.Id, TempFile("v2.txt", "second"), null));
-        var target = Path.Combine(Directory.CreateTempSubdirectory("brinomex-out-").FullName, "copy.txt");
+        var d = Ok(await documents.CreateAsync(new LegalDocument { Title = "عقد" }, h.TempFile("v1.txt", "first")));
+        Ok(await documents.AddVersionAsync(d.Id, h.TempFile("v2.txt", "second"), null));
+        var target = Path.Combine(Path.GetDirectoryName(h.Paths.Root)!, "copy.txt");
 
         Assert.True((await documents.ExportVersionAsync(d.Id, 1, target)).Success);
         Assert.Equal("first", File.ReadAllText(target));
@@ -80,11 +80,11 @@ public class DocumentsTests
     {
         using var h = await StartAsync();
         var documents = h.Get<IDocumentService>();
-        var d = Ok(await documents.CreateAsync(new LegalDocument { Title = "إنذار" }, TempFile("n.txt", "n")));
-        var other = Ok(await documents.CreateAsync(new LegalDocument { Title = "خطاب" }, TempFile("letter.txt", "l")));
+        var d = Ok(await documents.CreateAsync(new LegalDocument { Title = "إنذار" }, h.TempFile("n.txt", "n")));
+        var other = Ok(await documents.CreateAsync(new LegalDocument { Title = "خطاب" }, h.TempFile("letter.txt", "l")));
 
         Assert.True((await documents.ArchiveAsync(d.Id, "قديم")).Success);
-        Fails(await documents.AddVersionAsync(d.Id, TempFile("n2.txt", "n"), null), "Err_Archived");
+        Fails(await documents.AddVersionAsync(d.Id, h.TempFile("n2.txt", "n"), null), "Err_Archived");
         Assert.Equal([other.Id], (await documents.SearchAsync(new DocumentQuery())).Select(e => e.Document.Id));
         Assert.Equal([d.Id], (await documents.SearchAsync(new DocumentQuery { Search = "إنذار", IncludeArchived = true })).Select(e => e.Document.Id));
         Assert.Equal([other.Id], (await documents.SearchAsync(new DocumentQuery { Search = "LETTER" })).Select(e => e.Document.Id));
@@ -100,13 +100,13 @@ public class DocumentsTests
         var user = await h.UserAsync("lawyer2", "documents.view", "documents.edit");
         var me = await h.StaffAsync("أنا", user.Id);
         var client = await h.ClientAsync();
-        var mine = Ok(await h.Get<IDocumentService>().CreateAsync(new LegalDocument { Title = "لي", CaseId = (await h.CaseAsync(client.Id, me.Id)).Id }, TempFile("a.txt", "a")));
-        var hidden = Ok(await h.Get<IDocumentService>().CreateAsync(new LegalDocument { Title = "لغيري", CaseId = (await h.CaseAsync(client.Id)).Id }, TempFile("b.txt", "b")));
+        var mine = Ok(await h.Get<IDocumentService>().CreateAsync(new LegalDocument { Title = "لي", CaseId = (await h.CaseAsync(client.Id, me.Id)).Id }, h.TempFile("a.txt", "a")));
+        var hidden = Ok(await h.Get<IDocumentService>().CreateAsync(new LegalDocument { Title = "لغيري", CaseId = (await h.CaseAsync(client.Id)).Id }, h.TempFile("b.txt", "b")));
 
         await h.SignInAsAsync("lawyer2");
         var documents = h.Get<IDocumentService>();
         Assert.Equal([mine.Id], (await documents.SearchAsync(new DocumentQuery())).Select(e => e.Document.Id));
         Assert.Null(await documents.GetAsync(hidden.Id));
-        Fails(await documents.AddVersionAsync(hidden.Id, TempFile("c.txt", "c"), null), "Err_NotFound");
+        Fails(await documents.AddVersionAsync(hidden.Id, h.TempFile("c.txt", "c"), null), "Err_NotFound");
     }
 }

@@ -42,7 +42,7 @@ internal static class RecordsSeed
     }
 
     public static async Task<Client> ClientAsync(this TestHost h, string name = "موكل")
-        => Ok(await h.Get<IClientService>().CreateAsync(new Client { NameAr = name, Mobile = "55" + Random.Shared.Next(100000, 999999) }));
+        => Ok(await h.Get<IClientService>().CreateAsync(new Client { NameAr = name, Mobile = "55512345" }));
 
     public static async Task<StaffMember> StaffAsync(this TestHost h, string name, Guid? userId = null)
         => Ok(await h.Get<IStaffService>().CreateAsync(new StaffMember { NameAr = name, UserId = userId }));
@@ -73,11 +73,11 @@ internal static class RecordsSeed
 
     private const string Password = "Passw0rd!";
 
-    /// <summary>A small file in a fresh temporary folder.</summary>
-    public static string TempFile(string name, string content)
+    /// <summary>A small file in a fresh folder beside the data root, removed with the host.</summary>
+    public static string TempFile(this TestHost h, string name, string content)
     {
-        var dir = Directory.CreateTempSubdirectory("brinomex-rec-").FullName;
-        var path = Path.Combine(dir, name);
+        var path = Path.Combine(Path.GetDirectoryName(h.Paths.Root)!, "incoming", Guid.NewGuid().ToString("N"), name);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, content);
         return path;
     }
