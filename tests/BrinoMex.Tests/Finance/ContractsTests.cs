@@ -7,6 +7,7 @@ using BrinoMex.Core.Files;
 using BrinoMex.Core.Finance;
 using BrinoMex.Tests.Support;
 using static BrinoMex.Tests.Finance.FinanceSeed;
+using static BrinoMex.Tests.Records.RecordsSeed;
 
 namespace BrinoMex.Tests.Finance;
 
@@ -33,7 +34,7 @@ public class ContractsTests
             Title = " أتعاب ", ClientId = client.Id, CaseId = cs.Id, TotalFees = 1000,
             EndDate = DateTime.Today.AddYears(1),
             Installments = [new() { Amount = 400, DueDate = DateTime.Today.AddMonths(1) }],
-        }, h.TempFile("contract.pdf")));
+        }, h.TempFile("contract.pdf", "scan")));
         Assert.Equal($"CT-{DateTime.Today.Year}-0001", created.Number);
         Assert.NotNull(h.Get<IAttachmentStore>().GetFullPath(created.File!));
 

@@ -6,6 +6,7 @@
 using BrinoMex.Core.Files;
 using BrinoMex.Core.Finance;
 using static BrinoMex.Tests.Finance.FinanceSeed;
+using static BrinoMex.Tests.Records.RecordsSeed;
 
 namespace BrinoMex.Tests.Finance;
 
@@ -25,13 +26,13 @@ public class ExpensesTests
             CaseId = cs.Id, Amount = 25.5m, Billable = true, Description = " رسوم قيد ",
             CategoryId = await h.LookupAsync("ExpenseCategories", "court_fees"),
             MethodId = await h.LookupAsync("PaymentMethods", "cash"),
-        }, h.TempFile("receipt.jpg")));
+        }, h.TempFile("receipt.jpg", "scan")));
         Assert.Equal((client.Id, "رسوم قيد"), (expense.ClientId, expense.Description));
         Assert.NotNull(h.Get<IAttachmentStore>().GetFullPath(expense.ReceiptFile!));
 
         var edit = (await expenses.GetAsync(expense.Id))!.Expense;
         edit.Amount = 30;
-        Ok(await expenses.UpdateAsync(edit, h.TempFile("receipt2.jpg")));
+        Ok(await expenses.UpdateAsync(edit, h.TempFile("receipt2.jpg", "scan")));
         var stored = (await expenses.GetAsync(expense.Id))!.Expense;
         Assert.Equal(30m, stored.Amount);
         Assert.NotEqual(expense.ReceiptFile!.RelativePath, stored.ReceiptFile!.RelativePath);

@@ -7,6 +7,7 @@ using BrinoMex.Core.Clients;
 using BrinoMex.Core.Finance;
 using BrinoMex.Tests.Support;
 using static BrinoMex.Tests.Finance.FinanceSeed;
+using static BrinoMex.Tests.Records.RecordsSeed;
 
 namespace BrinoMex.Tests.Finance;
 

@@ -5,6 +5,7 @@
  */
 using BrinoMex.Core.Finance;
 using static BrinoMex.Tests.Finance.FinanceSeed;
+using static BrinoMex.Tests.Records.RecordsSeed;
 
 namespace BrinoMex.Tests.Finance;
 

@@ -3,16 +3,15 @@
  * period with its filters, its rows and its summary tiles; the statement's client and the reports a
  * user may not run.
  */
-using BrinoMex.Core.Cases;
 using BrinoMex.Core.Common;
 using BrinoMex.Core.Finance;
 using BrinoMex.Core.Modules;
 using BrinoMex.Core.Reports;
 using BrinoMex.Core.Sessions;
-using BrinoMex.Core.Staff;
 using BrinoMex.Core.Tasks;
 using BrinoMex.Tests.Support;
 using static BrinoMex.Tests.Finance.FinanceSeed;
+using static BrinoMex.Tests.Records.RecordsSeed;
 
 namespace BrinoMex.Tests.Finance;
 
@@ -44,11 +43,9 @@ public class ReportsTests
     {
         using var h = await StartAsync();
         var reports = h.Get<IReportService>();
-        var lawyer = Ok(await h.Get<IStaffService>().CreateAsync(new StaffMember { NameAr = "المحامي" }));
+        var lawyer = await h.StaffAsync("المحامي");
         var client = await h.ClientAsync();
-        var mine = (await h.Get<ICaseService>().GetAsync((await h.CaseAsync(client.Id)).Id))!;
-        mine.ResponsibleLawyerId = lawyer.Id;
-        Ok(await h.Get<ICaseService>().UpdateAsync(mine));
+        var mine = await h.CaseAsync(client.Id, lawyer.Id);
         await h.CaseAsync((await h.ClientAsync("آخر")).Id);
         var session = Ok(await h.Get<ISessionService>().CreateAsync(new CourtSession { CaseId = mine.Id, Date = Today.AddHours(9), AttendingLawyerId = lawyer.Id }));
         Ok(await h.Get<ISessionService>().RecordOutcomeAsync(session.Id, "تأجيل للاطلاع", null));
