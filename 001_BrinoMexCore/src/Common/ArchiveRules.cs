@@ -21,7 +21,7 @@ public static class ArchiveRules
         return blockers;
     }
 
-    public static void Archive(IArchivable record, Guid? userId, string reason)
+    public static void Archive(IArchivable record, Guid? userId, string? reason)
     {
         record.IsArchived = true;
         record.ArchivedAt = DateTime.Now;

@@ -29,7 +29,7 @@ public interface IDashboardCardProvider
     string ModuleKey { get; }
 
     /// <summary>Permission key required; empty when always visible.</summary>
-    string RequiredPermission { get; }
+    string? RequiredPermission { get; }
 
     /// <summary>Computes the card's summary; never returns modal UI.</summary>
     Task<DashboardCardValue> ComputeAsync(CancellationToken ct = default);

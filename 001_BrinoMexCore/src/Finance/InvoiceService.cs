@@ -260,7 +260,7 @@ public sealed class InvoiceService(
     /// Cancelling is idempotent for invoices that are already cancelled, allowed only for issued
     /// ones, needs a non-blank reason, and is refused while any payment exists.
     /// </summary>
-    public async Task<OperationResult> CancelAsync(Guid id, string reason)
+    public async Task<OperationResult> CancelAsync(Guid id, string? reason)
     {
         if (!Can("delete")) return OperationResult.Fail(text.Get("Err_Forbidden"));
         var i = await invoices.GetByIdAsync(id);

@@ -213,7 +213,7 @@ public sealed class PaymentService(
     /// Cancels a receipt. It happened, so it stays visible, with the reason.
     /// Failure: auth; missing; blank reason.
     /// </summary>
-    public async Task<OperationResult> CancelAsync(Guid id, string reason)
+    public async Task<OperationResult> CancelAsync(Guid id, string? reason)
     {
         if (!Can("delete")) return OperationResult.Fail(text.Get("Err_Forbidden"));
         var r = await receipts.GetByIdAsync(id);
