@@ -97,7 +97,7 @@ public sealed class DueInstallmentsCard : IDashboardCardProvider
         var all = await _contracts.SearchAsync(new ContractQuery());
         var due = all.SelectMany(c => c.Installments)
             .Where(i => i.Installment.DueDate.Date <= DateTime.Today
-                && i.Status is InstallmentStatus.Pending or InstallmentStatus.PartiallyPaid).ToList();
+                && i.Status is InstallmentStatus.Pending or InstallmentStatus.Overdue or InstallmentStatus.PartiallyPaid).ToList();
         return new DashboardCardValue(due.Count.ToString(), _text.Format("Card_AmountKwd", Money.Format(due.Sum(i => i.Remaining))));
     }
 }

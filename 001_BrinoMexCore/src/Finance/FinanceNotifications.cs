@@ -69,13 +69,13 @@ public sealed class DueInstallmentsNotifications : INotificationGenerator
     {
         if (!_modules.IsAvailable("contracts") || !_authz.Can("contracts", "view")) return;
         // All contracts are fetched with no status filter, the same as in DueInstallmentsCard, so
-        // the alert and the card use the same due rule: Pending or PartiallyPaid, with a due date
+        // the alert and the card use the same due rule: unpaid or partly paid, with a due date
         // on or before today.
         var all = await _contracts.SearchAsync(new ContractQuery());
         // Each due instalment is paired with its contract so the body can show the contract
         // number. A contract with three due instalments therefore appears three times in the count
         // and the list.
-        var due = all.SelectMany(c => c.Installments.Where(i => i.Status is InstallmentStatus.Pending or InstallmentStatus.PartiallyPaid && i.Installment.DueDate.Date <= DateTime.Today).Select(i => (c.Contract, i))).ToList();
+        var due = all.SelectMany(c => c.Installments.Where(i => i.Status is InstallmentStatus.Pending or InstallmentStatus.Overdue or InstallmentStatus.PartiallyPaid && i.Installment.DueDate.Date <= DateTime.Today).Select(i => (c.Contract, i))).ToList();
         if (due.Count == 0) return;
 
         var names = string.Join("، ", due.Take(5).Select(d => d.Contract.Number + " (" + Money.Format(d.i.Remaining) + ")"));
