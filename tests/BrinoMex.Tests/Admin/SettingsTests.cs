@@ -51,6 +51,28 @@ public class SettingsTests
     }
 
     [Fact]
+    public async Task SettingsWrites_RefusedWithoutSettingsManage()
+    {
+        using var host = await AdminAsync();
+        var lawyer = (await host.Get<IUserService>().GetRolesAsync()).Single(r => r.NameEn == "Lawyer");
+        await host.Get<IUserService>().CreateUserAsync(new User { Username = "lawyer", FullName = "Lawyer", RoleId = lawyer.Id }, "Lawyer123");
+        var auth = host.Get<IAuthenticationService>();
+        await auth.LogoutAsync();
+        Assert.True((await auth.LoginAsync("lawyer", "Lawyer123")).Success);
+
+        string[] forbidden = ["Err_Forbidden"];
+        Assert.Equal(forbidden, (await host.Get<IOfficeProfileService>().SaveAsync(new OfficeProfile { NameAr = "مكتب" })).Errors);
+        Assert.Equal(forbidden, (await host.Get<IModuleService>().SetEnabledAsync("tasks", false)).Errors);
+        Assert.Equal(forbidden, (await host.Get<IDashboardService>().MoveAsync("clients.active", 1)).Errors);
+        Assert.Equal(forbidden, (await host.Get<INumberingService>().SetPrefixAsync("clients", "AB")).Errors);
+        Assert.Equal(forbidden, (await host.Get<ITaxService>().SetEnabledAsync(true)).Errors);
+        Assert.Equal(forbidden, (await host.Get<ILookupService>().AddAsync(LookupKeys.JobTitles, new LookupItemInput { NameAr = "س" })).Errors);
+        Assert.Equal(forbidden, (await host.Get<ICustomFieldService>().AddAsync(new CustomFieldDefinition { ModuleKey = "cases", LabelAr = "س" })).Errors);
+        await Assert.ThrowsAsync<PermissionDeniedException>(() => host.Get<IConfigurationService>().RestoreDefaultsAsync());
+        Assert.True(host.Get<IModuleService>().IsAvailable("tasks"));
+    }
+
+    [Fact]
     public async Task OfficeProfile_Saved_WithNameAndEmailChecks()
     {
         using var host = await AdminAsync();

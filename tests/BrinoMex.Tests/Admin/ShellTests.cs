@@ -22,21 +22,52 @@ namespace BrinoMex.Tests.Admin;
 
 public class ShellTests
 {
+    /// <summary>One of each record a reminder or a card looks for: a power of attorney, a
+    /// session tomorrow, an overdue task of the signed-in user, an overdue invoice and a contract
+    /// ending soon with an instalment due, around client C-1 and case K-1.</summary>
+    private static async Task SeedAsync(TestHost host)
+    {
+        var today = DateTime.Today;
+        var me = host.Get<IUserSession>().Current!.User.Id;
+        var staff = new StaffMember { NameAr = "محامٍ", UserId = me };
+        await host.Get<IRepository<StaffMember>>().AddAsync(staff);
+        var client = new Client { Number = "C-1", NameAr = "عميل", Mobile = "55512345" };
+        await host.Get<IRepository<Client>>().AddAsync(client);
+        await host.Get<IRepository<PowerOfAttorney>>().AddAsync(new PowerOfAttorney { ClientId = client.Id, Number = "P-1", ExpiryDate = today.AddDays(10) });
+        var @case = new Case { Number = "K-1", Subject = "دعوى", ClientId = client.Id, ResponsibleLawyerId = staff.Id };
+        await host.Get<IRepository<Case>>().AddAsync(@case);
+        await host.Get<IRepository<CourtSession>>().AddAsync(new CourtSession { CaseId = @case.Id, Date = today.AddDays(1).AddHours(9) });
+        await host.Get<IRepository<OfficeTask>>().AddAsync(new OfficeTask { Title = "مذكرة", AssigneeId = staff.Id, DueDate = today.AddDays(-2) });
+        await host.Get<IRepository<Invoice>>().AddAsync(new Invoice
+        {
+            State = InvoiceState.Issued, Number = "INV-1", ClientId = client.Id, IssueDate = today.AddDays(-40),
+            DueDate = today.AddDays(-10), Lines = [new InvoiceLine { Description = "أتعاب", UnitPrice = 100 }],
+        });
+        await host.Get<IRepository<Contract>>().AddAsync(new Contract
+        {
+            Number = "CT-1", Title = "عقد", ClientId = client.Id, StartDate = today.AddMonths(-6), EndDate = today.AddDays(10),
+            TotalFees = 500, Installments = [new ContractInstallment { DueDate = today.AddDays(-1), Amount = 500 }],
+        });
+    }
+
     [Fact]
-    public async Task GlobalSearch_FindsVisibleKinds_NothingUnderTwoCharacters()
+    public async Task GlobalSearch_FindsTheKindsTheUserMaySee_NothingUnderTwoCharacters()
     {
         using var host = new TestHost();
         await host.SignInAdminAsync();
-        var client = (await host.Get<IClientService>().CreateAsync(new Client { NameAr = "شركة الأفق", NameEn = "Horizon Co", Mobile = "55512345" })).Value;
+        await SeedAsync(host);
         var search = host.Get<IGlobalSearchService>();
 
-        var hit = Assert.Single(await search.SearchAsync("horizon"));
-        Assert.Equal((SearchHitKind.Client, client.Id), (hit.Kind, hit.Id));
-        Assert.Empty(await search.SearchAsync(" h "));
+        var hits = await search.SearchAsync("k-1");
+        Assert.Equal([SearchHitKind.Case, SearchHitKind.Session], hits.Select(h => h.Kind));
+        Assert.Equal("K-1 — دعوى", hits[0].Title);
+        Assert.Equal([SearchHitKind.Client, SearchHitKind.Case, SearchHitKind.Session, SearchHitKind.Contract, SearchHitKind.Invoice],
+            (await search.SearchAsync("عميل")).Select(h => h.Kind));
+        Assert.Empty(await search.SearchAsync(" k "));
 
-        await host.Get<IModuleService>().SetEnabledAsync("clients", false);
-        Assert.DoesNotContain(SearchHitKind.Client, search.AvailableKinds);
-        Assert.Empty(await search.SearchAsync("horizon"));
+        await host.Get<IModuleService>().SetEnabledAsync("cases", false);
+        Assert.DoesNotContain(SearchHitKind.Case, search.AvailableKinds);
+        Assert.Empty(await search.SearchAsync("k-1"));
     }
 
     [Fact]
@@ -64,27 +95,7 @@ public class ShellTests
     {
         using var host = new TestHost();
         await host.SignInAdminAsync();
-        var today = DateTime.Today;
-        var me = host.Get<IUserSession>().Current!.User.Id;
-        var staff = new StaffMember { NameAr = "محامٍ", UserId = me };
-        await host.Get<IRepository<StaffMember>>().AddAsync(staff);
-        var client = new Client { Number = "C-1", NameAr = "عميل", Mobile = "55512345" };
-        await host.Get<IRepository<Client>>().AddAsync(client);
-        await host.Get<IRepository<PowerOfAttorney>>().AddAsync(new PowerOfAttorney { ClientId = client.Id, Number = "P-1", ExpiryDate = today.AddDays(10) });
-        var @case = new Case { Number = "K-1", Subject = "دعوى", ClientId = client.Id, ResponsibleLawyerId = staff.Id };
-        await host.Get<IRepository<Case>>().AddAsync(@case);
-        await host.Get<IRepository<CourtSession>>().AddAsync(new CourtSession { CaseId = @case.Id, Date = today.AddDays(1).AddHours(9) });
-        await host.Get<IRepository<OfficeTask>>().AddAsync(new OfficeTask { Title = "مذكرة", AssigneeId = staff.Id, DueDate = today.AddDays(-2) });
-        await host.Get<IRepository<Invoice>>().AddAsync(new Invoice
-        {
-            State = InvoiceState.Issued, Number = "INV-1", ClientId = client.Id, IssueDate = today.AddDays(-40),
-            DueDate = today.AddDays(-10), Lines = [new InvoiceLine { Description = "أتعاب", UnitPrice = 100 }],
-        });
-        await host.Get<IRepository<Contract>>().AddAsync(new Contract
-        {
-            Number = "CT-1", Title = "عقد", ClientId = client.Id, StartDate = today.AddMonths(-6), EndDate = today.AddDays(10),
-            TotalFees = 500, Installments = [new ContractInstallment { DueDate = today.AddDays(-1), Amount = 500 }],
-        });
+        await SeedAsync(host);
         var notifications = host.Get<INotificationService>();
 
         await notifications.RunGeneratorsAsync();
@@ -99,16 +110,17 @@ public class ShellTests
     {
         using var host = new TestHost();
         await host.SignInAdminAsync();
-        await host.Get<IClientService>().CreateAsync(new Client { NameAr = "عميل", Mobile = "55512345" });
+        await SeedAsync(host);
         var dashboard = host.Get<IDashboardService>();
         var authz = host.Get<IAuthorizationService>();
 
         var cards = await dashboard.GetVisibleCardsAsync(authz);
         Assert.Equal(19, cards.Count);
+        var values = new Dictionary<string, string>();
         foreach (var card in cards)
-            Assert.False(string.IsNullOrEmpty((await card.ComputeAsync()).Value), card.Key);
-        var clients = cards.Single(c => c.ModuleKey == "clients" && c.Key.Contains("active"));
-        Assert.Equal("1", (await clients.ComputeAsync()).Value);
+            values[card.Key] = (await card.ComputeAsync()).Value;
+        foreach (var key in new[] { "clients.active", "clients.poa_expiring", "cases.open", "sessions.tomorrow", "tasks.overdue", "contracts.expiring", "contracts.due_installments", "invoices.overdue" })
+            Assert.True(values[key] == "1", key);
 
         await host.Get<IModuleService>().SetEnabledAsync("clients", false);
         Assert.DoesNotContain(await dashboard.GetVisibleCardsAsync(authz), c => c.ModuleKey == "clients");
