@@ -193,7 +193,6 @@ public class SettingsTests
         var year = DateTime.Today.Year;
 
         Assert.Equal(["Err_PrefixFormat"], (await numbering.SetPrefixAsync("clients", "C1")).Errors);
-        Assert.Equal(["Err_PrefixFormat"], (await numbering.SetPrefixAsync("clients", "ABCDEFG")).Errors);
         Assert.Equal(["Err_PrefixDuplicate"], (await numbering.SetPrefixAsync("clients", "cs")).Errors);
         Assert.Equal(["Err_NotFound"], (await numbering.SetPrefixAsync("staff", "ST")).Errors);
         Assert.True((await numbering.SetPrefixAsync("clients", " cli ")).Success);

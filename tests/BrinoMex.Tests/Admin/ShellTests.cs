@@ -116,9 +116,9 @@ public class ShellTests
 
         var cards = await dashboard.GetVisibleCardsAsync(authz);
         Assert.Equal(19, cards.Count);
-        var values = new Dictionary<string, string>();
-        foreach (var card in cards)
-            values[card.Key] = (await card.ComputeAsync()).Value;
+        // All at once, as the dashboard computes them.
+        var computed = await Task.WhenAll(cards.Select(c => c.ComputeAsync()));
+        var values = cards.Select(c => c.Key).Zip(computed, (k, v) => (k, v.Value)).ToDictionary();
         foreach (var key in new[] { "clients.active", "clients.poa_expiring", "cases.open", "sessions.tomorrow", "tasks.overdue", "contracts.expiring", "contracts.due_installments", "invoices.overdue" })
             Assert.True(values[key] == "1", key);
 
