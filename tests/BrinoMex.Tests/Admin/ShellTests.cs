@@ -103,6 +103,14 @@ public class ShellTests
 
         var keys = (await host.Get<IRepository<Notification>>().GetAllAsync()).Select(n => n.DedupKey!.Split(':')[0]).Order();
         Assert.Equal(["contract-expiring", "installments-due", "invoices-overdue", "poa-expiry", "sessions-tomorrow", "tasks-overdue"], keys);
+
+        // A secretary sees no contracts or invoices, and no case is theirs.
+        var secretary = (await host.Get<IUserService>().GetRolesAsync()).Single(r => r.NameEn == "Secretary");
+        await host.Get<IUserService>().CreateUserAsync(new User { Username = "secretary", FullName = "S", RoleId = secretary.Id }, "Secret123");
+        await host.Get<IAuthenticationService>().LogoutAsync();
+        await host.Get<IAuthenticationService>().LoginAsync("secretary", "Secret123");
+        await notifications.RunGeneratorsAsync();
+        Assert.Equal(["poa-expiry"], (await notifications.GetForCurrentUserAsync()).Select(n => n.DedupKey!.Split(':')[0]));
     }
 
     [Fact]
