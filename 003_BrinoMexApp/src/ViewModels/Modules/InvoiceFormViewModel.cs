@@ -270,8 +270,11 @@ public sealed partial class InvoiceFormViewModel : ViewModelBase, ISubPage
 
     partial void OnTaxRateChanged(TaxRateOption? value) => Recalculate();
 
-    private void AddLine(InvoiceLineEdit line)
+    /// <summary>Adds the given line, or a blank one when the button gives none.</summary>
+    [RelayCommand]
+    private void AddLine(InvoiceLineEdit? line)
     {
+        line ??= new InvoiceLineEdit();
         // Every line, loaded or added, recalculates the totals on any change.
         line.Changed += (_, _) => Recalculate();
         Lines.Add(line);
