@@ -8,7 +8,7 @@ using BrinoMex.Core.Abstractions;
 using BrinoMex.Core.Audit;
 using BrinoMex.Core.Backup;
 using BrinoMex.Core.Notifications;
-using BrinoMex.Core.Security;
+using BrinoMex.Tests.Records;
 using BrinoMex.Tests.Support;
 
 namespace BrinoMex.Tests.Backup;
@@ -56,7 +56,8 @@ public class BackupTests
     {
         using var host = new TestHost();
         await host.SignInAdminAsync();
-        await SignInAsAsync(host, "Lawyer");
+        await host.UserAsync("other", "dashboard.view");
+        await host.SignInAsAsync("other");
 
         var result = await host.Get<IBackupService>().CreateBackupAsync(
             Path.Combine(host.Paths.BackupsDirectory, "x"), Password);
@@ -107,9 +108,10 @@ public class BackupTests
         await host.SignInAdminAsync();
         var file = (await host.Get<IBackupService>().CreateBackupAsync(
             Path.Combine(host.Paths.BackupsDirectory, "b"), Password)).Value!;
-        await SignInAsAsync(host, "Lawyer");
+        await host.UserAsync("other", "dashboard.view");
+        await host.SignInAsAsync("other");
 
-        var result = await host.Get<IBackupService>().RestoreAsync(file, Password, "Lawyer123");
+        var result = await host.Get<IBackupService>().RestoreAsync(file, Password, "Passw0rd!");
 
         Assert.Equal("Err_RestoreAdminOnly", result.ErrorText);
     }
@@ -188,18 +190,5 @@ public class BackupTests
             n => n.Title == "Notif_AutoBackupFailedTitle");
         // The next try waits an hour.
         Assert.Null(await backup.RunAutoBackupIfDueAsync());
-    }
-
-    /// <summary>Creates a user with the named default role and signs in as that user.</summary>
-    private static async Task SignInAsAsync(TestHost host, string roleNameEn)
-    {
-        var users = host.Get<IUserService>();
-        var role = (await users.GetRolesAsync()).Single(r => r.NameEn == roleNameEn);
-        var created = await users.CreateUserAsync(
-            new User { Username = "other", FullName = "Other", RoleId = role.Id }, roleNameEn + "123");
-        Assert.True(created.Success, created.ErrorText);
-        var auth = host.Get<IAuthenticationService>();
-        await auth.LogoutAsync();
-        Assert.True((await auth.LoginAsync("other", roleNameEn + "123")).Success);
     }
 }
