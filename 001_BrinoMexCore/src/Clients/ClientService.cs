@@ -383,6 +383,10 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         if (errors.Count > 0)
             return OperationResult<PowerOfAttorney>.Fail(errors.ToArray());
 
+        // Edits to an archived power are refused before a new file is stored.
+        if (existing is { IsArchived: true })
+            return OperationResult<PowerOfAttorney>.Fail(text.Get("Err_Archived"));
+
         // The file is stored only after validation. On an edit without a new file the stored
         // attachment is kept, whatever the form sent.
         if (newAttachmentPath != null)
@@ -402,10 +406,6 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         }
         else
         {
-            // Edits to an archived power are refused.
-            if (existing.IsArchived)
-                return OperationResult<PowerOfAttorney>.Fail(text.Get("Err_Archived"));
-
             poa.CreatedAt = existing.CreatedAt;
             poa.CreatedBy = existing.CreatedBy;
             poa.UpdatedAt = DateTime.Now;

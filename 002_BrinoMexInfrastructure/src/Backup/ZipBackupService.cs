@@ -6,7 +6,8 @@
  * checks the administrator, opens the archive through OpenAsZipAsync, validates it with
  * ReadManifest and takes a safety backup through CreateCoreAsync. It then extracts into a staging
  * folder and moves folders back if a step fails. RunAutoBackupIfDueAsync drives the daily backups
- * from stored settings, records failures for hourly retry and prunes old automatic files.
+ * from stored settings, records failures for hourly retry and prunes old automatic files; it writes
+ * nothing while the licence gate refuses writes.
  */
 using System.IO;
 using System.IO.Compression;
@@ -20,6 +21,7 @@ using BrinoMex.Core.Audit;
 using BrinoMex.Core.Backup;
 using BrinoMex.Core.Branding;
 using BrinoMex.Core.Common;
+using BrinoMex.Core.Licensing;
 using BrinoMex.Core.Notifications;
 using BrinoMex.Core.Security;
 using BrinoMex.Infrastructure.Storage;
@@ -66,12 +68,14 @@ public sealed class ZipBackupService : IBackupService
     private readonly INotificationService _notifications;
     private readonly IAppLogger _logger;
     private readonly ITextProvider _text;
+    private readonly ILicenseGate _license;
 
     public ZipBackupService(
         IAppPaths paths, ISettingsStore settings, IUserSession session,
         IAuthorizationService authz, IRepository<User> users, IRepository<Role> roles,
         IPasswordHasher hasher, ISecretProtector secrets, IAuditService audit,
-        INotificationService notifications, IAppLogger logger, ITextProvider text)
+        INotificationService notifications, IAppLogger logger, ITextProvider text,
+        ILicenseGate license)
     {
         _paths = paths;
         _settings = settings;
@@ -85,6 +89,7 @@ public sealed class ZipBackupService : IBackupService
         _notifications = notifications;
         _logger = logger;
         _text = text;
+        _license = license;
     }
 
     public string DefaultBackupFolder => _paths.BackupsDirectory;
@@ -461,6 +466,8 @@ public sealed class ZipBackupService : IBackupService
     /// folder, at most once per day, and tells the administrators when it fails.</summary>
     public async Task<OperationResult<string>?> RunAutoBackupIfDueAsync()
     {
+        // In read-only mode nothing can change, so there is nothing new to back up.
+        if (!_license.CanWrite) return null;
         var cfg = await GetSettingsAsync();
         if (!cfg.AutoDaily || string.IsNullOrWhiteSpace(cfg.AutoFolder)) return null;
         // A null last-backup time never equals today, so a first run always proceeds.

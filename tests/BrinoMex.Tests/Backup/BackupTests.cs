@@ -1,13 +1,15 @@
 /*
  * Backup and restore through ZipBackupService as AddBrinoMexCore joins it, on a temporary data
  * root: backing up now (plain and encrypted), restoring (administrator, passwords, damaged
- * files, safety copy), the automatic-backup settings and the automatic daily backup.
+ * files, safety copy), the automatic-backup settings and the automatic daily backup, which
+ * writes nothing in read-only mode.
  */
 using System.IO.Compression;
 using BrinoMex.Core.Abstractions;
 using BrinoMex.Core.Audit;
 using BrinoMex.Core.Backup;
 using BrinoMex.Core.Notifications;
+using BrinoMex.Infrastructure.Licensing;
 using BrinoMex.Tests.Records;
 using BrinoMex.Tests.Support;
 
@@ -167,6 +169,22 @@ public class BackupTests
         var left = Directory.GetFiles(folder).Select(Path.GetFileName).Order().ToList();
         Assert.Equal(["BRINOMEX-auto-20200103-000000.zip", Path.GetFileName(first.Value), "other-20200101.zip"], left);
         Assert.Null(await backup.RunAutoBackupIfDueAsync());
+    }
+
+    [Fact]
+    public async Task AutoBackup_WritesNothing_OnceTheTrialHasEnded()
+    {
+        using var host = new TestHost();
+        await host.SignInAdminAsync();
+        var backup = host.Get<IBackupService>();
+        var folder = Directory.CreateDirectory(Path.Combine(host.Paths.Root, "..", "auto")).FullName;
+        Assert.True((await backup.SaveSettingsAsync(
+            new BackupSettings { AutoDaily = true, AutoFolder = folder }, "AutoPass123")).Success);
+        var today = DateOnly.FromDateTime(DateTime.Now);
+        Assert.False(host.License.Refresh(new DataEvidence(today.AddDays(-30), today)).CanWrite);
+
+        Assert.Null(await backup.RunAutoBackupIfDueAsync());
+        Assert.Empty(Directory.GetFiles(folder));
     }
 
     [Fact]

@@ -1,7 +1,8 @@
 /*
  * Client jobs through the services as AddBrinoMexCore joins them: a client added and edited with
  * its number (J37), archived once nothing blocks and restored (J38), a power of attorney with its
- * file (J39), the list search (J75), and the rules they rest on: duplicates, formats, contact.
+ * file, whose archived edit stores no new file (J39), the list search (J75), and the rules they
+ * rest on: duplicates, formats, contact.
  */
 using BrinoMex.Core.Clients;
 using BrinoMex.Core.Files;
@@ -93,6 +94,23 @@ public class ClientsTests
         Assert.True((await clients.ArchivePowerOfAttorneyAsync(poa.Id, "ألغيت")).Success);
         Assert.Empty(await clients.GetPowersOfAttorneyAsync(client.Id, false));
         Assert.Single(await clients.GetPowersOfAttorneyAsync(client.Id, true));
+    }
+
+    [Fact]
+    public async Task PowerOfAttorney_ArchivedEdit_IsRefusedBeforeItsNewFileIsStored()
+    {
+        using var h = await StartAsync();
+        var clients = h.Get<IClientService>();
+        var client = await h.ClientAsync();
+        var poa = Ok(await clients.SavePowerOfAttorneyAsync(new PowerOfAttorney
+        {
+            ClientId = client.Id, Number = "78/2026", TypeId = await h.LookupAsync("PoaTypes", "general"), IssueDate = DateTime.Today,
+        }, null));
+        Assert.True((await clients.ArchivePowerOfAttorneyAsync(poa.Id, null)).Success);
+
+        var archived = (await clients.GetPowersOfAttorneyAsync(client.Id, true)).Single();
+        Fails(await clients.SavePowerOfAttorneyAsync(archived, h.TempFile("new.pdf", "new scan")), "Err_Archived");
+        Assert.False(Directory.Exists(Path.Combine(h.Paths.FilesDirectory, "Attachments", "poa")));
     }
 
     [Fact]

@@ -160,7 +160,8 @@ public sealed partial class ContractFormViewModel : ViewModelBase, ISubPage
             FeeNotes = c.FeeNotes ?? "";
             _renewedFrom = c.RenewedFromId;
             foreach (var i in c.Installments.OrderBy(i => i.DueDate))
-                AddRow(new InstallmentEdit { Id = i.Id, DueDate = i.DueDate, Amount = Money.Format(i.Amount) });
+                AddRow(new InstallmentEdit { Id = i.Id, DueDate = i.DueDate, Amount = Money.Format(i.Amount),
+                                             IsLocked = i.InvoiceId is not null });
             NewFile = null;
             CurrentFile = c.File?.OriginalName;
             CustomFieldsForm.Load(await _customFields.GetDefinitionsAsync("contracts"), c.CustomFields,

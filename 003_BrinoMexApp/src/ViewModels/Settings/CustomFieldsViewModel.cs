@@ -320,6 +320,10 @@ public sealed partial class CustomFieldsViewModel(
 
     public bool IsDropdown => EditType?.Type == CustomFieldType.Dropdown;
     /// <summary>
+    /// True while an existing field is edited; its type can no longer change.
+    /// </summary>
+    public bool IsEditingExisting => EditingId is not null;
+    /// <summary>
     /// Checkbox fields cannot be marked required; every other type can.
     /// </summary>
     public bool CanBeRequired => EditType?.Type != CustomFieldType.Boolean;

@@ -134,11 +134,11 @@ public sealed partial class LookupListViewModel : ViewModelBase, IPageViewModel
     private async Task ReloadAsync()
     {
         var ar = _localization.IsArabic;
-        var items = await _lookups.GetItemsAsync(Definition.Key);
+        var items = await _lookups.GetItemsAsync(Definition.Key, includeInactive: true);
         // A list without a parent uses an empty collection, so Name below yields null for every
         // row.
-        var parents = Definition.ParentListKey is { } pk ? await _lookups.GetItemsAsync(pk) : [];
-        var seconds = Definition.SecondaryParentListKey is { } sk ? await _lookups.GetItemsAsync(sk) : [];
+        var parents = Definition.ParentListKey is { } pk ? await _lookups.GetItemsAsync(pk, includeInactive: true) : [];
+        var seconds = Definition.SecondaryParentListKey is { } sk ? await _lookups.GetItemsAsync(sk, includeInactive: true) : [];
 
         // Returns null when the id is null or not in the list, since a null Guid? never equals an
         // item's Id; a disabled parent gets the short "disabled" suffix so the grid shows that it

@@ -107,8 +107,9 @@ public sealed class ModulesSettingsViewModel : ViewModelBase, IPageViewModel
     private Task ToggleAsync(ModuleRowViewModel row, string property) => RunAsync(async () =>
     {
         // Example: unticking a row makes IsEnabled false and shows the confirmation; declining
-        // reverts it to true without calling the service.
-        if (!row.IsEnabled && !Dialogs.Confirm(
+        // reverts it to true without calling the service. A sidebar tick needs no confirmation.
+        var sidebar = property == nameof(ModuleRowViewModel.ShowInSidebar);
+        if (!sidebar && !row.IsEnabled && !Dialogs.Confirm(
             T("Modules_DisableTitle"),
             Text.Format("Modules_DisableConfirm", row.Name),
             T("Common_Disable"), destructive: true))
@@ -117,12 +118,15 @@ public sealed class ModulesSettingsViewModel : ViewModelBase, IPageViewModel
             return;
         }
 
-        var result = await _modules.SetEnabledAsync(row.Key, row.IsEnabled);
+        var value = sidebar ? row.ShowInSidebar : row.IsEnabled;
+        var result = sidebar
+            ? await _modules.SetSidebarVisibleAsync(row.Key, value)
+            : await _modules.SetEnabledAsync(row.Key, value);
         if (!Check(result))
         {
-            // When Check rejects the result, the toggle is flipped back; for example, a failed
-            // disable restores true.
-            row.Revert(property, !row.IsEnabled);
+            // When Check rejects the result, the changed toggle is flipped back; for example, a
+            // failed disable restores true.
+            row.Revert(property, !value);
         }
         else
         {
