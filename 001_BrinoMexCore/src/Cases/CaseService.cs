@@ -238,6 +238,7 @@ namespace BrinoMex.Core.Cases
             // الرقم يُصدره الترقيم مرة واحدة، والحالة تُغيَّر عبر السجل لا هنا.
             c.Number = existing.Number;
             c.StatusId = existing.StatusId;
+            c.IsArchived = existing.IsArchived;
             // المراحل لصفحتها الخاصة، فلا تُدار من نموذج بيانات القضية.
             c.Stages = existing.Stages;
             // History, creation stamp and stages come from the stored case, so values posted from

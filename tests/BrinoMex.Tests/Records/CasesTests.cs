@@ -34,9 +34,11 @@ public class CasesTests
         edit.TeamIds = [lawyer.Id, lawyer.Id, helper.Id];
         edit.Opponents = [new CaseParty { Name = " شركة الخصم ", RoleId = await h.LookupAsync("PartyRoles", "defendant") }, new CaseParty { Name = " " }];
         edit.Number = "X";
+        edit.IsArchived = true;
         Assert.True((await cases.UpdateAsync(edit)).Success);
 
         var stored = (await cases.GetAsync(c.Id))!;
+        Assert.False(stored.IsArchived);
         Assert.Equal([lawyer.Id], stored.TeamIds);
         Assert.Equal("شركة الخصم", stored.Opponents.Single().Name);
         Assert.Equal(c.Number, stored.Number);
