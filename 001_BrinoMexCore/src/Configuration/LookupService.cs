@@ -329,7 +329,9 @@ public sealed partial class LookupService : ILookupService
             var defaults = DefaultConfiguration.For(def.Key);
             foreach (var item in restored[def.Key].Where(i => i.Code != null))
             {
-                var defaultItem = defaults.First(d => d.Code == item.Code);
+                var defaultItem = defaults.FirstOrDefault(d => d.Code == item.Code);
+                if (defaultItem == null)
+                    continue;
                 if (def.ParentListKey is { } parentKey && defaultItem.ParentCode != null)
                     item.ParentId = restored[parentKey].First(d => d.Code == defaultItem.ParentCode).Id;
                 if (def.SecondaryParentListKey is { } secondaryKey && defaultItem.SecondaryParentCode != null)

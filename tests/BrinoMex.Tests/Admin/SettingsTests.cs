@@ -5,6 +5,7 @@
  */
 using BrinoMex.Core.Abstractions;
 using BrinoMex.Core.Audit;
+using BrinoMex.Core.Cases;
 using BrinoMex.Core.Common;
 using BrinoMex.Core.Configuration;
 using BrinoMex.Core.CustomFields;
@@ -16,6 +17,7 @@ using BrinoMex.Core.Office;
 using BrinoMex.Core.Security;
 using BrinoMex.Core.Staff;
 using BrinoMex.Tests.Support;
+using static BrinoMex.Tests.Records.RecordsSeed;
 
 namespace BrinoMex.Tests.Admin;
 
@@ -48,6 +50,24 @@ public class SettingsTests
         Assert.False((await host.Get<ICustomFieldService>().GetDefinitionsAsync("clients", includeInactive: true)).Single(f => f.Id == field.Id).IsActive);
         Assert.DoesNotContain(await host.Get<ILookupService>().GetItemsAsync(LookupKeys.DocumentTypes, true), i => i.NameAr == "صنف جديد");
         Assert.Contains(await host.Get<IAuditService>().QueryAsync(null, null, null, null), e => e.Action == "RestoreDefaults");
+    }
+
+    [Fact]
+    public async Task RestoreDefaults_KeepsAnItemInUseWhoseCodeIsNoLongerADefault_Disabled()
+    {
+        using var host = new TestHost();
+        var retired = new LookupItem { Code = "retired", NameAr = "نوع قديم" };
+        await host.Get<ILookupStore>().SaveAsync(LookupKeys.CaseTypes, [retired]);
+        await host.SignInAdminAsync();
+        Ok(await host.Get<ICaseService>().CreateAsync(new Case
+        {
+            Subject = "مطالبة", ClientId = (await host.ClientAsync()).Id, TypeId = retired.Id,
+            StatusId = await host.LookupAsync(LookupKeys.CaseStatuses, "new"),
+        }));
+
+        await host.Get<IConfigurationService>().RestoreDefaultsAsync();
+
+        Assert.False((await host.Get<ILookupService>().GetItemsAsync(LookupKeys.CaseTypes, true)).Single(i => i.Id == retired.Id).IsActive);
     }
 
     [Fact]
