@@ -209,6 +209,7 @@ public sealed class DocumentService : IDocumentService
         d.TemplateId = existing.TemplateId;
         d.CreatedAt = existing.CreatedAt;
         d.CreatedBy = existing.CreatedBy;
+        d.IsArchived = existing.IsArchived;
         d.UpdatedAt = DateTime.Now;
         d.UpdatedBy = session.Current?.User.Id;
 
