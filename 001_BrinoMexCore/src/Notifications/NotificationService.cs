@@ -70,9 +70,9 @@ public sealed class NotificationService : INotificationService
     {
         var userId = _session.Current?.User.Id;
         if (userId is null) return;
-        // Only notifications stored with this user's id are updated, each with its own UpdateAsync
+        // Notifications addressed to this user or to everyone are updated, each with its own UpdateAsync
         // call, and Changed is raised once at the end.
-        var unread = await _repository.FindAsync(n => n.UserId == userId && !n.IsRead);
+        var unread = await _repository.FindAsync(n => (n.UserId == null || n.UserId == userId) && !n.IsRead);
         foreach (var notification in unread)
         {
             notification.IsRead = true;

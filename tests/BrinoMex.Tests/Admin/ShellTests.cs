@@ -85,8 +85,8 @@ public class ShellTests
         Assert.Equal(2, await notifications.UnreadCountAsync());
 
         await notifications.MarkAllReadAsync();
-        Assert.True((await notifications.GetForCurrentUserAsync()).Single(n => n.Title == "mine").IsRead);
-        Assert.Equal(1, await notifications.UnreadCountAsync());
+        Assert.All(await notifications.GetForCurrentUserAsync(), n => Assert.True(n.IsRead));
+        Assert.Equal(0, await notifications.UnreadCountAsync());
         Assert.Single(await notifications.GetForCurrentUserAsync(max: 1));
     }
 
