@@ -185,6 +185,9 @@ public sealed class DateField : Control
         // Clears the entry when the field is unloaded, so a field that has been removed cannot
         // keep its form marked as invalid.
         Unloaded += (_, _) => InvalidInputs.Set(DataContext, this, false);
+        // Restores the entry when the field is loaded again, so text that is still invalid keeps
+        // its form marked as invalid.
+        Loaded += (_, _) => InvalidInputs.Set(DataContext, this, IsInvalid);
     }
 
     protected override int VisualChildrenCount => 1;
