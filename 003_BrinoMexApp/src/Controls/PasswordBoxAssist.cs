@@ -14,7 +14,19 @@ public static class PasswordBoxAssist
 {
     public static readonly DependencyProperty BoundPasswordProperty =
         DependencyProperty.RegisterAttached("BoundPassword", typeof(string), typeof(PasswordBoxAssist),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnBoundPasswordChanged, CoerceBoundPassword));
+
+    // Coercion runs even when the bound value equals the default, so the handler is attached
+    // whenever a binding supplies a value, not only when the value changes.
+    static object CoerceBoundPassword(DependencyObject d, object baseValue)
+    {
+        if (d is PasswordBox pb)
+        {
+            pb.PasswordChanged -= OnPasswordChanged;
+            pb.PasswordChanged += OnPasswordChanged;
+        }
+        return baseValue;
+    }
 
     static readonly DependencyProperty IsUpdatingProperty =
         DependencyProperty.RegisterAttached("IsUpdating", typeof(bool), typeof(PasswordBoxAssist));
