@@ -44,6 +44,11 @@ public sealed partial class CaseListViewModel : ViewModelBase, ISubPage
     /// their own reload.
     /// </summary>
     private bool _initializing;
+    /// <summary>
+    /// Raised at the start of each search; a search whose number is no longer current discards its
+    /// results instead of touching Rows.
+    /// </summary>
+    private int _reloadVersion;
 
     public CaseListViewModel(
         UiContext ui, CasesPageViewModel host, ICaseService cases, ILookupService lookups,
@@ -175,6 +180,7 @@ public sealed partial class CaseListViewModel : ViewModelBase, ISubPage
 
     private async Task ReloadAsync()
     {
+        var version = ++_reloadVersion;
         // CaseDisplay is loaded again before every search, so each row is built from freshly
         // loaded names, statuses and types.
         await _display.LoadAsync();
@@ -189,13 +195,13 @@ public sealed partial class CaseListViewModel : ViewModelBase, ISubPage
             Open = OpenFilter?.Open,
             IncludeArchived = IncludeArchived
         });
-        Rows.Clear();
+        var built = new List<CaseRow>();
         foreach (var c in rows)
         {
             // A case with no status looks up Guid.Empty; when no status is found, status stays
             // null and the row gets an empty name and a null color.
             _display.Statuses.TryGetValue(c.StatusId ?? Guid.Empty, out var status);
-            Rows.Add(new CaseRow(c,
+            built.Add(new CaseRow(c,
                 _display.ClientNames.GetValueOrDefault(c.ClientId, ""),
                 _display.Name(_display.Types, c.TypeId),
                 status?.DisplayName(_display.Arabic) ?? "",
@@ -203,6 +209,10 @@ public sealed partial class CaseListViewModel : ViewModelBase, ISubPage
                 await _display.StaffNameAsync(c.ResponsibleLawyerId),
                 _display.CourtText(c.CurrentStage)));
         }
+        if (version != _reloadVersion) return;
+        Rows.Clear();
+        foreach (var row in built)
+            Rows.Add(row);
         // Count is set only after all rows are added, so it matches the rows that were just built.
         Count = Rows.Count;
     }
