@@ -38,6 +38,9 @@ public sealed partial class DocumentListViewModel : ViewModelBase, ISubPage
     /// </summary>
     private bool _initializing;
 
+    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
+    private int _reloadVersion;
+
     [ObservableProperty] private string _search = "";
     [ObservableProperty] private LookupOption? _typeFilter;
     [ObservableProperty] private LookupOption? _clientFilter;
@@ -109,6 +112,7 @@ public sealed partial class DocumentListViewModel : ViewModelBase, ISubPage
 
     private async Task ReloadAsync()
     {
+        var version = ++_reloadVersion;
         // A null TypeId or ClientId leaves that field unfiltered.
         var entries = await _documents.SearchAsync(new DocumentQuery
         {
@@ -123,6 +127,9 @@ public sealed partial class DocumentListViewModel : ViewModelBase, ISubPage
         var clientNames = await _clients.GetNamesAsync();
         var rows = await DocumentRow.BuildAsync(
             entries, _lookups, clientNames, (k, a) => Text.Format(k, a), _localization.IsArabic);
+
+        if (version != _reloadVersion)
+            return;
 
         // The collection is refilled in place because Rows is get-only, so bindings keep the same
         // instance.
