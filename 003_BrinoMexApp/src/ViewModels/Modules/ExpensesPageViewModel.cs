@@ -314,7 +314,7 @@ public sealed partial class ExpensesPageViewModel : ViewModelBase, IPageViewMode
         CaseOptions.Clear();
         CaseOptions.Add(new CaseChoice(null, T("Common_None")));
         // Without the cases module or view permission, only None is listed, so an existing CaseId
-        // maps to None and SaveAsync writes it as null.
+        // maps to None here and SaveAsync keeps the stored CaseId.
         if (CasesAvailable)
         {
             foreach (var o in await _cases.GetOptionsAsync(e.CaseId))
@@ -346,7 +346,7 @@ public sealed partial class ExpensesPageViewModel : ViewModelBase, IPageViewMode
         Billable = e.Billable;
         NewFile = null;
         CurrentFile = e.ReceiptFile?.OriginalName;
-        ClientEnabled = Case?.Id is null;
+        ClientEnabled = Case?.Id is null && (CasesAvailable || e.CaseId is null);
         _loadingEditor = false;
 
         // A new expense loads the field definitions with no values.
@@ -410,14 +410,15 @@ public sealed partial class ExpensesPageViewModel : ViewModelBase, IPageViewMode
         }
 
         var editing = _original.Id != Guid.Empty;
+        var caseId = CasesAvailable ? Case?.Id : _original.CaseId;
         var entity = new Expense
         {
             Id = _original.Id,
             Date = Date ?? DateTime.Today,
             CategoryId = Category?.Id,
             Amount = amount,
-            CaseId = Case?.Id,
-            ClientId = Case?.Id is null ? Client?.Id : null,
+            CaseId = caseId,
+            ClientId = caseId is null ? Client?.Id : null,
             Description = Description,
             MethodId = Method?.Id,
             PaidById = Payer?.Id,
