@@ -189,7 +189,7 @@ public sealed partial class InvoiceFormViewModel : ViewModelBase, ISubPage
             : Money.Format(_original.Discount).Replace(",", "");
         // A match on the stored rate id wins; the default rate and then the first entry are
         // reached only when that search finds nothing.
-        TaxRate = TaxRates.FirstOrDefault(r => r.Id == _original.TaxRateId)
+        TaxRate = TaxRates.FirstOrDefault(r => r.Id is not null && r.Id == _original.TaxRateId)
                   ?? (IsNew && _tax.Enabled
                       ? TaxRates.FirstOrDefault(r => r.Id == _tax.DefaultRate?.Id)
                       : null) ?? TaxRates[0];
@@ -229,9 +229,9 @@ public sealed partial class InvoiceFormViewModel : ViewModelBase, ISubPage
     /// </summary>
     private async Task LoadClientDataAsync()
     {
-        // During load the stored case is kept; after a client change the current selection is kept
-        // if the new client's list contains it, else the stored case, else "none".
-        Guid? keep = _loading ? _original.CaseId : Case?.Id;
+        // During load, or before any case is chosen, the stored case is kept; otherwise the current
+        // selection, "none" included, is kept if the new client's list contains it, else "none".
+        Guid? keep = _loading || Case is null ? _original.CaseId : Case.Id;
         CaseOptions.Clear();
         CaseOptions.Add(new CaseChoice(null, T("Common_None")));
         BillableExpenses.Clear();
@@ -244,7 +244,7 @@ public sealed partial class InvoiceFormViewModel : ViewModelBase, ISubPage
         if (CasesAvailable)
             foreach (var c in await cases.SearchAsync(new CaseQuery { ClientId = cid }))
                 CaseOptions.Add(new CaseChoice(c.Id, c.Number + " — " + c.Subject));
-        Case = CaseOptions.FirstOrDefault(c => c.Id == (keep ?? _original.CaseId)) ?? CaseOptions[0];
+        Case = CaseOptions.FirstOrDefault(c => c.Id == keep) ?? CaseOptions[0];
 
         if (!ExpensesAvailable)
             return;
