@@ -107,6 +107,9 @@ public sealed partial class ReportsViewModel : ViewModelBase, IPageViewModel
     /// <summary>"N rows" once run, nothing before.</summary>
     [ObservableProperty] private string resultInfo = "";
 
+    /// <summary>The filter line captured when the last result was produced.</summary>
+    private string resultFilters = "";
+
     /// <summary>The summary tiles of the last run.</summary>
     public ObservableCollection<DetailField> Summary { get; } = [];
 
@@ -288,6 +291,7 @@ public sealed partial class ReportsViewModel : ViewModelBase, IPageViewModel
             // The summary tiles are filled from the table's summary pairs, taking each label and
             // value in that order.
             DetailFields.Fill(Summary, table.Summary.Select(s => new DetailField(s.Item1, s.Item2)));
+            resultFilters = FilterText();
             Result = view;
             // The row count is set only after a successful run. Before any run it stays empty.
             ResultInfo = Text.Format("Report_RowCount", table.Rows.Count);
@@ -314,14 +318,14 @@ public sealed partial class ReportsViewModel : ViewModelBase, IPageViewModel
 
     /// <summary>
     /// Works from the last result and its preformatted cells. The title block carries the filter
-    /// line from FilterText.
+    /// line captured when that result was produced.
     /// </summary>
     [RelayCommand]
     private void Print()
     {
         if (Result is null) return;
         var table = Result.Table;
-        var document = print.NewDocument().Title(table.Title, FilterText());
+        var document = print.NewDocument().Title(table.Title, resultFilters);
         // An empty result prints a no-rows note instead of an empty grid. More than seven columns
         // lowers the last grid argument from 10.5 to 9.5, so eight columns give 9.5 and seven give
         // 10.5.
