@@ -129,6 +129,7 @@ public sealed partial class SessionEditorViewModel : ViewModelBase
         _loading = true;
         Case = CaseOptions.FirstOrDefault(c => c.Id == caseId);
         Date = date ?? DateTime.Today; Time = "09:00"; Type = null;
+        Court = null; Circuit = null; Circuits.Clear();
         // Index 0 is always the null-id "none" entry, so a new hearing starts with no lawyer.
         Lawyer = Lawyers.FirstOrDefault();
         Notes = null;
