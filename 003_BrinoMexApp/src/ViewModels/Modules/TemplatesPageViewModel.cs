@@ -152,16 +152,25 @@ public sealed partial class TemplatesPageViewModel : ViewModelBase, IPageViewMod
         await ReloadAsync();
     });
 
+    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
+    private int _reloadVersion;
+
     private async Task ReloadAsync()
     {
+        var version = ++_reloadVersion;
         var arabic = _localization.IsArabic;
         // Types are keyed by Id so each row's type name is one lookup; ToDictionary throws if two
         // items share an Id.
         var types = (await _lookups.GetItemsAsync("DocumentTypes", true))
             .ToDictionary(item => item.Id, item => item);
 
+        var found = await _templates.SearchAsync(Search, IncludeArchived);
+        if (version != _reloadVersion)
+        {
+            return;
+        }
         Rows.Clear();
-        foreach (var template in await _templates.SearchAsync(Search, IncludeArchived))
+        foreach (var template in found)
         {
             // A template with no TypeId, or with an id missing from the lookup, gets an empty type
             // name.
