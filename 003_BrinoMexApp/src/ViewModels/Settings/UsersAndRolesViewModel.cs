@@ -233,6 +233,7 @@ public sealed partial class UsersAndRolesViewModel : ViewModelBase, IPageViewMod
         // Guid.Empty as the RoleId.
         EditRole = RoleOptions.FirstOrDefault(r => r.Id == u.RoleId);
         EditActive = u.IsActive;
+        EditMustChange = u.MustChangePassword;
         ResetTarget = null;
         ErrorMessage = SuccessMessage = null;
         IsUserEditorOpen = true;
