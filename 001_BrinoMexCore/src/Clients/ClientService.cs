@@ -246,11 +246,12 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         if (errors.Count > 0)
             return OperationResult.Fail(errors.ToArray());
 
-        // The number and the creation stamps always come from the stored record, whatever the form
-        // sent.
+        // The number, the creation stamps and the archive flag always come from the stored record,
+        // whatever the form sent.
         client.Number = existing.Number;
         client.CreatedAt = existing.CreatedAt;
         client.CreatedBy = existing.CreatedBy;
+        client.IsArchived = existing.IsArchived;
         client.UpdatedAt = DateTime.Now;
         client.UpdatedBy = session.Current?.User.Id;
 
@@ -408,6 +409,7 @@ public sealed partial class ClientService(IRepository<Client> clients, IReposito
         {
             poa.CreatedAt = existing.CreatedAt;
             poa.CreatedBy = existing.CreatedBy;
+            poa.IsArchived = existing.IsArchived;
             poa.UpdatedAt = DateTime.Now;
             poa.UpdatedBy = session.Current?.User.Id;
 

@@ -321,6 +321,7 @@ public sealed class ContractService(
         c.RenewedFromId = existing.RenewedFromId;
         c.File = newFilePath is null ? existing.File : await store.SaveAsync(newFilePath, "contracts", "Attachments");
         c.IsCancelled = false; // cancellation goes through its own action
+        c.IsArchived = existing.IsArchived;
         c.CreatedAt = existing.CreatedAt;
         c.CreatedBy = existing.CreatedBy;
         c.UpdatedAt = DateTime.Now;

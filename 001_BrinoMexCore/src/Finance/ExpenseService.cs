@@ -161,11 +161,12 @@ public sealed class ExpenseService : IExpenseService
         var errors = await ValidateAsync(e, existing, newReceiptPath);
         errors.AddRange(await ValidateCustomFieldsAsync(e, existing));
         if (errors.Count > 0) { return OperationResult.Fail(errors.Distinct().ToArray()); }
-        // Invoice link and creation stamps are copied from the stored record so an edit cannot
-        // change them. Without a new receipt path, the existing receipt file is kept.
+        // Invoice link, creation stamps and archive flag are copied from the stored record so an edit
+        // cannot change them. Without a new receipt path, the existing receipt file is kept.
         e.InvoiceId = existing.InvoiceId;
         e.ReceiptFile = newReceiptPath == null ? existing.ReceiptFile : await _store.SaveAsync(newReceiptPath, "expenses", "Attachments");
         e.CreatedAt = existing.CreatedAt; e.CreatedBy = existing.CreatedBy;
+        e.IsArchived = existing.IsArchived;
         e.UpdatedAt = DateTime.Now; e.UpdatedBy = _session.Current?.User.Id;
         // The change description is built from the stored record and the edited one before the
         // update is saved. A receipt replacement is appended with a " · " separator, or stands

@@ -162,12 +162,13 @@ public sealed class InvoiceService(
         }
         else
         {
-            // Contract links and creation stamps are copied from the stored invoice, ignoring
-            // whatever the caller sent.
+            // Contract links, creation stamps and the archive flag are copied from the stored invoice,
+            // ignoring whatever the caller sent.
             i.ContractId = existing.ContractId;
             i.InstallmentId = existing.InstallmentId;
             i.CreatedAt = existing.CreatedAt;
             i.CreatedBy = existing.CreatedBy;
+            i.IsArchived = existing.IsArchived;
             i.UpdatedAt = DateTime.Now;
             i.UpdatedBy = session.Current?.User.Id;
             var changes = await describer.DescribeAsync(existing, i);

@@ -188,6 +188,7 @@ public sealed class PaymentService(
 
         r.Number = existing.Number; // Sequential; cannot go missing.
         r.IsCancelled = false; // Cancelling goes through Cancel, which records why.
+        r.IsArchived = existing.IsArchived;
         r.CreatedAt = existing.CreatedAt;
         r.CreatedBy = existing.CreatedBy;
         r.UpdatedAt = DateTime.Now;

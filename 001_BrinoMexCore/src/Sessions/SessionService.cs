@@ -209,6 +209,7 @@ public sealed class SessionService : ISessionService
         s.NextSessionId = existing.NextSessionId;
         // Safe to set false because a cancelled session was rejected above.
         s.IsCancelled = false;
+        s.IsArchived = existing.IsArchived;
         s.CreatedAt = existing.CreatedAt;
         s.CreatedBy = existing.CreatedBy;
         s.UpdatedAt = DateTime.Now;

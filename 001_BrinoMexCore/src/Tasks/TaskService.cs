@@ -273,6 +273,7 @@ public sealed class TaskService(
         // Creation data always comes from the stored record, so an update cannot change it.
         t.CreatedAt = existing.CreatedAt;
         t.CreatedBy = existing.CreatedBy;
+        t.IsArchived = existing.IsArchived;
         t.UpdatedAt = DateTime.Now;
         t.UpdatedBy = session.Current?.User.Id;
 

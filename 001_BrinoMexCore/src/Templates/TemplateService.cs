@@ -122,6 +122,7 @@ public sealed class TemplateService(
         // this method.
         t.File = newFilePath is null ? existing.File : await store.SaveAsync(newFilePath, "", Area);
         t.CreatedAt = existing.CreatedAt; t.CreatedBy = existing.CreatedBy;
+        t.IsArchived = existing.IsArchived;
         t.UpdatedAt = DateTime.Now; t.UpdatedBy = session.Current?.User.Id;
         // The describer compares old and new before the save. The file-replacement note is joined
         // to its output with " · ", or stands alone when the description is empty.
