@@ -246,14 +246,15 @@ public sealed partial class DocumentFormViewModel : ViewModelBase, ISubPage
                 return;
             }
             // When a case is chosen, ClientId is saved as null even if a client is still selected.
-            // A missing date falls back to today.
+            // Without the case list the stored case is kept. A missing date falls back to today.
+            var caseId = CasesAvailable ? Case?.Id : _original.CaseId;
             var doc = new LegalDocument
             {
                 Id = _original.Id,
                 Title = DocTitle,
                 TypeId = Type?.Id,
-                CaseId = Case?.Id,
-                ClientId = Case?.Id is not null ? null : Client?.Id,
+                CaseId = caseId,
+                ClientId = caseId is not null ? null : Client?.Id,
                 Date = Date ?? DateTime.Today,
                 Description = Description,
                 CustomFields = CustomFieldsForm.Collect(_original.CustomFields),

@@ -327,7 +327,7 @@ public sealed partial class InvoiceFormViewModel : ViewModelBase, ISubPage
         {
             Id = _original.Id,
             ClientId = Client?.Id ?? Guid.Empty,
-            CaseId = Case?.Id,
+            CaseId = CasesAvailable ? Case?.Id : _original.CaseId,
             CategoryId = Category?.Id,
             IssueDate = IssueDate ?? DateTime.Today,
             DueDate = DueDate,
