@@ -47,6 +47,8 @@ public sealed partial class TasksPageViewModel : ViewModelBase, IPageViewModel
     /// without starting four searches.
     /// </summary>
     private bool _initializing;
+    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
+    private int _reloadVersion;
 
     public TasksPageViewModel(UiContext ui, IServiceProvider services, ITaskService tasks,
         IClientService clients, ILookupService lookups, IStaffService staff,
@@ -156,6 +158,7 @@ public sealed partial class TasksPageViewModel : ViewModelBase, IPageViewModel
 
     private async Task ReloadAsync()
     {
+        var version = ++_reloadVersion;
         // A null View is searched as All. IncludeCompleted is passed as IncludeFinal.
         var entries = await _tasks.SearchAsync(new TaskQuery
         {
@@ -171,6 +174,7 @@ public sealed partial class TasksPageViewModel : ViewModelBase, IPageViewModel
         // lookups and staff.
         var names = await _clients.GetNamesAsync();
         var rows = await TaskRow.BuildAsync(entries, _lookups, _staff, names, _localization.IsArabic);
+        if (version != _reloadVersion) return;
         // Rows is cleared only after every await has finished, so the previous list stays visible
         // until the new rows are ready.
         Rows.Clear();
