@@ -20,17 +20,17 @@ using BrinoMex.Core.Security;
 namespace BrinoMex.Core.Finance;
 
 /// <summary>
-/// Contracts (G7-13: <c>PRD-Contracts.md</c>). Contracts are handled much like cases. There is
+/// Contracts. Contracts are handled much like cases. There is
 /// CRUD with no hard deletion: cancellation needs a reason, and archiving runs the usual blocker
 /// check. On top of that sits a lifecycle (active → expired by date), an optional attachment,
-/// and an installment schedule (PRD §SCHED) where the user can issue an invoice for each row.
+/// and an installment schedule where the user can issue an invoice for each row.
 ///
-/// Access: a contract linked to a case sits behind that case's standard assignment rules
-/// (PRD §7.4). This is the same <see cref="ICaseAccessPolicy"/> that guards the case record
+/// Access: a contract linked to a case sits behind that case's standard assignment rules.
+/// This is the same <see cref="ICaseAccessPolicy"/> that guards the case record
 /// itself, with nothing added per contract. A standalone contract (no case) only needs the
 /// module permission.
 ///
-/// Renewal (PRD §G7-13.k) keeps the old contract in place. <see cref="Contract.RenewedFromId"/>
+/// Renewal keeps the old contract in place. <see cref="Contract.RenewedFromId"/>
 /// just links the new record back to the one it superseded.
 /// </summary>
 public sealed class ContractService(
@@ -57,7 +57,7 @@ public sealed class ContractService(
     /// </summary>
     private const string Area = "Contracts";
 
-    /// <summary>PRD §G7-13.g: how many installment rows a contract schedule can carry.</summary>
+    /// <summary>How many installment rows a contract schedule can carry.</summary>
     public const int MaxInstallments = 120;
 
     /// <summary>
@@ -77,7 +77,7 @@ public sealed class ContractService(
     }
 
     /// <summary>
-    /// PRD §G7-13.c: cancellation always wins over the date. "Expired" simply means a fixed end
+    /// Cancellation always wins over the date. "Expired" simply means a fixed end
     /// date in the past relative to today.
     /// </summary>
     public static ContractStatus StatusOf(Contract c, DateTime today) => c switch
@@ -88,7 +88,7 @@ public sealed class ContractService(
     };
 
     /// <summary>
-    /// PRD §G7-13.h: each schedule row derives its progress from the single issued invoice it is
+    /// Each schedule row derives its progress from the single issued invoice it is
     /// bound to (if any). Without one, the row is pending or overdue by its due date, or cancelled
     /// with the contract. With one, it is partially paid or paid according to the ledger totals.
     /// </summary>
@@ -218,7 +218,7 @@ public sealed class ContractService(
         // Clean runs first so validation sees trimmed text, date-only values, rounded amounts and
         // an id on every row.
         Clean(c);
-        // PRD §G7-13.i: a pasted row is only ever a template. Whatever invoice an
+        // A pasted row is only ever a template. Whatever invoice an
         // existing contract already had bound to it has no meaning here.
         foreach (var i in c.Installments)
         {
@@ -229,7 +229,7 @@ public sealed class ContractService(
         // stricter checks for archived clients and renewal sources.
         var errors = await ValidateAsync(c, null, filePath);
 
-        // PRD §12.4: custom fields validate with the record itself.
+        // Custom fields validate with the record itself.
         errors.AddRange(await ValidateCustomFieldsAsync(c, null));
 
         // Errors from both validators are merged and de-duplicated, so a message raised twice
@@ -269,11 +269,11 @@ public sealed class ContractService(
 
         Clean(c);
 
-        // PRD §G7-13.b: a contract's client is part of its identity. Pinning it here rather than
+        // A contract's client is part of its identity. Pinning it here rather than
         // just leaving the form's control locked keeps this enforced for any other caller too.
         c.ClientId = existing.ClientId;
 
-        // PRD §G7-13.i: a row already bound to an invoice keeps its date, amount and invoice.
+        // A row already bound to an invoice keeps its date, amount and invoice.
         // Editing them afterwards would just make the two disagree. Adding new rows is fine.
         foreach (var locked in existing.Installments.Where(i => i.InvoiceId is not null))
         {
@@ -310,7 +310,7 @@ public sealed class ContractService(
         // is still accepted.
         var errors = await ValidateAsync(c, existing, newFilePath);
 
-        // PRD §12.4: custom fields validate with the record itself.
+        // Custom fields validate with the record itself.
         errors.AddRange(await ValidateCustomFieldsAsync(c, existing));
 
         if (errors.Count > 0) return OperationResult.Fail([.. errors.Distinct()]);
@@ -553,7 +553,7 @@ public sealed class ContractService(
         var all = await customFields.GetDefinitionsAsync("contracts", true);
         c.CustomFields ??= new Dictionary<string, string>();
 
-        // PRD §12.2 / §12.4: a disabled field is not writable. Keep the value already stored
+        // A disabled field is not writable. Keep the value already stored
         // (if any) but never take new input for it. With no stored value, drop anything posted.
         foreach (var field in all.Where(d => !d.IsActive))
         {

@@ -16,8 +16,8 @@ using BrinoMex.Core.Notifications;
 namespace BrinoMex.Core.Security;
 
 /// <summary>
-/// Sign-in, sign-out and the first-run administrator bootstrap (TECH_DESIGN §4.6).
-/// Fail-closed: a disabled user, an unknown role or a lockout denies access (§10.1, TA-13).
+/// Sign-in, sign-out and the first-run administrator bootstrap.
+/// Fail-closed: a disabled user, an unknown role or a lockout denies access.
 /// </summary>
 public sealed class AuthenticationService : IAuthenticationService
 {
@@ -30,10 +30,10 @@ public sealed class AuthenticationService : IAuthenticationService
     private readonly INotificationService _notifications;
     private readonly ITextProvider _text;
 
-    /// <summary>Failed attempts that trigger a lockout (TA-13).</summary>
+    /// <summary>Failed attempts that trigger a lockout.</summary>
     public const int MaxFailedAttempts = 5;
 
-    /// <summary>How long a lockout lasts (TA-13).</summary>
+    /// <summary>How long a lockout lasts.</summary>
     public static readonly TimeSpan LockoutDuration = TimeSpan.FromMinutes(5);
 
     /// <summary>
@@ -103,7 +103,7 @@ public sealed class AuthenticationService : IAuthenticationService
 
         if (user is null)
         {
-            var masked = SensitiveMask.MaskPrefix(name); // audit must never store a full username (§10.1)
+            var masked = SensitiveMask.MaskPrefix(name); // audit must never store a full username
             using (SystemWriteScope.Enter())
                 await _audit.LogAsync("LoginFailed", Area, _text.Format("Audit_LoginUnknownUser", masked), null, masked);
             return OperationResult<CurrentUserInfo>.Fail(_text.Get("Err_InvalidCredentials")); // never reveal which part failed
@@ -143,7 +143,7 @@ public sealed class AuthenticationService : IAuthenticationService
         if (!user.IsActive)
             return OperationResult<CurrentUserInfo>.Fail(_text.Get("Err_UserDisabled"));
 
-        var role = await _roles.GetByIdAsync(user.RoleId); // no role → deny, fail-closed (§10.1)
+        var role = await _roles.GetByIdAsync(user.RoleId); // no role → deny, fail-closed
         if (role is null)
             return OperationResult<CurrentUserInfo>.Fail(_text.Get("Err_UserHasNoRole"));
 

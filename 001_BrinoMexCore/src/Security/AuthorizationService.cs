@@ -5,7 +5,7 @@
 namespace BrinoMex.Core.Security;
 
 /// <summary>
-/// Answers "may the current user do this?" against the signed-in session (TECH_DESIGN §10.1).
+/// Answers "may the current user do this?" against the signed-in session.
 /// </summary>
 public sealed class AuthorizationService : IAuthorizationService
 {

@@ -9,7 +9,7 @@ using BrinoMex.Core.Modules;
 namespace BrinoMex.Core.Security;
 
 /// <summary>
-/// Permission keys (TECH_DESIGN §10.1). A permission is <c>"{moduleKey}.{action}"</c>;
+/// Permission keys. A permission is <c>"{moduleKey}.{action}"</c>;
 /// action suffixes are always lower-case.
 /// </summary>
 public static class Permissions
@@ -19,13 +19,13 @@ public static class Permissions
     public const string Edit = "edit";
     public const string Delete = "delete";
 
-    /// <summary>Office data, letterhead and backup (§5).</summary>
+    /// <summary>Office data, letterhead and backup.</summary>
     public const string SettingsManage = "settings.manage";
 
     /// <summary>Users and roles.</summary>
     public const string UsersManage = "users.manage";
 
-    /// <summary>See national ID, passport, phone, email in full (§10.1).</summary>
+    /// <summary>See national ID, passport, phone, email in full.</summary>
     public const string SensitiveView = "sensitive.view";
 
     /// <summary>See cases the user is not responsible for.</summary>

@@ -6,7 +6,7 @@ using BrinoMex.Core.Common;
 
 namespace BrinoMex.Core.Security;
 
-/// <summary>A named set of permissions (§10.1). The administrator role can be neither edited nor deleted.</summary>
+/// <summary>A named set of permissions. The administrator role can be neither edited nor deleted.</summary>
 [Collection("Roles")]
 public class Role : EntityBase
 {

@@ -5,7 +5,7 @@
  */
 namespace BrinoMex.Core.Security;
 
-/// <summary>Answers "may this user see sensitive identifiers in full?" (§10.1).</summary>
+/// <summary>Answers "may this user see sensitive identifiers in full?"</summary>
 public interface ISensitiveDataPolicy
 {
     bool CanView { get; }

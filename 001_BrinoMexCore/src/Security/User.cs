@@ -25,7 +25,7 @@ public class User : EntityBase
     public Guid RoleId { get; set; }
     public bool IsActive { get; set; } = true;
 
-    /// <summary>Password hash; see <see cref="IPasswordHasher"/> (§10.1).</summary>
+    /// <summary>Password hash; see <see cref="IPasswordHasher"/>.</summary>
     public string PasswordHash { get; set; } = "";
 
     /// <summary>Forces a password change at the next sign-in (set by an administrator).</summary>
@@ -36,7 +36,7 @@ public class User : EntityBase
     /// </summary>
     public DateTime? LastLoginAt { get; set; }
 
-    // --- Login lockout state (TA-13) --------------------------------------------
+    // --- Login lockout state --------------------------------------------------
     public int FailedLoginAttempts { get; set; }
 
     /// <summary>Failed attempts since the account last signed in successfully — drives the

@@ -94,7 +94,7 @@ public sealed partial class UserService : IUserService
         bool IsAdmin(Guid roleId) => allRoles.Any(r => r.Id == roleId && r.IsAdministrator);
 
         // Refuse any change that would leave the system with no active administrator —
-        // nobody could manage users or settings any more (TECH_DESIGN §13.1).
+        // nobody could manage users or settings any more.
         var wasAdmin = IsAdmin(existing.RoleId) && existing.IsActive;
         var staysAdmin = IsAdmin(user.RoleId) && user.IsActive;
         if (wasAdmin && !staysAdmin)
@@ -167,7 +167,7 @@ public sealed partial class UserService : IUserService
             errors.Add(_text.Get("Err_DuplicateName"));
 
         // The administrator role is locked: if it were renamed or downgraded on edit,
-        // no one could manage users or settings any more (TECH_DESIGN §13.1).
+        // no one could manage users or settings any more.
         var existing = all.FirstOrDefault(r => r.Id == role.Id);
         // Any edit of a stored administrator role is refused outright, whatever fields changed.
         if (existing?.IsAdministrator == true)

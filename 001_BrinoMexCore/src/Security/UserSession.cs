@@ -4,7 +4,7 @@
  */
 namespace BrinoMex.Core.Security;
 
-/// <summary>The signed-in user with the role resolved — what every screen reads (§8).</summary>
+/// <summary>The signed-in user with the role resolved — what every screen reads.</summary>
 public sealed class CurrentUserInfo
 {
     public required User User { get; init; }

@@ -25,9 +25,9 @@ using BrinoMex.Core.Security;
 
 namespace BrinoMex.App.ViewModels.Modules;
 
-/// <summary>Full contract view (PDD §10.4) — a read-only screen in its own sub-page frame.</summary>
+/// <summary>Full contract view — a read-only screen in its own sub-page frame.</summary>
 /// <remarks>
-/// The contract file is opened as a separate file, never embedded (SRS FR-FIN-02). Generating
+/// The contract file is opened as a separate file, never embedded. Generating
 /// from the contract carries the case (or, for a contract without one, the client) into the
 /// document builder.
 /// </remarks>
@@ -90,7 +90,7 @@ public sealed partial class ContractDetailViewModel : ViewModelBase, ISubPage
     public ObservableCollection<DetailField> Fields { get; } = [];
     public ObservableCollection<DetailField> CustomValues { get; } = [];
 
-    /// <summary>The contract's scheduled payments (PDD §10.4.2), with invoice links.</summary>
+    /// <summary>The contract's scheduled payments, with invoice links.</summary>
     public ObservableCollection<InstallmentRow> Installments { get; } = [];
     public ObservableCollection<HistoryRow> ChangeLog { get; } = [];
 
@@ -302,7 +302,7 @@ public sealed partial class ContractDetailViewModel : ViewModelBase, ISubPage
     private Task GenerateAsync()
     {
         if (Entry is null) return Task.CompletedTask;
-        // Carry the case along when there is one (PDD §10.4.6); otherwise the client.
+        // Carry the case along when there is one; otherwise the client.
         var clientId = Entry.Contract.CaseId is not null ? null : (Guid?)Entry.Contract.ClientId;
         return navigator.OpenAsync<TemplatesPageViewModel>("templates",
             p => p.PrepareGenerateAsync(caseId: Entry.Contract.CaseId, clientId: clientId));

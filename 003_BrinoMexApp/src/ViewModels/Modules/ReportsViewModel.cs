@@ -21,7 +21,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace BrinoMex.App.ViewModels.Modules;
 
 /// <summary>
-/// The reports hub (BRD §3.4): a report selects its filter fields, runs to a
+/// The reports hub: a report selects its filter fields, runs to a
 /// results grid, and prints or exports through the shared export helper; the
 /// chosen filters are repeated on both.
 /// </summary>
@@ -128,7 +128,7 @@ public sealed partial class ReportsViewModel : ViewModelBase, IPageViewModel
         ResultInfo = "";
         ErrorMessage = null;
 
-        // Period opening state (BRD §3.4.6): this month..today for the period
+        // Period opening state: this month..today for the period
         // reports, none-to-date for aged invoices, today for the roll.
         if (value is null) return;
         // This is day 1 of the current month and is used only by the period reports below. Every
@@ -298,7 +298,7 @@ public sealed partial class ReportsViewModel : ViewModelBase, IPageViewModel
         });
     }
 
-    // ----- export / print (GUI-SHELL §6) --------------------------------------
+    // ----- export / print -------------------------------------------------
 
     [RelayCommand]
     private Task ExportAsync()

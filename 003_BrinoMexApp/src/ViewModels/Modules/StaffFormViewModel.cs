@@ -79,7 +79,7 @@ public sealed partial class StaffFormViewModel : ViewModelBase, ISubPage
         var ar = _localization.IsArabic;
         if (!IsNew)
         {
-            // HONESTY(§3.6.2): مفقود ⇒ خطأ لا بطاقة بيضاء تُحفظ فتُصفّر السجل.
+            // مفقود ⇒ خطأ لا بطاقة بيضاء تُحفظ فتُصفّر السجل.
             _original = await _staff.GetAsync(_id) ?? throw new InvalidOperationException(T("Err_NotFound"));
         }
         // Raised here because FormTitle reads _original.NameAr, which may have just been replaced.

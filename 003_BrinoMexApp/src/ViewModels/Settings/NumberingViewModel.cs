@@ -14,11 +14,11 @@ using CommunityToolkit.Mvvm.Input;
 namespace BrinoMex.App.ViewModels.Settings;
 
 /// <summary>One row of the numbering editor: a sequence, its prefix and
-/// an always-fresh preview of its next number (spec §5.1 / checklist #4 —
-/// the preview is computed by <c>INumberingService.PreviewNextAsync</c>,
+/// an always-fresh preview of its next number (the preview is
+/// computed by <c>INumberingService.PreviewNextAsync</c>,
 /// never persisted).</summary>
-/// <remarks>MVVM Toolkit's <c>[ObservableProperty]</c> source generator
-/// (SPEC_BrinoMex §17.5). <see cref="Prefix"/> and <see cref="Next"/> get
+/// <remarks>MVVM Toolkit's <c>[ObservableProperty]</c> source generator.
+/// <see cref="Prefix"/> and <see cref="Next"/> get
 /// declared <c>[MemberNotNull]</c> assignments so their string nullability
 /// stays accurate.</remarks>
 public sealed partial class NumberingRow : ObservableObject
@@ -74,7 +74,7 @@ public sealed partial class NumberingViewModel(UiContext ui, INumberingService n
     private Task SaveAsync() => RunAsync(async () =>
     {
         var errors = new List<string>();
-        // Save prefixes only — a preview is never persisted (checklist #4).
+        // Save prefixes only — a preview is never persisted.
         foreach (var row in Rows)
         {
             // Each row is saved on its own, so one failure does not stop the rest. For example,

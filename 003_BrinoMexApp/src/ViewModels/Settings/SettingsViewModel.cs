@@ -17,8 +17,8 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace BrinoMex.App.ViewModels.Settings;
 
-/// <summary>One entry in the settings category rail (spec §25 preserved
-/// verbatim). <see cref="Factory"/> defers creation until selection.</summary>
+/// <summary>One entry in the settings category rail.
+/// <see cref="Factory"/> defers creation until selection.</summary>
 public sealed class SettingsCategory(
     string key, string title, string group, string icon, Func<IPageViewModel> factory)
 {
@@ -34,7 +34,7 @@ public sealed class SettingsCategory(
     public override string ToString() => Title;
 }
 
-/// <summary>The settings hub (spec §25-preserved behavior): the categories
+/// <summary>The settings hub: the categories
 /// rail and the nested-page host for the selected category.</summary>
 public sealed partial class SettingsViewModel(
     UiContext ui, IServiceProvider services,
@@ -44,7 +44,7 @@ public sealed partial class SettingsViewModel(
 {
     public string Title => T("Nav_Settings");
 
-    /// <summary>The rail entries the current login may see (spec §25).</summary>
+    /// <summary>The rail entries the current login may see.</summary>
     public ObservableCollection<SettingsCategory> Categories { get; } = [];
 
     /// <summary>
