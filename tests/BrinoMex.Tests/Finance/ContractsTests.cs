@@ -1,7 +1,7 @@
 /*
  * Contract jobs through the services as AddBrinoMexCore joins them: a contract created and edited
- * with its instalments and file, and renewed (J62); an instalment invoiced once (J63); a contract
- * cancelled (J64); archived and restored (J65); and the rules they rest on.
+ * with its instalments and file, and renewed; an instalment invoiced once; a contract
+ * cancelled; archived and restored; and the rules they rest on.
  */
 using BrinoMex.Core.Files;
 using BrinoMex.Core.Finance;

@@ -1,6 +1,6 @@
 /*
  * Expense jobs through the services as AddBrinoMexCore joins them: an expense recorded and edited
- * with a receipt file, billable to a client (J72); archived, not once billed, and restored (J73);
+ * with a receipt file, billable to a client; archived, not once billed, and restored;
  * and the checks they rest on.
  */
 using BrinoMex.Core.Files;

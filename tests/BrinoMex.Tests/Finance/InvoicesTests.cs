@@ -1,7 +1,7 @@
 /*
  * Invoice jobs through the services as AddBrinoMexCore joins them: a draft with lines, discount,
- * tax and billable expenses (J66); issued, numbered and locked (J67); cancelled, not while it has
- * payments (J68); a draft archived and restored (J69); and the totals and rules they rest on.
+ * tax and billable expenses; issued, numbered and locked; cancelled, not while it has
+ * payments; a draft archived and restored; and the totals and rules they rest on.
  */
 using BrinoMex.Core.Clients;
 using BrinoMex.Core.Finance;

@@ -1,6 +1,6 @@
 /*
  * Receipt jobs through the services as AddBrinoMexCore joins them: a receipt recorded, allocated
- * to invoices and edited (J70); cancelled, freeing its allocations (J71); and the allocation
+ * to invoices and edited; cancelled, freeing its allocations; and the allocation
  * limits and checks they rest on.
  */
 using BrinoMex.Core.Finance;

@@ -1,5 +1,5 @@
 /*
- * Report jobs through the services as AddBrinoMexCore joins them (J74): each report kind run for a
+ * Report jobs through the services as AddBrinoMexCore joins them: each report kind run for a
  * period with its filters, its rows and its summary tiles; the statement's client and the reports a
  * user may not run.
  */

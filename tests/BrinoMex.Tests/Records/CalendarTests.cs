@@ -1,5 +1,5 @@
 /*
- * The calendar job through the services as AddBrinoMexCore joins them (J51): the events of a
+ * The calendar job through the services as AddBrinoMexCore joins them: the events of a
  * period from sessions, tasks, powers of attorney, contracts and instalments, narrowed by lawyer
  * and kind, and the kinds offered as the module switches and the user's permissions allow.
  */

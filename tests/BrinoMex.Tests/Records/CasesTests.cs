@@ -1,8 +1,8 @@
 /*
  * Case jobs through the services as AddBrinoMexCore joins them: a case opened and edited with
- * client, opponents and team (J43), a status change with history (J44), a litigation stage (J45),
- * archive blocked by upcoming sessions, open tasks and unpaid invoices, then restore (J46), the
- * list search (J75), and the rules they rest on, including who sees which case without
+ * client, opponents and team, a status change with history, a litigation stage,
+ * archive blocked by upcoming sessions, open tasks and unpaid invoices, then restore, the
+ * list search, and the rules they rest on, including who sees which case without
  * cases.view_all.
  */
 using BrinoMex.Core.Audit;

@@ -1,7 +1,7 @@
 /*
  * Client jobs through the services as AddBrinoMexCore joins them: a client added and edited with
- * its number (J37), archived once nothing blocks and restored (J38), a power of attorney with its
- * file, whose archived edit stores no new file (J39), the list search (J75), and the rules they
+ * its number, archived once nothing blocks and restored, a power of attorney with its
+ * file, whose archived edit stores no new file, the list search, and the rules they
  * rest on: duplicates, formats, contact.
  */
 using BrinoMex.Core.Clients;

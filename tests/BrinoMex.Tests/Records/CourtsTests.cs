@@ -1,7 +1,7 @@
 /*
- * Court jobs through the services as AddBrinoMexCore joins them: the directory tree (J40), a
- * court's address, phone and notes (J41), and courts and circuits added, renamed and disabled
- * through the lookup lists with their usage (J42), and the parent and length rules they rest on.
+ * Court jobs through the services as AddBrinoMexCore joins them: the directory tree, a
+ * court's address, phone and notes, and courts and circuits added, renamed and disabled
+ * through the lookup lists with their usage, and the parent and length rules they rest on.
  */
 using BrinoMex.Core.Cases;
 using BrinoMex.Core.Configuration;

@@ -1,7 +1,7 @@
 /*
  * Document jobs through the services as AddBrinoMexCore joins them, with small temporary files in
- * the attachment store: a document added with its file as version 1 (J55), a new version (J56), a
- * version's copy saved to a chosen path (J57), archived and restored (J58), the list search (J75),
+ * the attachment store: a document added with its file as version 1, a new version, a
+ * version's copy saved to a chosen path, archived and restored, the list search,
  * and the rules they rest on: title, file, archived case, and cases the user may not see.
  */
 using BrinoMex.Core.Cases;

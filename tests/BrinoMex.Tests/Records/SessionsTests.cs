@@ -1,7 +1,7 @@
 /*
  * Court-session jobs through the services as AddBrinoMexCore joins them: a session scheduled and
- * edited (J47), an outcome with the next hearing created once (J48), a cancellation with its
- * reason (J49), the day's roll (J50), the list search (J75), and the rules they rest on.
+ * edited, an outcome with the next hearing created once, a cancellation with its
+ * reason, the day's roll, the list search, and the rules they rest on.
  */
 using BrinoMex.Core.Cases;
 using BrinoMex.Core.Sessions;

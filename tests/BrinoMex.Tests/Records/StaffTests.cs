@@ -1,6 +1,6 @@
 /*
- * Staff jobs through the services as AddBrinoMexCore joins them: a member added and edited (J35),
- * archived while nothing is open and restored (J36), the list search (J75), and the rules they
+ * Staff jobs through the services as AddBrinoMexCore joins them: a member added and edited,
+ * archived while nothing is open and restored, the list search, and the rules they
  * rest on: civil ID format, duplicates and masking, hire date, the user link, and the open-work
  * blockers.
  */

@@ -1,6 +1,6 @@
 /*
- * Task jobs through the services as AddBrinoMexCore joins them: a task created and edited (J52),
- * completed with the final status (J53), archived and restored (J54), the list search (J75), and
+ * Task jobs through the services as AddBrinoMexCore joins them: a task created and edited,
+ * completed with the final status, archived and restored, the list search, and
  * the rules they rest on: title, status, inactive staff, archived case, the missing final status,
  * and which tasks a user without cases.view_all sees.
  */
