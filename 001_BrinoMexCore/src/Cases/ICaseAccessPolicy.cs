@@ -1,4 +1,5 @@
 /*
+ * Decides which cases the current user may see, as a filter or case by case.
  * Offers visibility both as a reusable predicate for filtering lists and as a single-case test,
  * plus the current user's staff id.
  */
