@@ -22,7 +22,7 @@ public class CaseParty
     public string? Notes { get; set; }
 }
 
-/// <summary>درجة تقاضٍ داخل القضية — مرحلة قضائية مستقلة لها مرجعها (مذكرة 5.6).</summary>
+/// <summary>درجة تقاضٍ داخل القضية — مرحلة قضائية مستقلة لها مرجعها.</summary>
 public class CaseStage
 {
     public Guid Id { get; set; } = Guid.NewGuid();
@@ -53,7 +53,7 @@ public class CaseStatusChange
     public Guid? UserId { get; set; }
 }
 
-/// <summary>القضية — كيان المنظومة المحوري (مذكرة 5.6).</summary>
+/// <summary>القضية — كيان المنظومة المحوري.</summary>
 [Collection("Cases")]
 public class Case : BusinessRecord
 {

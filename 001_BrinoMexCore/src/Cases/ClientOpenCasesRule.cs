@@ -16,7 +16,7 @@ using BrinoMex.Core.Staff;
 
 namespace BrinoMex.Core.Cases;
 
-/// <summary>قضايا مفتوحة الموكل — تمنع أرشفته (مذكرة 17.1).</summary>
+/// <summary>قضايا مفتوحة الموكل — تمنع أرشفته.</summary>
 public sealed class ClientOpenCasesRule : IArchiveRule<Client>
 {
     private readonly IRepository<Case> _cases;

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace BrinoMex.Core.Cases;
 
-/// <summary>من يرى أي قضايا: حقه بصلاحية، وإلا قضاياه هو (مذكرة 20.3).</summary>
+/// <summary>من يرى أي قضايا: حقه بصلاحية، وإلا قضاياه هو.</summary>
 public interface ICaseAccessPolicy
 {
     bool CanViewAll { get; }

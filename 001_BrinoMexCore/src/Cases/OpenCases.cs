@@ -12,7 +12,7 @@ using BrinoMex.Core.Configuration;
 namespace BrinoMex.Core.Cases;
 
 /// <summary>قضايا مفتوحة = الدعاوى التي لم تبلغ حالتها النهائية. تُحسب دائماً
-/// من الدعاوى ولا تُخزَّن (مذكرة 12.4) — اسم «مفتوحة» يبقى ولا يتغيّر منطقه
+/// من الدعاوى ولا تُخزَّن — اسم «مفتوحة» يبقى ولا يتغيّر منطقه
 /// بتغيير عدد الحالات.</summary>
 internal static class OpenCases
 {
