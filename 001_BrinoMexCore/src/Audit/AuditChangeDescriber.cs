@@ -14,7 +14,7 @@ using BrinoMex.Core.Configuration;
 
 namespace BrinoMex.Core.Audit;
 
-// S19 — يصف الفرق بين حالتي السجل (قبل/بعد) اعتماداً على خصائص [AuditField] فقط،
+// يصف الفرق بين حالتي السجل (قبل/بعد) اعتماداً على خصائص [AuditField] فقط،
 // فيطبع أسماء الحقول المترجمة بدل أسماء الخصائص الإنجليزية.
 
 public sealed class AuditChangeDescriber

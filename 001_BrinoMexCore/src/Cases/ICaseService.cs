@@ -11,25 +11,25 @@ using BrinoMex.Core.Configuration;
 namespace BrinoMex.Core.Cases;
 
 /// <summary>
-/// Cases in their Basic variant (S5 — a thin service like S4): one people
+/// Cases in their Basic variant: one people
 /// module, one case core, one status module, one stage module, one
 /// relationship "written by lawyer". Everything organizational arrives later
 /// by composition; LAW_CASE stays the single link between profession and case.
 /// </summary>
 public interface ICaseService
 {
-    /// <summary>Cases narrowed by the current user's access policy (S158): a
+    /// <summary>Cases narrowed by the current user's access policy: a
     /// lawyer without Reports.ViewAll sees only their own assigned cases.</summary>
     Task<IReadOnlyList<Case>> SearchAsync(CaseQuery query);
 
     Task<Case?> GetAsync(Guid id);
 
     /// <summary>True when the case is not archived. Archived cases (and
-    /// archived clients) never receive new facts (FR-044, S164).</summary>
+    /// archived clients) never receive new facts.</summary>
     Task<bool> IsOpenAsync(Case c);
 
     /// <summary>Active cases (plus the current one when editing) as selection
-    /// options; the dialog never invents new options (S158).</summary>
+    /// options; the dialog never invents new options.</summary>
     Task<IReadOnlyList<CaseOption>> GetOptionsAsync(Guid? currentId = null);
 
     /// <summary>
@@ -44,7 +44,7 @@ public interface ICaseService
 
     /// <summary>Saves the editable status-and-stage view: status change (when
     /// it differs and its module is installed), stage update (when installed),
-    /// complexity and stage note (FR-054).</summary>
+    /// complexity and stage note.</summary>
     Task<OperationResult> SaveStageAsync(Guid caseId, CaseStage stage);
 
     /// <summary>

@@ -26,7 +26,7 @@ public interface IClientService
     Task<Client?> GetAsync(Guid id);
 
     /// <summary>Active (unarchived) clients as selection options, plus the
-    /// current one even when archived so edits can keep it (S158).</summary>
+    /// current one even when archived so edits can keep it.</summary>
     Task<IReadOnlyList<ClientOption>> GetOptionsAsync(Guid? currentId = null);
 
     /// <summary>Display name per client id, active and archived — for lists
@@ -56,6 +56,6 @@ public interface IClientService
     Task<IReadOnlyList<(PowerOfAttorney Poa, Client Client)>> GetExpiringPowersOfAttorneyAsync(int days);
 
     /// <summary>Powers with ExpiryDate between the given dates (inclusive), for
-    /// the calendar event panel (S160).</summary>
+    /// the calendar event panel.</summary>
     Task<IReadOnlyList<(PowerOfAttorney Poa, Client Client)>> GetPowersOfAttorneyExpiringBetweenAsync(DateTime from, DateTime to);
 }

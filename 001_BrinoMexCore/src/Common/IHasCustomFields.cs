@@ -4,7 +4,7 @@
 namespace BrinoMex.Core.Common;
 
 /// <summary>
-/// Records that can carry user-defined custom fields (S170). Values live
+/// Records that can carry user-defined custom fields. Values live
 /// in a dictionary keyed by the stable field key (never the renameable
 /// label).
 /// </summary>

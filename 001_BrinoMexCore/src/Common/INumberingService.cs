@@ -17,7 +17,7 @@ public interface INumberingService
     /// <summary>Next number for a sequence key; advances the sequence atomically.</summary>
     Task<string> NextAsync(string sequenceKey);
 
-    /// <summary>معاينة الرقم التالي مِن غَير تقدّم التسلسل — لمربع الورقة عند الإنشاء (S150).</summary>
+    /// <summary>معاينة الرقم التالي مِن غَير تقدّم التسلسل — لمربع الورقة عند الإنشاء.</summary>
     Task<string> PreviewNextAsync(string sequenceKey);
 
     Task<OperationResult> SetPrefixAsync(string sequenceKey, string prefix);

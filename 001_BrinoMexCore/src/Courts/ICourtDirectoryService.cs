@@ -4,7 +4,7 @@ using BrinoMex.Core.Configuration;
 namespace BrinoMex.Core.Courts;
 
 /// <summary>
-/// Read-mostly view of the degrees-and-courts tree (S23) plus saving the
+/// Read-mostly view of the degrees-and-courts tree plus saving the
 /// extra detail a court row stores. Structural editing stays with the
 /// lookup service; this service only reads the structure and persists
 /// the court <see cref="CourtExtras"/> side file.

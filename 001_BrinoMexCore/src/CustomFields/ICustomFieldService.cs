@@ -24,9 +24,9 @@ public enum CustomFieldType
 }
 
 /// <summary>
-/// Stores custom-field definitions one JSON file per module (S169) and manages
-/// them (S170). A module is supported only when its key is currently installed
-/// (FR-051). Renumbers dense sort order under the same guard.
+/// Stores custom-field definitions one JSON file per module and manages
+/// them. A module is supported only when its key is currently installed.
+/// Renumbers dense sort order under the same guard.
 /// </summary>
 public interface ICustomFieldService
 {
@@ -56,7 +56,7 @@ public interface ICustomFieldService
     string FormatValue(CustomFieldDefinition definition, string raw);
 
     /// <summary>Disables and un-requires every custom-field definition in every module, keeping
-    /// entered values (FR-051). Called only from the full configuration reset (referential rule).</summary>
+    /// entered values. Called only from the full configuration reset (referential rule).</summary>
     Task DisableAllAsync();
 
     event EventHandler<string>? Changed;

@@ -7,7 +7,7 @@ namespace BrinoMex.Core.Dashboard;
 
 /// <summary>
 /// A dashboard card contributed by a module. The provider specifies the module and the
-/// permission the current viewer needs (S156) — only the platform core applies them.
+/// permission the current viewer needs — only the platform core applies them.
 /// The provider computes a small, already-secured summary; the Basic platform renders
 /// the card generically on every platform.
 /// </summary>
@@ -22,7 +22,7 @@ public interface IDashboardCardProvider
     string TitleAr { get; }
     string TitleEn { get; }
 
-    /// <summary>Emoji icon glyph shown on the card (m203).</summary>
+    /// <summary>Emoji icon glyph shown on the card.</summary>
     string Icon { get; }
 
     /// <summary>Module required; empty when always allowed.</summary>

@@ -16,18 +16,18 @@ public enum ContractStatus
 
 public interface IContractService
 {
-    /// <summary>Contracts narrowed by the current user's access policy (S158).</summary>
+    /// <summary>Contracts narrowed by the current user's access policy.</summary>
     Task<IReadOnlyList<ContractEntry>> SearchAsync(ContractQuery query);
     Task<ContractEntry?> GetAsync(Guid id);
 
     /// <summary>Creates the contract; when <paramref name="filePath"/> is given the file
-    /// is copied into the living archive layer and attached (FR-028).</summary>
+    /// is copied into the living archive layer and attached.</summary>
     Task<OperationResult<Contract>> CreateAsync(Contract contract, string? filePath);
     Task<OperationResult> UpdateAsync(Contract contract, string? newFilePath);
     Task<OperationResult> CancelAsync(Guid id, string? reason);
 
-    /// <summary>Issues an invoice for a contract installment (FR-037) linked to the
-    /// installment, and marks the installment paid (FR-038).</summary>
+    /// <summary>Issues an invoice for a contract installment linked to the
+    /// installment, and marks the installment paid.</summary>
     Task<OperationResult<Invoice>> IssueInstallmentInvoiceAsync(Guid contractId, Guid installmentId);
 
     Task<IReadOnlyList<string>> GetArchiveBlockersAsync(Guid id);

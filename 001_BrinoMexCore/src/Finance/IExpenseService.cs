@@ -9,12 +9,12 @@ namespace BrinoMex.Core.Finance;
 
 public interface IExpenseService
 {
-    /// <summary>Expenses narrowed by the current user's access policy (S158).</summary>
+    /// <summary>Expenses narrowed by the current user's access policy.</summary>
     Task<IReadOnlyList<ExpenseEntry>> SearchAsync(ExpenseQuery query);
     Task<ExpenseEntry?> GetAsync(Guid id);
 
     /// <summary>Creates the expense; when <paramref name="receiptPath"/> is given the file
-    /// is copied into the living archive layer and attached (FR-039).</summary>
+    /// is copied into the living archive layer and attached.</summary>
     Task<OperationResult<Expense>> CreateAsync(Expense expense, string? receiptPath);
     Task<OperationResult> UpdateAsync(Expense expense, string? newReceiptPath);
 

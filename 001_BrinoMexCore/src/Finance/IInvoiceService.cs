@@ -16,24 +16,24 @@ public enum InvoiceState
 
 public interface IInvoiceService
 {
-    /// <summary>Invoices narrowed by the current user's access policy (S158).</summary>
+    /// <summary>Invoices narrowed by the current user's access policy.</summary>
     Task<IReadOnlyList<InvoiceEntry>> SearchAsync(InvoiceQuery query);
     Task<InvoiceEntry?> GetAsync(Guid id);
 
     /// <summary>Creates a draft; an existing draft id is updated in place.</summary>
     Task<OperationResult<Invoice>> SaveDraftAsync(Invoice invoice);
 
-    /// <summary>Assigns invoice + official lawyer number and marks the draft issued (FR-014).</summary>
+    /// <summary>Assigns invoice + official lawyer number and marks the draft issued.</summary>
     Task<OperationResult> IssueAsync(Guid id);
 
-    /// <summary>Cancels an issued invoice leaving it visible and keeping every number (FR-021).</summary>
+    /// <summary>Cancels an issued invoice leaving it visible and keeping every number.</summary>
     Task<OperationResult> CancelAsync(Guid id, string? reason);
 
-    /// <summary>Archives a draft (FR-016); issued invoices are never invisibly archived.</summary>
+    /// <summary>Archives a draft; issued invoices are never invisibly archived.</summary>
     Task<OperationResult> ArchiveDraftAsync(Guid id, string? reason);
     Task<OperationResult> RestoreDraftAsync(Guid id);
 
-    /// <summary>Issues an invoice linked to a contract installment (FR-037).</summary>
+    /// <summary>Issues an invoice linked to a contract installment.</summary>
     Task<OperationResult<Invoice>> IssueForInstallmentAsync(Guid clientId, Guid? caseId, Guid contractId, Guid installmentId, string description, decimal amount, DateTime dueDate);
 
 
