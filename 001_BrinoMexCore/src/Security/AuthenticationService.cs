@@ -167,7 +167,7 @@ public sealed class AuthenticationService : IAuthenticationService
             await _audit.LogAsync("Login", Area, _text.Format("Audit_Login", user.Username), user.Id.ToString());
 
             // Brute-force visibility: the next time this account signs in cleanly, its inbox
-            // says how many failed attempts happened since the last successful login (TA-14).
+            // says how many failed attempts happened since the last successful login.
             if (failedSinceLast > 0)
                 await _notifications.AddAsync(user.Id, _text.Get("Notif_FailedLoginsTitle"),
                     _text.Format("Notif_FailedLoginsBody", failedSinceLast),

@@ -40,7 +40,7 @@ public class User : EntityBase
     public int FailedLoginAttempts { get; set; }
 
     /// <summary>Failed attempts since the account last signed in successfully — drives the
-    /// brute-force notice shown to the user (TA-14), distinct from the lockout counter.</summary>
+    /// brute-force notice shown to the user, distinct from the lockout counter.</summary>
     public int FailedAttemptsSinceLastLogin { get; set; }
 
     /// <summary>The account cannot sign in until this time passes.</summary>

@@ -21,7 +21,7 @@ using BrinoMex.Core.Staff;
 
 namespace BrinoMex.Core.Tasks;
 
-/// <summary>Office tasks (مهام مكتبية) — management of work (Phase 9, AD-1).</summary>
+/// <summary>Office tasks (مهام مكتبية) — management of work.</summary>
 public sealed class TaskService(
     IRepository<OfficeTask> tasks, IRepository<Case> cases,
     IRepository<Client> clients, IRepository<CourtSession> sessions,
@@ -288,7 +288,7 @@ public sealed class TaskService(
         return OperationResult.Ok();
     }
 
-    /// <summary>One-click completion (AD-5): moves the task to the lookup's
+    /// <summary>One-click completion: moves the task to the lookup's
     /// final status, sets CompletedAt, and audits the status change.</summary>
     public async Task<OperationResult> CompleteAsync(Guid id)
     {

@@ -14,7 +14,7 @@ using BrinoMex.Core.Finance;
 namespace BrinoMex.App.ViewModels.Settings;
 
 /// <summary>
-/// Tax rates (NEW-F2) — the tax catalog: a list of tax names each with a
+/// Tax rates — the tax catalog: a list of tax names each with a
 /// percentage, an enabled switch, and a default marker.
 /// </summary>
 public sealed partial class TaxSettingsViewModel : ViewModelBase, IPageViewModel
