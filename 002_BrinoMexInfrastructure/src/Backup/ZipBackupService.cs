@@ -128,8 +128,8 @@ public sealed class ZipBackupService : IBackupService
             return OperationResult<string>.Fail(_text.Get("Err_BackupPasswordRequired"));
         // An empty password means an unencrypted archive; any non-empty password must have at
         // least 8 characters.
-        if (!string.IsNullOrEmpty(password) && password.Length < 8)
-            return OperationResult<string>.Fail(_text.Format("Err_PasswordLength", 8));
+        if (!string.IsNullOrEmpty(password) && password.Length < IBackupService.MinPasswordLength)
+            return OperationResult<string>.Fail(_text.Format("Err_PasswordLength", IBackupService.MinPasswordLength));
         // Input is validated before waiting, so a rejected request never queues behind a running
         // backup.
         await _gate.WaitAsync();
@@ -446,8 +446,8 @@ public sealed class ZipBackupService : IBackupService
         // settings.
         if (!string.IsNullOrEmpty(autoPassword))
         {
-            if (autoPassword.Length < 8)
-                return OperationResult.Fail(_text.Format("Err_PasswordLength", 8));
+            if (autoPassword.Length < IBackupService.MinPasswordLength)
+                return OperationResult.Fail(_text.Format("Err_PasswordLength", IBackupService.MinPasswordLength));
             updated.ProtectedAutoPassword = _secrets.Protect(autoPassword);
         }
         else if (!updated.RequireEncryption)

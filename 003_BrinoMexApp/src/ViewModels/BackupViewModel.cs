@@ -92,7 +92,7 @@ public sealed partial class BackupViewModel : ViewModelBase, IPageViewModel
     {
         // An empty first value passes this check, which lets an optional password stay blank;
         // "abc" fails here on length before the two values are compared.
-        if (values[0].Length is > 0 and < 8) return Text.Format("Err_PasswordLength", 8);
+        if (values[0].Length is > 0 and < IBackupService.MinPasswordLength) return Text.Format("Err_PasswordLength", IBackupService.MinPasswordLength);
         if (values[0] != values[1]) return T("Err_PasswordMismatch");
         return null;
     }
