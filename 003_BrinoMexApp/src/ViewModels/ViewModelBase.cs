@@ -34,6 +34,19 @@ public abstract partial class ViewModelBase : ObservableObject
 
     public string T(string key) => Text.Get(key);
 
+    /// <summary>Counted up by BeginReload.</summary>
+    private int _reloadVersion;
+
+    /// <summary>
+    /// Marks the start of a reload. The returned check stays true until a newer reload starts, so
+    /// a search that ends after a newer one can leave the rows alone.
+    /// </summary>
+    protected Func<bool> BeginReload()
+    {
+        var version = ++_reloadVersion;
+        return () => version == _reloadVersion;
+    }
+
     protected async Task RunAsync(Func<Task> action)
     {
         try

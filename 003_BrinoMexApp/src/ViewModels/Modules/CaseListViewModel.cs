@@ -44,11 +44,6 @@ public sealed partial class CaseListViewModel : ViewModelBase, ISubPage
     /// their own reload.
     /// </summary>
     private bool _initializing;
-    /// <summary>
-    /// Raised at the start of each search; a search whose number is no longer current discards its
-    /// results instead of touching Rows.
-    /// </summary>
-    private int _reloadVersion;
 
     public CaseListViewModel(
         UiContext ui, CasesPageViewModel host, ICaseService cases, ILookupService lookups,
@@ -180,7 +175,7 @@ public sealed partial class CaseListViewModel : ViewModelBase, ISubPage
 
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         // CaseDisplay is loaded again before every search, so each row is built from freshly
         // loaded names, statuses and types.
         await _display.LoadAsync();
@@ -209,7 +204,7 @@ public sealed partial class CaseListViewModel : ViewModelBase, ISubPage
                 await _display.StaffNameAsync(c.ResponsibleLawyerId),
                 _display.CourtText(c.CurrentStage)));
         }
-        if (version != _reloadVersion) return;
+        if (!isLatest()) return;
         Rows.Clear();
         foreach (var row in built)
             Rows.Add(row);

@@ -56,8 +56,6 @@ public sealed partial class ClientListViewModel : ViewModelBase, ISubPage
     /// own reload; LoadAsync reloads once afterwards.
     /// </summary>
     private bool _initializing;
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
 
     /// <summary>Creating a client isn't gated by an org setting — only the grant matters.</summary>
     public bool CanCreate => _authz.Can("clients", "create");
@@ -82,12 +80,12 @@ public sealed partial class ClientListViewModel : ViewModelBase, ISubPage
 
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         var ar = _localization.IsArabic;
         // Before the first load TypeFilter is null, which searches all types, the same as the
         // first option.
         var clients = await _clients.SearchAsync(Search, TypeFilter?.Type, IncludeArchived);
-        if (version != _reloadVersion) return;
+        if (!isLatest()) return;
         // Rows has no setter, so the same collection is cleared and refilled.
         Rows.Clear();
         // The type name comes from a key built from the enum value, e.g. Enum_ClientType_Company.

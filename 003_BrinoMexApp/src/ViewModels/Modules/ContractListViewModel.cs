@@ -90,8 +90,6 @@ public sealed partial class ContractListViewModel : ViewModelBase, ISubPage
     /// reload.
     /// </summary>
     private bool _initializing;
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
 
     public ContractListViewModel(
         UiContext ui,
@@ -173,7 +171,7 @@ public sealed partial class ContractListViewModel : ViewModelBase, ISubPage
 
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         // A null ClientFilter or the Guid.Empty "all" entry both send a null ClientId, so the
         // search covers every client.
         var entries = await _contracts.SearchAsync(new ContractQuery
@@ -193,7 +191,7 @@ public sealed partial class ContractListViewModel : ViewModelBase, ISubPage
             T,
             _localization.IsArabic);
 
-        if (version != _reloadVersion) return;
+        if (!isLatest()) return;
         // The bound collection is cleared and refilled in place because Rows is get-only. Count is
         // set afterwards to the new total.
         Rows.Clear();

@@ -38,9 +38,6 @@ public sealed partial class DocumentListViewModel : ViewModelBase, ISubPage
     /// </summary>
     private bool _initializing;
 
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
-
     [ObservableProperty] private string _search = "";
     [ObservableProperty] private LookupOption? _typeFilter;
     [ObservableProperty] private LookupOption? _clientFilter;
@@ -112,7 +109,7 @@ public sealed partial class DocumentListViewModel : ViewModelBase, ISubPage
 
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         // A null TypeId or ClientId leaves that field unfiltered.
         var entries = await _documents.SearchAsync(new DocumentQuery
         {
@@ -128,7 +125,7 @@ public sealed partial class DocumentListViewModel : ViewModelBase, ISubPage
         var rows = await DocumentRow.BuildAsync(
             entries, _lookups, clientNames, (k, a) => Text.Format(k, a), _localization.IsArabic);
 
-        if (version != _reloadVersion)
+        if (!isLatest())
             return;
 
         // The collection is refilled in place because Rows is get-only, so bindings keep the same

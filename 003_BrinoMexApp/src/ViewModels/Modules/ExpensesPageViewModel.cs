@@ -50,8 +50,6 @@ public sealed partial class ExpensesPageViewModel : ViewModelBase, IPageViewMode
     /// handler does not start a second search before the one at the end of LoadAsync.
     /// </summary>
     private bool _initializing;
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
 
     public ExpensesPageViewModel(UiContext ui, IExpenseService expenses, ICaseService cases,
         IClientService clients, ILookupService lookups, IStaffService staff,
@@ -178,7 +176,7 @@ public sealed partial class ExpensesPageViewModel : ViewModelBase, IPageViewMode
 
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         // Client names are fetched once per reload and handed to ExpenseRow.BuildAsync together
         // with the search results.
         IReadOnlyList<ExpenseRow> rows = await ExpenseRow.BuildAsync(
@@ -193,7 +191,7 @@ public sealed partial class ExpensesPageViewModel : ViewModelBase, IPageViewMode
             }),
             _lookups, _staff, await _clients.GetNamesAsync(), _localization.IsArabic);
 
-        if (version != _reloadVersion) return;
+        if (!isLatest()) return;
         Rows.Clear();
         foreach (var row in rows)
         {

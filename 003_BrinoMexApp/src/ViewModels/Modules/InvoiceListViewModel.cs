@@ -43,8 +43,6 @@ public sealed partial class InvoiceListViewModel : ViewModelBase, ISubPage
     /// reloading, so only one reload runs.
     /// </summary>
     private bool _initializing;
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
 
     public InvoiceListViewModel(UiContext ui, InvoicesPageViewModel host, IInvoiceService invoices, IClientService clients,
         IAuthorizationService authz, ExportHelper export) : base(ui)
@@ -113,7 +111,7 @@ public sealed partial class InvoiceListViewModel : ViewModelBase, ISubPage
 
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         var entries = await _invoices.SearchAsync(new InvoiceQuery
         {
             Search = Search,
@@ -125,7 +123,7 @@ public sealed partial class InvoiceListViewModel : ViewModelBase, ISubPage
         // Fetches client names on every reload; Build looks each row's client up in this map.
         var names = await _clients.GetNamesAsync();
 
-        if (version != _reloadVersion) return;
+        if (!isLatest()) return;
         // Rows are cleared and rebuilt rather than updated in place.
         Rows.Clear();
         foreach (var e in entries) Rows.Add(InvoiceRow.Build(e, names, T));

@@ -35,8 +35,6 @@ public sealed partial class PaymentListViewModel : ViewModelBase, ISubPage
     /// a reload ahead of the explicit one at its end.
     /// </summary>
     private bool _initializing;
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
 
     public PaymentListViewModel(UiContext ui, PaymentsPageViewModel host, IPaymentService payments,
         IClientService clients, ILookupService lookups, IAuthorizationService authz, ExportHelper export,
@@ -87,7 +85,7 @@ public sealed partial class PaymentListViewModel : ViewModelBase, ISubPage
 
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         var receipts = await _payments.SearchAsync(new PaymentQuery
         {
             Search = Search,
@@ -96,7 +94,7 @@ public sealed partial class PaymentListViewModel : ViewModelBase, ISubPage
         });
         var rows = await ReceiptRow.BuildAsync(receipts, _lookups, await _clients.GetNamesAsync(), _localization.IsArabic);
 
-        if (version != _reloadVersion) return;
+        if (!isLatest()) return;
         Rows.Clear();
         foreach (var row in rows) Rows.Add(row);
         // Count includes cancelled rows when they are shown, but the total sums active receipts

@@ -32,8 +32,6 @@ public sealed partial class StaffListViewModel(UiContext ui, StaffPageViewModel 
     private readonly IAuthorizationService _authz = authz;
     private readonly ExportHelper _export = export;
     private readonly LocalizationService _loc = localization;
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
 
     [ObservableProperty] private string _search = "";
     [ObservableProperty] private bool _includeArchived;
@@ -43,13 +41,13 @@ public sealed partial class StaffListViewModel(UiContext ui, StaffPageViewModel 
 
     public async Task LoadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         var ar = _loc.IsArabic;
         // Inactive titles are included so that staff whose title was later deactivated still show
         // its name.
         var titles = await _lookups.GetItemsAsync("JobTitles", includeInactive: true);
         var items = await _staff.SearchAsync(Search, IncludeArchived);
-        if (version != _reloadVersion) return;
+        if (!isLatest()) return;
         // Rows are cleared only after both awaits finish, so the old rows stay visible while the
         // data loads.
         Rows.Clear();

@@ -47,8 +47,6 @@ public sealed partial class TasksPageViewModel : ViewModelBase, IPageViewModel
     /// without starting four searches.
     /// </summary>
     private bool _initializing;
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
 
     public TasksPageViewModel(UiContext ui, IServiceProvider services, ITaskService tasks,
         IClientService clients, ILookupService lookups, IStaffService staff,
@@ -158,7 +156,7 @@ public sealed partial class TasksPageViewModel : ViewModelBase, IPageViewModel
 
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         // A null View is searched as All. IncludeCompleted is passed as IncludeFinal.
         var entries = await _tasks.SearchAsync(new TaskQuery
         {
@@ -174,7 +172,7 @@ public sealed partial class TasksPageViewModel : ViewModelBase, IPageViewModel
         // lookups and staff.
         var names = await _clients.GetNamesAsync();
         var rows = await TaskRow.BuildAsync(entries, _lookups, _staff, names, _localization.IsArabic);
-        if (version != _reloadVersion) return;
+        if (!isLatest()) return;
         // Rows is cleared only after every await has finished, so the previous list stays visible
         // until the new rows are ready.
         Rows.Clear();

@@ -152,12 +152,9 @@ public sealed partial class TemplatesPageViewModel : ViewModelBase, IPageViewMod
         await ReloadAsync();
     });
 
-    /// <summary>Incremented by each reload; only the latest reload may refill Rows.</summary>
-    private int _reloadVersion;
-
     private async Task ReloadAsync()
     {
-        var version = ++_reloadVersion;
+        var isLatest = BeginReload();
         var arabic = _localization.IsArabic;
         // Types are keyed by Id so each row's type name is one lookup; ToDictionary throws if two
         // items share an Id.
@@ -165,7 +162,7 @@ public sealed partial class TemplatesPageViewModel : ViewModelBase, IPageViewMod
             .ToDictionary(item => item.Id, item => item);
 
         var found = await _templates.SearchAsync(Search, IncludeArchived);
-        if (version != _reloadVersion)
+        if (!isLatest())
         {
             return;
         }
